@@ -1,0 +1,19 @@
+using RenneVel.GeneralLedger.Localization;
+using Volo.Abp.Application.Services;
+
+namespace RenneVel.GeneralLedger;
+
+/* Inherit your application services from this class.
+ */
+public abstract class GeneralLedgerAppService : ApplicationService
+{
+    /// <summary>
+    /// Binds localization and object mapping to this module's resource and mapper context, so
+    /// derived services need not set them.
+    /// </summary>
+    protected GeneralLedgerAppService()
+    {
+        LocalizationResource = typeof(GeneralLedgerResource);
+        ObjectMapperContext = typeof(GeneralLedgerApplicationModule);
+    }
+}

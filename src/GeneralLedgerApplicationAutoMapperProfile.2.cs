@@ -1,0 +1,14 @@
+using AutoMapper;
+using Melteria.Shared.Application;
+
+namespace RenneVel.GeneralLedger;
+
+/// <summary>
+/// Holds no mappings yet; AddMaps in the module still picks this profile up.
+/// </summary>
+public class GeneralLedgerApplicationAutoMapperProfile : Profile
+{
+    public GeneralLedgerApplicationAutoMapperProfile()
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using AutoMapper;
+
+namespace RenneVel.GeneralLedger;
+
+public class GeneralLedgerApplicationAutoMapperProfile : Profile
+{
+    public GeneralLedgerApplicationAutoMapperProfile()
+    {
+    }
+}

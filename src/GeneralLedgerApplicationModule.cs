@@ -1,0 +1,35 @@
+using RenneVel.GeneralLedger.Suppliers;
+using Melteria.Shared;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Configuration;
+using Volo.Abp.AutoMapper;
+using Volo.Abp.Application.Dtos;
+using Volo.Abp.Modularity;
+using Volo.Abp.DistributedLocking;
+using Volo.Abp.EventBus.RabbitMq;
+using Volo.Abp.FluentValidation;
+using Volo.Abp.Application;
+
+namespace RenneVel.GeneralLedger;
+
+[DependsOn(
+    typeof(sharedApplicationModule),
+    typeof(GeneralLedgerDomainModule),
+    typeof(GeneralLedgerApplicationContractsModule),
+    typeof(AbpDddApplicationModule),
+    typeof(AbpAutoMapperModule),
+    typeof(AbpEventBusRabbitMqModule),
+    typeof(AbpFluentValidationModule)
+)]
+public class GeneralLedgerApplicationModule : AbpModule
+{
+    public override void ConfigureServices(ServiceConfigurationContext context)
+    {
+        context.Services.AddAutoMapperObjectMapper<GeneralLedgerApplicationModule>();
+        Configure<AbpAutoMapperOptions>(options => options.AddMaps<GeneralLedgerApplicationModule>(validate: true));
+        LimitedResultRequestDto.MaxMaxResultCount = context.Services.GetConfiguration().GetValue("MaxMaxResultCount", 1000);
+        context.Services.RemoveAll<ISupplierDirectory>();
+        context.Services.AddTransient<ISupplierDirectory, Suppliers.EmptySupplierDirectory>();
+    }
+}

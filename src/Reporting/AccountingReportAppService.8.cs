@@ -1,0 +1,46 @@
+/*
+ * Totals journal debits and credits per account in one grouped database query, returning them
+ * keyed by account id; callers filter the query first.
+ */
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
+using System.Threading.Tasks;
+using RenneVel.GeneralLedger.ChartOfAccount;
+using RenneVel.GeneralLedger.Journal;
+using RenneVel.GeneralLedger.Payor.Plan;
+using Melteria.Masterdata.Department;
+using Melteria.Shared.Application;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Localization;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Volo.Abp.Application.Dtos;
+using Volo.Abp.Settings;
+namespace RenneVel.GeneralLedger.Reporting;
+
+public partial class AccountingReportAppService : GeneralLedgerAppService, IAccountingReportAppService
+{
+    private static async Task<Dictionary<Guid, AccountSum>> SumByAccountAsync(IQueryable<JournalEntity> query)
+    {
+        // A group whose entries all lack a debit or credit sums to null, which becomes 0.
+        var grouped = await query
+            .GroupBy(j => j.AccountId)
+            .Select(g => new
+            {
+                AccountId = g.Key,
+                Debit = g.Sum(x => x.Debit) ?? 0m,
+                Credit = g.Sum(x => x.Credit) ?? 0m
+            })
+            .ToListAsync();
+
+        // Grouping makes keys unique; accounts without entries are absent, so an empty query
+        // yields an empty dictionary.
+        return grouped.ToDictionary(
+            x => x.AccountId,
+            x => new AccountSum(x.Debit, x.Credit));
+    }
+}
