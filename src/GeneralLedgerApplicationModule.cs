@@ -26,8 +26,13 @@ public class GeneralLedgerApplicationModule : AbpModule
 {
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
+        // Registers AutoMapper as the object mapper for this module.
         context.Services.AddAutoMapperObjectMapper<GeneralLedgerApplicationModule>();
+        // Scans this assembly for profiles and validates the mapping configuration, so a
+        // broken map fails at startup.
         Configure<AbpAutoMapperOptions>(options => options.AddMaps<GeneralLedgerApplicationModule>(validate: true));
+        // Sets a process-wide static cap on page size, read from configuration with 1000 as the
+        // default when the key is absent.
         LimitedResultRequestDto.MaxMaxResultCount = context.Services.GetConfiguration().GetValue("MaxMaxResultCount", 1000);
         context.Services.RemoveAll<ISupplierDirectory>();
         context.Services.AddTransient<ISupplierDirectory, Suppliers.EmptySupplierDirectory>();

@@ -1,0 +1,30 @@
+using Microsoft.EntityFrameworkCore;
+using Volo.Abp.Data;
+using Volo.Abp.Domain.Entities;
+using Volo.Abp.EntityFrameworkCore;
+using Volo.Abp.EntityFrameworkCore.Modeling;
+
+namespace RenneVel.GeneralLedger.EntityFrameworkCore;
+
+[ConnectionStringName("Default")]
+public class GeneralLedgerDbContext(DbContextOptions<GeneralLedgerDbContext> options)
+    : AbpDbContext<GeneralLedgerDbContext>(options)
+{
+    /// <summary>Every entity class of the domain layer, each mapped to a table of its own name.</summary>
+    public static IEnumerable<Type> EntityTypes => typeof(GeneralLedgerDomainModule).Assembly.GetTypes()
+        .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericType && typeof(IEntity).IsAssignableFrom(t));
+
+    protected override void OnModelCreating(ModelBuilder builder)
+    {
+        base.OnModelCreating(builder);
+        foreach (var type in EntityTypes)
+        {
+            builder.Entity(type, b =>
+            {
+                b.ToTable(type.Name.EndsWith("Entity") ? type.Name[..^"Entity".Length] : type.Name);
+                b.ConfigureByConvention();
+            });
+        }
+        builder.ApplyConfigurationsFromAssembly(typeof(GeneralLedgerDbContext).Assembly);
+    }
+}
