@@ -1,0 +1,9 @@
+namespace RenneVel.GeneralLedger.PagedResultToSelectTwo;
+
+/// <summary>An id and text pair for a drop-down list.</summary>
+public class SelectTwoDto<TKey>(TKey id)
+{
+    public TKey Id { get; set; } = id;
+
+    public string Text { get; set; } = string.Empty;
+}
