@@ -16,7 +16,7 @@ public class GeneralLedgerApplicationContractsModule : AbpModule
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
         Configure<AbpVirtualFileSystemOptions>(options =>
-            options.FileSets.AddEmbedded<GeneralLedgerApplicationContractsModule>("RenneVel.GeneralLedger"));
+            options.FileSets.AddEmbedded<GeneralLedgerApplicationContractsModule>("RenneVel.GeneralLedger.Application.Contracts"));
         Configure<AbpLocalizationOptions>(options =>
             options.Resources.Add<GeneralLedgerResource>("en")
                 .AddVirtualJson("/Localization/GeneralLedger"));
