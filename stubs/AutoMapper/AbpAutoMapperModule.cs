@@ -59,7 +59,6 @@ public static class AbpAutoMapperServiceCollectionExtensions
     public static IServiceCollection AddAutoMapperObjectMapper<TContext>(this IServiceCollection services)
     {
         services.AddTransient<IAutoObjectMappingProvider<TContext>, AutoMapperAutoObjectMappingProvider<TContext>>();
-        services.AddTransient<IAutoObjectMappingProvider, AutoMapperAutoObjectMappingProvider<TContext>>();
         return services;
     }
 }
