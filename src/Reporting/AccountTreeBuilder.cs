@@ -57,7 +57,7 @@ public static class AccountTreeBuilder
         IRepository<AccountEntity, Guid> accountRepository,
         AccountEntity account,
         List<Guid> subLedgerRootIds,
-        bool includeSelf)
+        bool includeSelf = false)
     {
         // With includeSelf false, a root account only counts if one of its ancestors is also a
         // root.
