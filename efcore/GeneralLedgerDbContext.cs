@@ -16,7 +16,7 @@ public class GeneralLedgerDbContext(DbContextOptions<GeneralLedgerDbContext> opt
 
     protected override void OnModelCreating(ModelBuilder builder)
     {
-        base.OnModelCreating(builder);
+        // Entities are added before ABP's own model pass, which sets their soft-delete and tenant filters.
         foreach (var type in EntityTypes)
         {
             builder.Entity(type, b =>
@@ -25,6 +25,7 @@ public class GeneralLedgerDbContext(DbContextOptions<GeneralLedgerDbContext> opt
                 b.ConfigureByConvention();
             });
         }
+        base.OnModelCreating(builder);
         builder.ApplyConfigurationsFromAssembly(typeof(GeneralLedgerDbContext).Assembly);
     }
 }
