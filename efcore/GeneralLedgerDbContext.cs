@@ -25,7 +25,7 @@ public class GeneralLedgerDbContext(DbContextOptions<GeneralLedgerDbContext> opt
                 b.ConfigureByConvention();
             });
         }
-        base.OnModelCreating(builder);
         builder.ApplyConfigurationsFromAssembly(typeof(GeneralLedgerDbContext).Assembly);
+        base.OnModelCreating(builder);
     }
 }

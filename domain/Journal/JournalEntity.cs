@@ -55,4 +55,6 @@ public class JournalEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         PartyId = args.PartyId,
         ServiceMonth = args.ServiceMonth
     };
+
+    public void ChangeStatus(JournalStatusEnum status) => Status = status;
 }

@@ -35,7 +35,7 @@ public class LedgerTransactionAppService : GeneralLedgerAppService, ILedgerTrans
         // it.
         IQueryable<JournalEntity> query = await JournalRepository.GetQueryableAsync();
 
-        if (input.ReferenceId.HasValue)
+        if (!string.IsNullOrEmpty(input.ReferenceId))
         {
             query = query.Where(x => x.ReferenceId == input.ReferenceId);
         }

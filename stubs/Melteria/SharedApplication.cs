@@ -1,7 +1,15 @@
-// Stand-in for Melteria.Shared's application namespace (outside code, not served). Files of src
-// import the namespace but call nothing from it; it holds this marker so that the import resolves.
-namespace Melteria.Shared.Application;
-
-public static class SharedApplicationNamespace
+// Stand-in for Melteria.Shared's application and localization namespaces (outside code, not served).
+// Files of src import them but call nothing from them; each holds a marker so that the import resolves.
+namespace Melteria.Shared.Application
 {
+    public static class SharedApplicationNamespace
+    {
+    }
+}
+
+namespace Melteria.Shared.Localization
+{
+    public static class SharedLocalizationNamespace
+    {
+    }
 }

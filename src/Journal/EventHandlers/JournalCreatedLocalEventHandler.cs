@@ -1,6 +1,6 @@
 /*
  * Handles a local JournalCreated event. For a revision that names an original journal, it first
- * marks that original Invalid through IJournalManager. It then loads the event's account and
+ * marks that original Invalid through IJournalManager (a reversing one marks it Reversed). It then loads the event's account and
  * updates its balance with the event's credit and debit amounts. If the account cannot be loaded,
  * it throws a localized warning-level user-facing exception before any balance change, but any
  * invalidation has already happened by then. Scope information adds the tenant and account ids for
@@ -38,6 +38,11 @@ public class JournalCreatedLocalEventHandler : LocalEventHandlerBase<JournalCrea
         if (eventData is not null && eventData.TransactionType == TransactionTypeEnum.Revision && eventData.OriginalJournalId is not null)
         {
             await manager.ChangeStatusAsync(eventData.OriginalJournalId.Value, JournalStatusEnum.Invalid);
+        }
+        // A reversing journal marks its original Reversed.
+        if (eventData is not null && eventData.TransactionType == TransactionTypeEnum.Reverse && eventData.OriginalJournalId.HasValue)
+        {
+            await manager.ChangeStatusAsync(eventData.OriginalJournalId.Value, JournalStatusEnum.Reversed);
         }
 
         // A failed Result and a successful one with no value are both treated as not found below.
