@@ -18,6 +18,7 @@ public static class GeneralLedgerPermissions
         ["OpeningBalances"] = ["Post"],
         ["OpeningBalances.Batches"] = ["Approve", "Create", "Post", "Reverse"],
         ["Payables"] = ["ImportOpening", "Settle"],
+        ["PeriodManagement"] = ["UnlockPosting"],
         ["PaymentInstruments"] = ["Create", "Edit"],
         ["Provisions"] = ["PostDoubtfulClaims"],
         ["ReceiptAccounts"] = ["Create", "Edit"],

@@ -1,6 +1,7 @@
 // Stand-in for the sign-in service (not rebuilt): signs each request in as the one local user named in
 // the "LocalUser" configuration section (id, user name, tenant, branch) and grants that user every
-// permission the application defines; a permission name that no definition holds stays refused.
+// permission the application defines, less those listed in "LocalUser:RefusedPermissions"; a permission
+// name that no definition holds stays refused.
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Authentication;
@@ -57,12 +58,14 @@ public class LocalUserAuthenticationHandler(
     }
 }
 
-public class LocalUserPermissionValueProvider(IPermissionStore permissionStore) : PermissionValueProvider(permissionStore)
+public class LocalUserPermissionValueProvider(IPermissionStore permissionStore, IConfiguration configuration)
+    : PermissionValueProvider(permissionStore)
 {
     public override string Name => LocalUserSignInModule.Scheme;
 
     public override Task<PermissionGrantResult> CheckAsync(PermissionValueCheckContext context) =>
         Task.FromResult(context.Principal?.FindFirst(AbpClaimTypes.UserId) != null
+            && configuration.GetSection("LocalUser:RefusedPermissions").Get<string[]>()?.Contains(context.Permission.Name) != true
             ? PermissionGrantResult.Granted
             : PermissionGrantResult.Undefined);
 

@@ -15,12 +15,16 @@ public class HostFixture : IAsyncLifetime
     public static readonly string ConnectionString = Environment.GetEnvironmentVariable("GL_TEST_DB")
         ?? "Host=localhost;Port=5432;Database=GeneralLedger_Test;Username=postgres;Password=postgres";
 
+    public static readonly Guid HeadOfficeBranchId = Guid.Parse("3a0f0000-0000-0000-0000-0000000000b1");
+
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
 
     public HttpClient Client { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
+        // Npgsql reads this switch once, on its first use: set it as the host's EF Core module does.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         var builder = new NpgsqlConnectionStringBuilder(ConnectionString);
         var database = builder.Database!;
         builder.Database = "postgres";
@@ -33,11 +37,20 @@ public class HostFixture : IAsyncLifetime
 
         Environment.SetEnvironmentVariable("ConnectionStrings__Default", ConnectionString);
         Environment.SetEnvironmentVariable("Abp__Telemetry__IsEnabled", "false");
+        Environment.SetEnvironmentVariable("Settings__GeneralLedger.PeriodLockBeforeDate", "2020-01-01");
+        Environment.SetEnvironmentVariable("Settings__GeneralLedger.HeadOfficeBranchId", HeadOfficeBranchId.ToString());
         Factory = new WebApplicationFactory<Program>();
         Client = Factory.CreateClient();
     }
 
     public async Task DisposeAsync() => await Factory.DisposeAsync();
+
+    /// <summary>Sends a request that the service refuses; returns the status code and the body.</summary>
+    public async Task<(int Status, string Body)> SendRefusedAsync(HttpMethod method, string url, object body)
+    {
+        using var response = await Client.SendAsync(new HttpRequestMessage(method, url) { Content = JsonContent.Create(body) });
+        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
 
     public async Task<JsonNode> SendAsync(HttpMethod method, string url, object? body = null)
     {
