@@ -18,6 +18,8 @@ public class AccountEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public string? Identifier { get; private set; }
     public bool IsPostable { get; private set; }
     public int Depth { get; private set; }
+    /// <summary>The top account of the account's tree; Guid.Empty while unset.</summary>
+    public Guid RootId { get; private set; }
     public string? CurrencyCode { get; private set; }
     public Guid CurrencyId { get; private set; }
     public string? CurrencyName { get; private set; }
