@@ -21,6 +21,8 @@ public class HostFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // Npgsql reads this switch once, at its first use: the host sets it before that, and so must the drop below.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         var builder = new NpgsqlConnectionStringBuilder(ConnectionString);
         var database = builder.Database!;
         builder.Database = "postgres";
