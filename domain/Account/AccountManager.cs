@@ -147,6 +147,15 @@ public class AccountManager : DomainService
         return Result.Ok();
     }
 
+    /// <summary>True when the account lies below the ancestor, at any depth.</summary>
+    public async Task<bool> IsUnderAsync(Guid ancestorId, Guid accountId)
+    {
+        var parentId = (await AccountRepository.FindAsync(accountId))?.ParentId;
+        while (parentId.HasValue && parentId != ancestorId)
+            parentId = (await AccountRepository.FindAsync(parentId.Value))?.ParentId;
+        return parentId.HasValue;
+    }
+
     public async Task<Result<decimal>> GetAccountBalanceAsync(Guid id)
     {
         var account = await GetAsync(id);

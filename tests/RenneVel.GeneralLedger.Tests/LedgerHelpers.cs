@@ -31,6 +31,13 @@ public static class LedgerHelpers
         return id;
     }
 
+    /// <summary>Sends without asserting success: the status code and the body.</summary>
+    public static async Task<(int Status, string Body)> TrySendAsync(this HostFixture host, string url, object body)
+    {
+        using var response = await host.Client.PostAsync(url, System.Net.Http.Json.JsonContent.Create(body));
+        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
     public static async Task<decimal> BalanceAsync(this HostFixture host, Guid accountId) =>
         (await host.SendAsync(HttpMethod.Get, $"/api/app/account/{accountId}/account-balance"))["value"]!.GetValue<decimal>();
 
