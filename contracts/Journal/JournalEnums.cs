@@ -18,7 +18,7 @@ public enum EntryTypeEnum
 
 public enum JournalStatusEnum
 {
-    Draft = 1, Pending, SentToApproval, Approved, Verified, Posted, Active, Open, Reversed, Voided, Void, Invalid
+    Draft = 1, Pending, SentToApproval, Approved, Verified, Posted, Active, Open, Reversed, Voided, Void, Invalid, Rejected
 }
 
 public enum JournalPartyType

@@ -25,7 +25,7 @@ public class SupplierDirectorySaveRowDto
 
     public string? TaxId { get; set; }
 
-    public bool IsVatRegistered { get; set; }
+    public bool? IsVatRegistered { get; set; }
 
     public decimal? WhtPercent { get; set; }
 

@@ -14,17 +14,18 @@ using System.Threading.Tasks;
 using FluentResults;
 using Melteria.Shared.Common;
 using Melteria.Shared.Domain.Shared.Constants.Roles;
+using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Uow;
 using Microsoft.AspNetCore.Authorization;
 using RenneVel.GeneralLedger.Account;
 using RenneVel.GeneralLedger.Args.Account;
+using RenneVel.GeneralLedger.Args.Journal;
 using RenneVel.GeneralLedger.Args.Expense;
 using RenneVel.GeneralLedger.Args.Payables;
 using RenneVel.GeneralLedger.Journal;
 using RenneVel.GeneralLedger.Localization;
-using RenneVel.GeneralLedger.Base.SchemaAccess;
 using RenneVel.GeneralLedger.Payables;
 using System.Linq;
 using Microsoft.Extensions.Localization;
@@ -57,6 +58,32 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         #region Expense Operations
+
+        [Authorize("GeneralLedger.Expenses")]
+        public async Task<ResultDto<PagedResultDto<ExpenseDto>>> GetListAsync(ExpenseGetListDto input)
+        {
+            // Each filter is applied only when its input is set. CreationTime breaks ties between
+            // expenses on the same date so that paging stays stable.
+            IQueryable<ExpenseEntity> queryable = (await ExpenseRepository.GetQueryableAsync())
+                .WhereIf(input.FromDate != null, x => x.ExpenseDate >= input.FromDate)
+                .WhereIf(input.ToDate != null, x => x.ExpenseDate <= input.ToDate)
+                .WhereIf(input.CategoryId != null, x => x.CategoryId == input.CategoryId)
+                .WhereIf(input.SettlementType != null, x => x.SettlementType == input.SettlementType)
+                .WhereIf(input.SupplierId != null, x => x.SupplierId == input.SupplierId)
+                .WhereIf(input.BranchId != null, x => x.BranchId == input.BranchId)
+                .OrderByDescending(x => x.ExpenseDate)
+                .ThenByDescending(x => x.CreationTime);
+
+            // The count is taken before Skip and Take, so it is the total across all pages.
+            var totalCount = await AsyncExecuter.CountAsync(queryable);
+            var items = await AsyncExecuter.ToListAsync(
+                queryable.Skip(input.SkipCount).Take(input.MaxResultCount));
+
+            var dtos = await EnrichExpensesAsync(items);
+
+            return Result.Ok(new PagedResultDto<ExpenseDto>(totalCount, dtos))
+                .ToResultDto();
+        }
 
         /// <summary>
         /// T8 — Read a single Expense with its linked journal status (so the UI

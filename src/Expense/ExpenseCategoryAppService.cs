@@ -18,6 +18,7 @@ using RenneVel.GeneralLedger.Args.Account;
 using RenneVel.GeneralLedger.Args.Expense;
 using RenneVel.GeneralLedger.Journal;
 using RenneVel.GeneralLedger.Localization;
+using RenneVel.GeneralLedger.Permissions;
 using RenneVel.GeneralLedger.Reporting;
 using FluentResults;
 using Melteria.Masterdata.Extensions;
@@ -325,4 +326,49 @@ public partial class ExpenseCategoryAppService : GeneralLedgerAppService, IExpen
         return accountId is not null && accountId.Value != Guid.Empty ? accountId : null;
     }
 
+    /// <summary>
+    /// Moves each expense of the category from the old account (the ExpenseAccount root when it had
+    /// none) to the new one: a pair under the expense's reference credits the old account and debits
+    /// the new, and the expense is linked to the new debit leg. An expense whose debit leg is
+    /// missing, reversed, voided or on another account is skipped.
+    /// </summary>
+    private async Task<Result<(int Reposted, int Skipped)>> RepostExistingExpensesAsync(Guid categoryId, Guid? oldAccountId, Guid newAccountId)
+    {
+        var oldAccount = await ResolveAccountAsync(oldAccountId);
+        if (oldAccount.IsFailed)
+            return Result.Fail<(int, int)>(oldAccount.Errors);
+
+        var journalAppService = LazyServiceProvider.LazyGetRequiredService<JournalAppService>();
+        int reposted = 0, skipped = 0;
+        foreach (var expense in await ExpenseRepository.GetListAsync(e => e.CategoryId == categoryId))
+        {
+            var journal = (await JournalManager.GetAsync(expense.JournalId)).ValueOrDefault;
+            if (journal is null || journal.AccountId != oldAccount.Value.Id || journal.AccountId == newAccountId
+                || journal.Status is JournalStatusEnum.Reversed or JournalStatusEnum.Voided)
+            {
+                skipped++;
+                continue;
+            }
+
+            CreateJournalDto Leg(Guid accountId, decimal? debit, decimal? credit) => new()
+            {
+                AccountId = accountId, RequestDate = journal.RequestDate, Debit = debit, Credit = credit,
+                Notes = $"Repost of Expense {expense.Id}", ReferenceId = journal.ReferenceId, ExchangeRate = 0,
+                TransactionType = TransactionTypeEnum.Normal, EntryType = EntryTypeEnum.Adjustment,
+                Status = JournalStatusEnum.Pending, BranchId = expense.BranchId, UseHeadOfficeBranch = true
+            };
+            var created = await journalAppService.CreateAsync(new List<CreateJournalDto>
+            {
+                Leg(oldAccount.Value.Id, null, journal.Debit),
+                Leg(newAccountId, journal.Debit, null)
+            });
+            if (created.IsFailed)
+                return Result.Fail<(int, int)>(created.Errors.Select(e => e.Message));
+
+            expense.LinkJournal(created.Value!.Single(j => j.AccountId == newAccountId).Id);
+            await ExpenseRepository.UpdateAsync(expense, autoSave: true);
+            reposted++;
+        }
+        return Result.Ok((reposted, skipped));
+    }
 }

@@ -658,7 +658,7 @@ public class OpeningPayableImportAppService : GeneralLedgerAppService, IOpeningP
         var journals = (await JournalRepository.GetQueryableAsync())
             .Where(j =>
                 accounts.Contains(j.AccountId)
-                && j.Status != JournalStatusType.Rejected
+                && j.Status != JournalStatusEnum.Rejected
                 && j.RequestDate < cutoff);
 
         // Credit minus debit gives the liability's balance; the sum is nullable so a subtree with
