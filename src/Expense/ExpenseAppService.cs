@@ -358,7 +358,7 @@ namespace RenneVel.GeneralLedger.Expense
                     Notes = reversalNotes,
                     ReferenceId = reversalReferenceId,
                     ExchangeRate = 0,
-                    TransactionType = TransactionTypeEnum.Reversal,
+                    TransactionType = TransactionTypeEnum.Reverse,
                     EntryType = EntryTypeEnum.Reversal,
                     Status = JournalStatusEnum.Pending,
                     OriginalJournalId = original.Id,
@@ -538,7 +538,7 @@ namespace RenneVel.GeneralLedger.Expense
                     Notes = reversalNotes,
                     ReferenceId = reversalReferenceId,
                     ExchangeRate = 0,
-                    TransactionType = TransactionTypeEnum.Reversal,
+                    TransactionType = TransactionTypeEnum.Reverse,
                     EntryType = EntryTypeEnum.Reversal,
                     Status = JournalStatusEnum.Pending,
                     OriginalJournalId = original.Id,
@@ -955,11 +955,13 @@ namespace RenneVel.GeneralLedger.Expense
         {
             // The reference id of the linked debit journal identifies the whole posted group.
             var referenceId = originalDebitJournal.ReferenceId;
-            // Only Normal-type legs are taken, so earlier reversal legs are never reversed again.
+            // Only Normal-type legs not yet reversed are taken, so earlier reversal legs and the
+            // legs they reversed are never reversed again.
             var siblingsQuery = (await JournalManager.CreateFilteredQuery(new JournalCreateFilteredQueryArgs()))
                 .Value
                 .Where(x => x.ReferenceId == referenceId
-                    && x.TransactionType == TransactionTypeEnum.Normal);
+                    && x.TransactionType == TransactionTypeEnum.Normal
+                    && x.Status != JournalStatusEnum.Reversed);
 
             var siblings = await AsyncExecuter.ToListAsync(siblingsQuery);
 
