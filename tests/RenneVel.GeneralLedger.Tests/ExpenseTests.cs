@@ -43,7 +43,7 @@ public class ExpenseTests(HostFixture host)
             new { amount = 80m, expenseDate = "2025-05-02", categoryId = category, settlementType = 1, cashBankAccountId = cash, payee = "Courier" });
         Assert.True(created["isSuccess"]!.GetValue<bool>(), created.ToJsonString());
         var id = created.Id();
-        Assert.Equal([(expenseAccount, 80m, 0m), (cash, 0m, 80m)], await host.JournalsAsync($"EXPENSE_{id}"));
+        Assert.Equal([(expenseAccount, 80m, 0m), (cash, 0m, 80m)], (await host.JournalsAsync($"EXPENSE_{id}")).OrderBy(j => j.Debit == 0));
 
         var fetched = await host.SendAsync(HttpMethod.Get, $"/api/app/expense/{id}");
         Assert.Equal(("Category E1", "CASH-E1"), (fetched["value"]!["categoryName"]!.GetValue<string>(), fetched["value"]!["cashBankAccountCode"]!.GetValue<string>()));
