@@ -19,7 +19,11 @@ public class GeneralLedgerHttpApiHostModule : AbpModule
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
         Configure<AbpAspNetCoreMvcOptions>(options =>
-            options.ConventionalControllers.Create(typeof(GeneralLedgerApplicationModule).Assembly));
+        {
+            options.ConventionalControllers.Create(typeof(GeneralLedgerApplicationModule).Assembly);
+            // The import options come as form fields beside the uploaded workbook.
+            options.ConventionalControllers.FormBodyBindingIgnoredTypes.Add(typeof(Payables.OpeningPayableImportOptionsDto));
+        });
         Configure<MelteriaUserOptions>(context.Services.GetConfiguration().GetSection("LocalUser"));
     }
 
