@@ -4,6 +4,7 @@
 using System.ComponentModel.DataAnnotations;
 using FluentValidation;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Modularity;
 using Volo.Abp.Validation;
@@ -37,7 +38,7 @@ public class AbpFluentValidationConventionalRegistrar : ConventionalRegistrarBas
         foreach (var validatorType in type.GetInterfaces()
                      .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IValidator<>)))
         {
-            services.AddTransient(validatorType, type);
+            services.TryAddEnumerable(ServiceDescriptor.Transient(validatorType, type));
         }
     }
 }
