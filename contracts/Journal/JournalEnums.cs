@@ -1,10 +1,11 @@
 namespace RenneVel.GeneralLedger.Journal;
 
-// The members are every name under which the services set or test a journal's kind and state.
+// The members are every name under which the services set or test a journal's kind and state;
+// one kind set under two names is one member with an alias (Reverse = Reversal).
 
 public enum TransactionTypeEnum
 {
-    Normal = 1, Debit, Credit, DoubleEntry, Reversal, Reverse, Incur, Posting, System, Manual, Journal, Initial,
+    Normal = 1, Debit, Credit, DoubleEntry, Reversal, Reverse = Reversal, Incur = 7, Posting, System, Manual, Journal, Initial,
     BillCreated, BillReversed, Account, Voucher, Revision, Exchange, DefaultTransaction, Company, Commercial
 }
 
