@@ -43,4 +43,7 @@ public class JournalCreateFilteredQueryArgs
     public JournalStatusEnum? Status { get; set; }
     public EntryTypeEnum? EntryType { get; set; }
     public TransactionTypeEnum? TransactionType { get; set; }
+    /// <summary>Keeps the lines of these branches (and those with none when IncludeUnassignedBranch); neither set keeps all.</summary>
+    public Guid[]? BranchIds { get; set; }
+    public bool IncludeUnassignedBranch { get; set; }
 }

@@ -57,6 +57,12 @@ public class JournalManager : DomainService, IJournalManager
             .WhereIf(args.Status.HasValue, x => x.Status == args.Status)
             .WhereIf(args.EntryType.HasValue, x => x.EntryType == args.EntryType)
             .WhereIf(args.TransactionType.HasValue, x => x.TransactionType == args.TransactionType);
+        if (args.BranchIds != null || args.IncludeUnassignedBranch)
+        {
+            var branchIds = args.BranchIds ?? [];
+            var includeUnassigned = args.IncludeUnassignedBranch;
+            query = query.Where(x => (x.BranchId != null && branchIds.Contains(x.BranchId.Value)) || (includeUnassigned && x.BranchId == null));
+        }
         return Result.Ok(query);
     }
 

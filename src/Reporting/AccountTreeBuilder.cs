@@ -94,11 +94,11 @@ public static class AccountTreeBuilder
     public static async Task<List<Guid>> GetSubtreeAccountIdsAsync(
         IRepository<AccountEntity, Guid> accountRepository,
         Guid rootId,
-        bool includeSelf = true)
+        bool includeRoot = true)
     {
         var query = (await accountRepository.GetQueryableAsync()).AsNoTracking();
         var collected = new List<Guid>();
-        if (includeSelf)
+        if (includeRoot)
         {
             collected.Add(rootId);
         }

@@ -151,8 +151,8 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
             .AsNoTracking()
             .Where(j => expenseAccountIds.Contains(j.AccountId));
         // GetValueOrDefault turns a null sum, for example when no rows match, into 0.
-        var totalDebits = (await scopedJournals.SumAsync(j => j.Debit)).GetValueOrDefault();
-        var totalCredits = (await scopedJournals.SumAsync(j => j.Credit)).GetValueOrDefault();
+        var totalDebits = (await scopedJournals.SumAsync(j => (decimal?)j.Debit)).GetValueOrDefault();
+        var totalCredits = (await scopedJournals.SumAsync(j => (decimal?)j.Credit)).GetValueOrDefault();
         // Net expense is debits minus credits, so 1200 debited and 200 credited gives 1000,
         // rounded to five decimals.
         var totalExpenses = Math.Round(totalDebits - totalCredits, 5);
@@ -335,4 +335,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
         styles.indentStyles[level] = style;
         return style;
     }
+
+    /// <summary>The workbook and per-level style cache that GetIndentStyle works on.</summary>
+    private struct SheetOutput { public IWorkbook workbook; }
+
+    private struct SheetStyleCache { public Dictionary<int, ICellStyle> indentStyles; public IFont rootFont; }
 }

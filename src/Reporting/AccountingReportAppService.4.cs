@@ -9,7 +9,7 @@ namespace RenneVel.GeneralLedger.Reporting;
 
 public partial class AccountingReportAppService : GeneralLedgerAppService, IAccountingReportAppService
 {
-    private readonly partial struct BranchScope : IEquatable<BranchScope>
+    private readonly partial record struct BranchScope : IEquatable<BranchScope>
     {
         /// <summary>
         /// The default array comparer checks reference identity, so two scopes holding separate

@@ -11,21 +11,17 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using RenneVel.GeneralLedger.Account;
-using RenneVel.GeneralLedger.Account.Dto;
 using RenneVel.GeneralLedger.Args.Journal;
 using RenneVel.GeneralLedger.Journal;
-using RenneVel.GeneralLedger.Reporting.Dtos;
 using FluentResults;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using AbpExt.BranchAuthority.Abstractions;
-using Melteria.Masterdata.Application.Contracts;
 using Volo.Abp.DistributedLocking;
 using Volo.Abp.Uow;
 using RenneVel.GeneralLedger.Localization;
-using RenneVel.GeneralLedger.NpoiExcel.Dtos;
 
 namespace RenneVel.GeneralLedger.Reporting;
 

@@ -7,10 +7,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;
-using RenneVel.GeneralLedger.ChartOfAccount;
 using RenneVel.GeneralLedger.Journal;
-using RenneVel.GeneralLedger.Payor.Plan;
-using Melteria.Masterdata.Department;
 using Melteria.Shared.Application;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
@@ -32,8 +29,8 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
             .Select(g => new
             {
                 AccountId = g.Key,
-                Debit = g.Sum(x => x.Debit) ?? 0m,
-                Credit = g.Sum(x => x.Credit) ?? 0m
+                Debit = g.Sum(x => (decimal?)x.Debit) ?? 0m,
+                Credit = g.Sum(x => (decimal?)x.Credit) ?? 0m
             })
             .ToListAsync();
 

@@ -352,8 +352,8 @@ public partial class AccountingReportAppService(
 
         // The sums are nullable and come back null when no journal line matches, which becomes 0.
         // Debit and credit are summed in two separate queries.
-        decimal debit = (await journalQuery.SumAsync(j => j.Debit)).GetValueOrDefault();
-        decimal credit = (await journalQuery.SumAsync(j => j.Credit)).GetValueOrDefault();
+        decimal debit = (await journalQuery.SumAsync(j => (decimal?)j.Debit)).GetValueOrDefault();
+        decimal credit = (await journalQuery.SumAsync(j => (decimal?)j.Credit)).GetValueOrDefault();
         return (debit, credit);
     }
 
