@@ -18,7 +18,7 @@ public class AccountEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public string? Identifier { get; private set; }
     public bool IsPostable { get; private set; }
     public int Depth { get; private set; }
-    /// <summary>The top account of the account's tree; Guid.Empty while unset.</summary>
+    /// <summary>The top account of the account's tree: its own id for a root.</summary>
     public Guid RootId { get; private set; }
     public string? CurrencyCode { get; private set; }
     public Guid CurrencyId { get; private set; }
@@ -58,10 +58,11 @@ public class AccountEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
 
     public void SetPostable(bool isPostable) => IsPostable = isPostable;
 
-    public void SetParent(Guid? parentId, int depth)
+    public void SetParent(Guid? parentId, int depth, Guid? rootId = null)
     {
         ParentId = parentId;
         Depth = depth;
+        RootId = parentId.HasValue ? rootId ?? RootId : Id;
     }
 
     public void UpdateHierarchyNode(string code, string englishName, string arabicName, AccountDefaultTypeEnum defaultType)

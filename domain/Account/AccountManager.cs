@@ -1,3 +1,4 @@
+using Volo.Abp.Domain.Entities;
 using FluentResults;
 using Microsoft.Extensions.Localization;
 using RenneVel.GeneralLedger.Args.Account;
@@ -90,7 +91,8 @@ public class AccountManager : DomainService
         if (depthResult.IsFailed)
             return depthResult.ToResult<AccountEntity>();
 
-        entity.SetParent(entity.ParentId, depthResult.Value);
+        if (entity.Id == Guid.Empty) EntityHelper.TrySetId(entity, () => GuidGenerator.Create(), true);
+        entity.SetParent(entity.ParentId, depthResult.Value, await RootOfAsync(entity.ParentId));
         return Result.Ok(await AccountRepository.InsertAsync(entity, autoSave: true));
     }
 
@@ -179,6 +181,9 @@ public class AccountManager : DomainService
             : Result.Ok(parent.Depth + 1);
     }
 
+    private async Task<Guid?> RootOfAsync(Guid? parentId) =>
+        parentId.HasValue ? (await AccountRepository.FindAsync(parentId.Value))?.RootId : null;
+
     /// <summary>Sets the new parent and the depth of the account and of every account below it.</summary>
     private async Task<Result> MoveAsync(AccountEntity entity, Guid? parentId)
     {
@@ -186,7 +191,7 @@ public class AccountManager : DomainService
         if (depthResult.IsFailed)
             return depthResult.ToResult();
 
-        entity.SetParent(parentId, depthResult.Value);
+        entity.SetParent(parentId, depthResult.Value, await RootOfAsync(parentId));
         var frontier = new List<AccountEntity> { entity };
         while (frontier.Count > 0)
         {
@@ -194,7 +199,7 @@ public class AccountManager : DomainService
             var depths = frontier.ToDictionary(x => x.Id, x => x.Depth);
             var children = await AccountRepository.GetListAsync(x => x.ParentId.HasValue && ids.Contains(x.ParentId.Value));
             foreach (var child in children)
-                child.SetParent(child.ParentId, depths[child.ParentId!.Value] + 1);
+                child.SetParent(child.ParentId, depths[child.ParentId!.Value] + 1, entity.RootId);
             await AccountRepository.UpdateManyAsync(children);
             frontier = children;
         }
