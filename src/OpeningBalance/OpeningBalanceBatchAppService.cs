@@ -489,7 +489,7 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
     /// ترحيل دفعة معلّقة: القفل أولاً ثم كشف القيد الموجود ثم عقد Engine بسطور الدفعة وسطور حساب التصفية (قيد واحد).
     /// </summary>
     [Authorize("GeneralLedger.OpeningBalances.Batches.Post")]
-    [UnitOfWork(IsTransactional = true)]
+    [UnitOfWork(true)]
     public virtual async Task<ResultDto<OpeningBalanceBatchDto>> PostAsync(Guid id)
     {
         var batch = await FindAsync(id);
@@ -549,7 +549,7 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
     /// إلغاء دفعة مرحّلة = عملية «إلغاء» تعكس سطورها الأصلية بتاريخ ترحيل الدفعة.
     /// </summary>
     [Authorize("GeneralLedger.OpeningBalances.Batches.Reverse")]
-    [UnitOfWork(IsTransactional = true)]
+    [UnitOfWork(true)]
     public virtual async Task<ResultDto<OpeningBalanceBatchDto>> ReverseAsync(Guid id, ReverseOpeningBalanceBatchDto input)
     {
         var batch = await FindAsync(id);
@@ -623,7 +623,7 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
     /// حذف دفعة لم تُرحّل بعد، تحت القفل وبعد التأكد من عدم وجود قيد مرحّل لها.
     /// </summary>
     [Authorize("GeneralLedger.OpeningBalances.Batches.Create")]
-    [UnitOfWork(IsTransactional = true)]
+    [UnitOfWork(true)]
     public virtual async Task<ResultDto> DiscardAsync(Guid id)
     {
         var batch = await BatchRepository.FindAsync(id);
