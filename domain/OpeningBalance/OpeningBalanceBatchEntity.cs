@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using RenneVel.GeneralLedger.Journal;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Entities.Auditing;
@@ -47,6 +48,7 @@ public class OpeningBalanceBatchEntity : FullAuditedAggregateRoot<Guid>, IMultiT
     public bool IsApproved => ApprovedAt.HasValue;
 
     /// <summary>The lines that carry an amount, the ones a posting writes.</summary>
+    [NotMapped]
     public IEnumerable<OpeningBalanceBatchLineEntity> PostedLines => Lines.Where(x => x.Debit != 0m || x.Credit != 0m);
 
     protected OpeningBalanceBatchEntity()
