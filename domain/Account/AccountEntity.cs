@@ -65,6 +65,22 @@ public class AccountEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         RootId = parentId.HasValue ? rootId ?? RootId : Id;
     }
 
+    /// <summary>Sets the root and depth of an account the chart import places.</summary>
+    public void ApplyHierarchy(Guid rootId, int depth)
+    {
+        RootId = rootId;
+        Depth = depth;
+    }
+
+    /// <summary>Takes an imported row's names, parent and postability.</summary>
+    public void ApplyImportedValues(string arabicName, string englishName, Guid? parentId, bool isPostable)
+    {
+        ArabicName = arabicName;
+        EnglishName = englishName;
+        ParentId = parentId;
+        IsPostable = isPostable;
+    }
+
     public void UpdateHierarchyNode(string code, string englishName, string arabicName, AccountDefaultTypeEnum defaultType)
     {
         Code = code;

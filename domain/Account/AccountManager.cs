@@ -124,6 +124,14 @@ public class AccountManager : DomainService
         return Result.Ok(await AccountRepository.UpdateAsync(entity, autoSave: true));
     }
 
+    /// <summary>Gives an imported account its new code, names and postability, and moves it with its subtree under the new parent.</summary>
+    public async Task<Result<AccountEntity>> RelocateAsync(AccountEntity entity, string code,
+        string englishName, string arabicName, Guid? parentId, bool isPostable)
+    {
+        entity.SetPostable(isPostable);
+        return await UpdateHierarchyNodeAsync(entity, code, englishName, arabicName, entity.DefaultType, parentId);
+    }
+
     /// <summary>Moves an account (kept as it is) under a new root.</summary>
     public async Task<Result<AccountEntity>> ParkAsync(AccountEntity root, AccountEntity account)
     {
