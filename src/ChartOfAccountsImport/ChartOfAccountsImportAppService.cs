@@ -500,7 +500,7 @@ public class ChartOfAccountsImportAppService(
                 throw new UserFriendlyException(createGuard.Errors[0].Message);
             }
 
-            await AccountRepository.InsertAsync(entity);
+            await AccountRepository.InsertAsync(entity, autoSave: true);
             // The new account is recorded under its code, so deeper rows in later iterations pick
             // it up as their parent.
             idByCode[planned.Code] = entity.Id;

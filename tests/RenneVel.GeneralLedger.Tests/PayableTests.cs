@@ -8,7 +8,7 @@ namespace RenneVel.GeneralLedger.Tests;
 public class PayableTests(HostFixture host)
 {
     /// <summary>An .xlsx workbook with one sheet: a header row, then the rows.</summary>
-    private static byte[] Workbook(string sheetName, string[] header, params object[][] rows)
+    internal static byte[] Workbook(string sheetName, string[] header, params object[][] rows)
     {
         using var workbook = new XSSFWorkbook();
         var sheet = workbook.CreateSheet(sheetName);
