@@ -22,7 +22,7 @@ public class CashBankTests(HostFixture host)
 
         var capital = await host.RoleAsync("CapitalAccount", 3);
         var before = await BalancesAsync(cash, capital);
-        var (status, _) = await host.TrySendAsync("/api/app/cash-bank/fund", new { cashBankAccountId = Guid.Empty, amount = 0m });
+        var (status, _) = await host.SendRefusedAsync(HttpMethod.Post, "/api/app/cash-bank/fund", new { cashBankAccountId = Guid.Empty, amount = 0m });
         Assert.Equal(400, status);
         var outside = await host.SendAsync(HttpMethod.Post, "/api/app/cash-bank/fund", new { cashBankAccountId = await host.AccountAsync("CB-OUT"), amount = 5m });
         Assert.Contains("CashBankAccountNotChild", outside.ToJsonString());
@@ -57,7 +57,7 @@ public class CashBankTests(HostFixture host)
         var fee = await host.RoleAsync("AcquirerFeeExpense", 5);
         var before = await BalancesAsync(receivable, fee);
 
-        var (status, body) = await host.TrySendAsync("/api/app/cash-bank/settle-card-batch", new { cashBankAccountId = cash, grossAmount = 100m, feeAmount = 100m });
+        var (status, body) = await host.SendRefusedAsync(HttpMethod.Post, "/api/app/cash-bank/settle-card-batch", new { cashBankAccountId = cash, grossAmount = 100m, feeAmount = 100m });
         Assert.True(status == 400, body);
         var settled = await host.SendAsync(HttpMethod.Post, "/api/app/cash-bank/settle-card-batch",
             new { cashBankAccountId = cash, grossAmount = 1000m, feeAmount = 25m, referenceId = "CB-CARD" });
