@@ -63,7 +63,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     public async Task<ResultDto<RunDepreciationResultDto>> RunDueDepreciationAsync(DateTime? asOf = null)
     {
         var asOfDate = asOf ?? DateTime.UtcNow;
-        var asOfUtc = DateTime.SpecifyKind(asOfDate, DateTimeKind.Utc);
+        var asOfUtc = NotLaterThanNow(DateTime.SpecifyKind(asOfDate, DateTimeKind.Utc));
 
         var rootsResult = await ResolveDepreciationRootsAsync();
         if (rootsResult.IsFailed) return Result.Fail<RunDepreciationResultDto>(rootsResult.Errors).ToResultDto();
@@ -127,7 +127,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     [UnitOfWork(IsDisabled = true)]
     public async Task<Result> RunDueForAssetAsync(Guid fixedAssetId, DateTime asOf)
     {
-        var asOfUtc = DateTime.SpecifyKind(asOf, DateTimeKind.Utc);
+        var asOfUtc = NotLaterThanNow(DateTime.SpecifyKind(asOf, DateTimeKind.Utc));
 
         var rootsResult = await ResolveDepreciationRootsAsync();
         if (rootsResult.IsFailed) return Result.Fail(rootsResult.Errors);
@@ -290,6 +290,28 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     }
 
     private static DateTime FirstDayOfMonthUtc(DateTime dt) => new(dt.Year, dt.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+
+    /// <summary>
+    /// Caps a run date at the current UTC time so that only months that have
+    /// actually completed are depreciated.
+    /// </summary>
+    private static DateTime NotLaterThanNow(DateTime asOfUtc)
+    {
+        var now = DateTime.UtcNow;
+        return asOfUtc > now ? now : asOfUtc;
+    }
+
+    private static IQueryable<FixedAssetDepreciationEntity> ApplyQueryFilter(
+        IQueryable<FixedAssetDepreciationEntity> queryable, FixedAssetDepreciationGetListDto input) => queryable
+        .WhereIf(input.FixedAssetId.HasValue, t => t.FixedAssetId == input.FixedAssetId!.Value)
+        .WhereIf(input.Year.HasValue, t => t.Year == input.Year!.Value)
+        .WhereIf(input.Month.HasValue, t => t.Month == input.Month!.Value)
+        .WhereIf(input.PostedFrom.HasValue, t => t.PostedDate >= input.PostedFrom!.Value)
+        .WhereIf(input.PostedTo.HasValue, t => t.PostedDate <= input.PostedTo!.Value);
+
+    /// <summary>Newest postings first unless the caller sorts otherwise.</summary>
+    private static string NormalizeSorting(string? sorting) =>
+        string.IsNullOrWhiteSpace(sorting) ? "PostedDate desc" : sorting;
 
     private static string BuildDepreciationReferenceId(Guid assetId, int year, int month) =>
         $"FA-DEP-{assetId:N}-{year:D4}{month:D2}";

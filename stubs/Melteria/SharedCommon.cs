@@ -1,5 +1,5 @@
 // Stand-in for Melteria.Shared.Common (outside code, not served): the result envelope that app services
-// return, built from a FluentResults result, and the paging and sorting helpers beside it.
+// return, built from a FluentResults result, the paging and sorting helpers beside it, and a blank-text check.
 using FluentResults;
 
 namespace Melteria.Shared.Common;
@@ -59,4 +59,9 @@ public static class PagedResultDtoExtensions
     /// <summary>A page of items with the total count of the unpaged query, as a successful result.</summary>
     public static ResultDto<Volo.Abp.Application.Dtos.PagedResultDto<T>> ToResultDto<T>(this List<T> items, long totalCount) =>
         new() { IsSuccess = true, Value = new Volo.Abp.Application.Dtos.PagedResultDto<T>(totalCount, items) };
+}
+
+public static class StringExtensions
+{
+    public static bool IsNotNullOrWhiteSpace(this string? value) => !string.IsNullOrWhiteSpace(value);
 }
