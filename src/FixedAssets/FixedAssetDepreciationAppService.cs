@@ -59,7 +59,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
         return Result.Ok(new PagedResultDto<FixedAssetDepreciationDto>(totalCount, dtos)).ToResultDto();
     }
 
-    [UnitOfWork(IsDisabled = true)]
+    [UnitOfWork(isTransactional: false)] // holds the reads; each period commits in its own unit of work
     public async Task<ResultDto<RunDepreciationResultDto>> RunDueDepreciationAsync(DateTime? asOf = null)
     {
         var asOfDate = asOf ?? DateTime.UtcNow;
@@ -124,7 +124,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     /// Same posting logic as <see cref="RunDueDepreciationAsync"/>, scoped to one asset and to periods
     /// before the month of <paramref name="asOf"/>.
     /// </summary>
-    [UnitOfWork(IsDisabled = true)]
+    [UnitOfWork(isTransactional: false)] // holds the reads; each period commits in its own unit of work
     public async Task<Result> RunDueForAssetAsync(Guid fixedAssetId, DateTime asOf)
     {
         var asOfUtc = NotLaterThanNow(DateTime.SpecifyKind(asOf, DateTimeKind.Utc));
