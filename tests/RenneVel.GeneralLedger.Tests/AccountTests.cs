@@ -125,11 +125,11 @@ public class AccountTests(HostFixture host)
         var wrongNature = await host.SendAsync(HttpMethod.Post, "/api/app/account-role/assign", new { identifier = "AccumulatedDepreciation", accountId = id });
         Assert.Contains("does not match the role", wrongNature.ToJsonString());
 
-        var assigned = await host.SendAsync(HttpMethod.Post, "/api/app/account-role/assign", new { identifier = "FixedAssets", accountId = id });
+        var assigned = await host.SendAsync(HttpMethod.Post, "/api/app/account-role/assign", new { identifier = "InventoryAsset", accountId = id });
         Assert.True(assigned["isSuccess"]!.GetValue<bool>(), assigned.ToJsonString());
 
         var roles = await host.SendAsync(HttpMethod.Get, "/api/app/account-role");
-        var row = roles["value"]!.AsArray().Single(r => r!["identifier"]!.GetValue<string>() == "FixedAssets")!;
+        var row = roles["value"]!.AsArray().Single(r => r!["identifier"]!.GetValue<string>() == "InventoryAsset")!;
         Assert.Equal(id, row["accountId"]!.GetValue<Guid>());
     }
 }
