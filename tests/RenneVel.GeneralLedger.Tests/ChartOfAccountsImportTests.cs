@@ -12,7 +12,6 @@ namespace RenneVel.GeneralLedger.Tests;
 public class ChartOfAccountsImportTests(HostFixture host)
 {
     private const string Url = "/api/app/chart-of-accounts-import";
-    private static readonly string[] Header = ["Account Code", "Old Code", "Arabic Name", "English Name", "Accepts Entries", "Role Identifier"];
 
     private async Task<XSSFWorkbook> DownloadAsync(string action)
     {
@@ -52,8 +51,17 @@ public class ChartOfAccountsImportTests(HostFixture host)
     {
         await AccountTests.PublishCurrencyAsync(host);
         var input = new { roots = new[] { new { code = "Q7", accountType = 1 } } };
-        var workbook = PayableTests.Workbook("Chart of Accounts", Header,
-            ["Q7", "", "ق", "Imported assets", "No", ""], ["Q701", "", "ق ١", "Imported cash", "Yes", ""], ["Q702", "", "ق ٢", "Imported bank", "Yes", ""]);
+        // The chart is imported whole: the accounts that other tests made stand in the file beside the new ones.
+        using var current = await DownloadAsync("download-export");
+        var rows = current.GetSheet("Chart of Accounts");
+        foreach (var values in new[] { new[] { "Q7", "", "ق", "Imported assets", "No" }, ["Q701", "", "ق ١", "Imported cash", "Yes"], ["Q702", "", "ق ٢", "Imported bank", "Yes"] })
+        {
+            var row = rows.CreateRow(rows.LastRowNum + 1);
+            for (var i = 0; i < values.Length; i++) row.CreateCell(i).SetCellValue(values[i]);
+        }
+        using var first = new MemoryStream();
+        current.Write(first, true);
+        var workbook = first.ToArray();
 
         var report = (await UploadAsync("validate", workbook, input))["value"]!;
         Assert.Equal((true, 3), (report["canImport"]!.GetValue<bool>(), report["willCreate"]!.GetValue<int>()));
