@@ -24,6 +24,8 @@ public interface IOpeningBalanceBatchAppService : IApplicationService
 
     Task<ResultDto<OpeningBalanceBatchDetailDto>> CreateCutoverZeroAsync(CreateCutoverZeroBatchDto input);
 
+    Task<ResultDto<OpeningBalanceBatchDetailDto>> CreateTrialBalanceAsync(IRemoteStreamContent? file, CreateTrialBalanceBatchDto input);
+
     Task<ResultDto<OpeningBalanceBatchDetailDto>> CreatePatientReconciliationAsync(CreatePatientReconciliationBatchDto input);
 
     Task<ResultDto<OpeningBalanceBatchDto>> ApproveAsync(Guid id);

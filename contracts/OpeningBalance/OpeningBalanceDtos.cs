@@ -130,6 +130,15 @@ public class CreateCutoverZeroBatchDto
     public string? Description { get; set; }
 }
 
+/// <summary>The form fields sent beside an uploaded trial-balance workbook.</summary>
+public class CreateTrialBalanceBatchDto
+{
+    public DateTime CutoffDate { get; set; }
+    public DateTime PostingDate { get; set; }
+    public string? Description { get; set; }
+    public string? RoundingRoleIdentifier { get; set; }
+}
+
 public class CreatePatientReconciliationBatchDto
 {
     public DateTime CutoffDate { get; set; }

@@ -55,6 +55,23 @@ public class OpeningBalanceBatchEntity : FullAuditedAggregateRoot<Guid>, IMultiT
     {
     }
 
+    public static OpeningBalanceBatchEntity CreateTrialBalance(Guid id, Guid? tenantId, DateTime cutoffDate,
+        DateTime postingDate, string? description, string? sourceFileName, Guid? roundingAccountId,
+        decimal excludedPatientNet, Guid? userId) => new OpeningBalanceBatchEntity
+    {
+        Id = id,
+        TenantId = tenantId,
+        Kind = OpeningBalanceBatchKind.TrialBalance,
+        Status = OpeningBalanceBatchStatus.Draft,
+        AsOfDate = cutoffDate.Date,
+        PostingDate = postingDate.Date,
+        Description = description,
+        SourceFileName = sourceFileName,
+        RoundingAccountId = roundingAccountId,
+        ExcludedPatientNet = excludedPatientNet,
+        CreatedBy = userId
+    };
+
     public static OpeningBalanceBatchEntity CreateCutoverZero(Guid id, Guid? tenantId, DateTime cutoffDate,
         DateTime postingDate, string? description, Guid? userId) => new OpeningBalanceBatchEntity
     {

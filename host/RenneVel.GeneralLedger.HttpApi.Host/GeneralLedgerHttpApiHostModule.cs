@@ -21,8 +21,9 @@ public class GeneralLedgerHttpApiHostModule : AbpModule
         Configure<AbpAspNetCoreMvcOptions>(options =>
         {
             options.ConventionalControllers.Create(typeof(GeneralLedgerApplicationModule).Assembly);
-            // The import options come as form fields beside the uploaded workbook.
+            // The import options and the trial-balance fields come as form fields beside the uploaded workbook.
             options.ConventionalControllers.FormBodyBindingIgnoredTypes.Add(typeof(Payables.OpeningPayableImportOptionsDto));
+            options.ConventionalControllers.FormBodyBindingIgnoredTypes.Add(typeof(OpeningBalance.CreateTrialBalanceBatchDto));
         });
         Configure<MelteriaUserOptions>(context.Services.GetConfiguration().GetSection("LocalUser"));
     }

@@ -312,6 +312,182 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
     }
 
     /// <summary>
+    /// The largest trial-balance upload read, and the most data rows its first sheet may hold.
+    /// </summary>
+    private const long MaxTrialBalanceBytes = 10 * 1024 * 1024;
+    private const int MaxTrialBalanceRows = 10000;
+
+    /// <summary>
+    /// Creates a draft trial-balance batch from an uploaded .xlsx workbook. Each row becomes a line,
+    /// flagged with the first problem found. Rows of the patient subtree are left out, and their net is
+    /// kept as ExcludedPatientNet for the patient reconciliation. The file's own difference goes to a
+    /// rounding line on the account of the chosen role.
+    /// </summary>
+    [Authorize("GeneralLedger.OpeningBalances.Batches.Create")]
+    public virtual async Task<ResultDto<OpeningBalanceBatchDetailDto>> CreateTrialBalanceAsync(IRemoteStreamContent? file, CreateTrialBalanceBatchDto input)
+    {
+        if (input is null || input.CutoffDate == default || input.PostingDate == default)
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceBatch:DatesRequired");
+        }
+
+        if (input.PostingDate.Date < input.CutoffDate.Date)
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceBatch:PostingBeforeAsOf");
+        }
+
+        if (file is null)
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceNoFile");
+        }
+
+        // The rounding role is optional: without it a rounding line has no account and blocks posting.
+        Account.AccountEntity rounding = null;
+        var role = input.RoundingRoleIdentifier?.Trim();
+        if (!string.IsNullOrEmpty(role))
+        {
+            if (!PickableRoleIdentifiers().Contains(role))
+            {
+                return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceBatch:RoleNotAllowed", role);
+            }
+
+            rounding = await AccountRepository.FirstOrDefaultAsync(a => a.Identifier == role && a.IsPostable);
+            if (rounding is null)
+            {
+                return Fail<OpeningBalanceBatchDetailDto>("Posting:RoleNotMapped", role);
+            }
+        }
+
+        var clearing = await ClearingAccountAsync();
+        if (clearing is null)
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceBatch:ClearingNotMapped");
+        }
+
+        if (await HasActiveAsync(OpeningBalanceBatchKind.TrialBalance))
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceBatch:AnotherActiveBatch");
+        }
+
+        // One byte past the cap is read, so a larger file is told apart from one of exactly the cap.
+        using var buffer = new MemoryStream();
+        await using (var stream = file.GetStream())
+        {
+            await CopyCappedAsync(stream, buffer, MaxTrialBalanceBytes + 1);
+        }
+        if (buffer.Length > MaxTrialBalanceBytes)
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceBatch:FileTooLarge");
+        }
+
+        buffer.Position = 0;
+        var rows = TrialBalanceWorkbookReader.Read(buffer, MaxTrialBalanceRows, out var tooManyRows);
+        if (tooManyRows)
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceBatch:TooManyRows", MaxTrialBalanceRows);
+        }
+
+        if (rows is null || rows.Count == 0)
+        {
+            return Fail<OpeningBalanceBatchDetailDto>("OpeningBalanceEmptyFile");
+        }
+
+        // Codes are matched exactly; the parents of the matched accounts give the party of a party leaf.
+        var codes = rows.Select(r => r.Code).Distinct().ToList();
+        var accounts = await AsyncExecuter.ToListAsync(
+            (await AccountRepository.GetQueryableAsync()).Where(a => codes.Contains(a.Code)));
+        var byCode = accounts.ToLookup(a => a.Code, StringComparer.Ordinal);
+        var parentIds = accounts.Where(a => a.ParentId.HasValue).Select(a => a.ParentId.Value).Distinct().ToList();
+        var parentIdentifiers = (await AsyncExecuter.ToListAsync(
+                (await AccountRepository.GetQueryableAsync()).Where(a => parentIds.Contains(a.Id))))
+            .ToDictionary(a => a.Id, a => a.Identifier);
+        var patientParents = await PatientParentsAsync();
+
+        var excludedPatientNet = 0m;
+        var loaded = new List<(TrialBalanceRow Row, Account.AccountEntity Account, int Matches)>();
+        foreach (var row in rows)
+        {
+            var matches = byCode[row.Code].ToList();
+            var account = matches.Count == 1 ? matches[0] : null;
+            // تُستبعد سطور شجرة المرضى من التحميل ويُحفظ صافيها للتسوية
+            if (row.Issue is null && account is not null && CutoverLedgerQueries.IsInSubtree(account, patientParents))
+            {
+                excludedPatientNet += row.Debit - row.Credit;
+                continue;
+            }
+            loaded.Add((row, account, matches.Count));
+        }
+
+        var batch = OpeningBalanceBatchEntity.CreateTrialBalance(
+            GuidGenerator.Create(), CurrentTenant.Id, input.CutoffDate, input.PostingDate,
+            Clip(input.Description, 512), Clip(file.FileName, 256), rounding?.Id, excludedPatientNet, CurrentUser.Id);
+
+        var seen = new HashSet<(string, Guid?, Journal.JournalPartyType?, Guid?)>();
+        var number = 0;
+        foreach (var (row, account, matches) in loaded)
+        {
+            // A party leaf names its own party; a row that names another one is flagged.
+            var derived = account is null ? null : DeriveParty(account, parentIdentifiers);
+            var partyType = row.PartyType ?? derived?.Type;
+            var partyId = row.PartyId ?? derived?.Id;
+            // The first problem wins: the reader's tag, then the code, heading, clearing account,
+            // amounts on both sides, party and a repeated code, branch and party.
+            var issue = row.Issue
+                ?? (matches == 0 ? IssueUnknownCode
+                    : matches > 1 ? IssueAmbiguousCode
+                    : !account.IsPostable ? IssueHeading
+                    : account.Id == clearing.Id ? IssueClearingAccount
+                    : row.Debit != 0m && row.Credit != 0m ? IssueBothSides
+                    : derived.HasValue && row.PartyId.HasValue && (row.PartyType, row.PartyId) != (derived.Value.Type, derived.Value.Id) ? IssuePartyMismatch
+                    : !seen.Add((row.Code, row.BranchId, partyType, partyId)) ? IssueDuplicate
+                    : null);
+            batch.AddLine(GuidGenerator.Create(), new OpeningBalanceBatchLineArgs
+            {
+                LineNumber = ++number,
+                Kind = OpeningBalanceBatchLineKind.Normal,
+                AccountCode = Clip(row.Code, 128),
+                AccountName = account is null ? null : Clip(NameOf(account), 512),
+                AccountId = account?.Id,
+                Debit = row.Debit,
+                Credit = row.Credit,
+                PartyType = partyType,
+                PartyId = partyId,
+                BranchId = row.BranchId,
+                Notes = row.Notes,
+                Issue = issue
+            });
+        }
+
+        // The file's own difference, patient rows included, is offset by the rounding line. For
+        // example, debits of 1,000.40 against credits of 1,000.00 give 0.40, credited to rounding.
+        var difference = Piastre(rows.Sum(r => r.Debit - r.Credit));
+        if (difference != 0m)
+        {
+            batch.AddLine(GuidGenerator.Create(), new OpeningBalanceBatchLineArgs
+            {
+                LineNumber = ++number,
+                Kind = OpeningBalanceBatchLineKind.Rounding,
+                AccountCode = rounding?.Code,
+                AccountName = rounding is null ? null : Clip(NameOf(rounding), 512),
+                AccountId = rounding?.Id,
+                Debit = difference < 0m ? -difference : 0m,
+                Credit = difference > 0m ? difference : 0m
+            });
+        }
+
+        var (receivable, credit) = await PatientTotalsAsync(input.CutoffDate.Date);
+        batch.SetTotals(
+            batch.Lines.Sum(x => x.Debit),
+            batch.Lines.Sum(x => x.Credit),
+            difference,
+            -batch.PostedLines.Sum(x => x.Net),
+            receivable - credit);
+
+        await BatchRepository.InsertAsync(batch, autoSave: true);
+        return FR.Ok(await ToDetailAsync(batch)).ToResultDto();
+    }
+
+    /// <summary>
     /// إنشاء دفعة تسوية المرضى: الفرق بين صافي المرضى المُدخَل من العميل وصافي شجرة المرضى في الدفتر
     /// يُقيَّد على حساب التسوية المختار (الموجب مدين والسالب دائن).
     /// </summary>

@@ -1,5 +1,8 @@
 using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using RenneVel.GeneralLedger.Posting;
 
 namespace RenneVel.GeneralLedger.Tests;
 
@@ -87,5 +90,71 @@ public class OpeningBalanceTests(HostFixture host)
         var draft = (await host.SendAsync(HttpMethod.Post, $"{Batches}/cutover-zero", new { cutoffDate = "2021-03-31", postingDate = "2021-03-31" }))["value"]!["batch"]!["id"]!.GetValue<Guid>();
         Assert.True((await host.SendAsync(HttpMethod.Post, $"{Batches}/{draft}/discard"))["isSuccess"]!.GetValue<bool>());
         Assert.Contains("The batch was not found", (await host.SendAsync(HttpMethod.Get, $"{Batches}/{draft}")).ToJsonString());
+    }
+
+    [Fact]
+    public async Task A_trial_balance_is_loaded_and_posted_then_the_patient_reconciliation_is_approved_by_another_user_and_posted()
+    {
+        var land = await host.AccountAsync("OB-TB-LAND");
+        var loan = await host.AccountAsync("OB-TB-LOAN", accountType: 2, nature: 2);
+        await host.AccountAsync("OB-TB-PAT", parentId: await host.RoleAsync("PatientAccount"));
+        var clearing = await host.RoleAsync("CutoverClearing");
+        var suspense = await host.RoleAsync("UnclassifiedReceivableSuspense");
+        var rounding = await host.RoleAsync("ContractualAdjustment");
+        (string, string)[] dates = [("cutoffDate", "2021-06-30"), ("postingDate", "2021-07-01"), ("roundingRoleIdentifier", "ContractualAdjustment")];
+
+        var flagged = await UploadAsync(PayableTests.Workbook("TB", ["Code", "Debit", "Credit"], ["OB-TB-LAND", 10m, ""], ["NO-SUCH", "", 10m]), dates);
+        Assert.False(flagged["value"]!["canPost"]!.GetValue<bool>());
+        Assert.Equal("No account has the code NO-SUCH.", flagged["value"]!["lines"]![1]!["issue"]!.GetValue<string>());
+        await host.SendAsync(HttpMethod.Post, $"{Batches}/{flagged["value"]!["batch"]!["id"]}/discard");
+
+        // The patient row stays out of the load; the 0.40 by which the file is off goes to rounding.
+        var created = await UploadAsync(PayableTests.Workbook("TB", ["Code", "Debit", "Credit"],
+            ["OB-TB-LAND", 1000.40m, ""], ["OB-TB-LOAN", "", 1300m], ["OB-TB-PAT", 300m, ""]), dates);
+        Assert.True(created["value"]!["canPost"]!.GetValue<bool>(), created.ToJsonString());
+        Assert.Equal(300m, created["value"]!["batch"]!["excludedPatientNet"]!.GetValue<decimal>());
+        var load = await host.SendAsync(HttpMethod.Post, $"{Batches}/{created["value"]!["batch"]!["id"]}");
+        Assert.True(load["isSuccess"]!.GetValue<bool>(), load.ToJsonString());
+        (Guid, decimal, decimal)[] legs = [(land, 1000.40m, 0m), (loan, 0m, 1300m), (rounding, 0m, 0.40m), (clearing, 300m, 0m)];
+        Assert.Equal(legs.Order(), (await host.JournalsAsync(PostingConsts.JournalReferenceOf(load["value"]!["postedReference"]!.GetValue<string>()))).Order());
+
+        var ledgerNet = (await host.SendAsync(HttpMethod.Get, $"{Batches}/patient-totals?cutoffDate=2021-06-30"))["value"]!["net"]!.GetValue<decimal>();
+        var reconciliation = await host.SendAsync(HttpMethod.Post, $"{Batches}/patient-reconciliation", new
+        {
+            cutoffDate = "2021-06-30", postingDate = "2021-07-01", reconciliationRoleIdentifier = "UnclassifiedReceivableSuspense",
+            clientPatientRemainder = 300m, clientPatientAdvance = 0m
+        });
+        var id = reconciliation["value"]!["batch"]!["id"]!.GetValue<Guid>();
+        Assert.Contains("The batch needs the approval of another user", reconciliation.ToJsonString());
+        Assert.Contains("The maker of a batch cannot approve it", (await host.SendAsync(HttpMethod.Post, $"{Batches}/{id}/approve")).ToJsonString());
+        using (var approver = host.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+            c.AddInMemoryCollection(new Dictionary<string, string?> { ["LocalUser:Id"] = "3a0f0000-0000-0000-0000-000000000002" }))))
+        {
+            using var response = await approver.CreateClient().PostAsync($"{Batches}/{id}/approve", null);
+            Assert.Contains("\"isSuccess\":true", await response.Content.ReadAsStringAsync());
+        }
+
+        var posted = await host.SendAsync(HttpMethod.Post, $"{Batches}/{id}");
+        Assert.True(posted["isSuccess"]!.GetValue<bool>(), posted.ToJsonString());
+        legs = [(suspense, 300m - ledgerNet, 0m), (clearing, 0m, 300m - ledgerNet)];
+        Assert.Equal(legs.Order(), (await host.JournalsAsync(PostingConsts.JournalReferenceOf(posted["value"]!["postedReference"]!.GetValue<string>()))).Order());
+
+        // Both are reversed, so the other tests find no posted trial balance.
+        foreach (var batch in new[] { id, created["value"]!["batch"]!["id"]!.GetValue<Guid>() })
+            Assert.Equal(3, (await host.SendAsync(HttpMethod.Post, $"{Batches}/{batch}/reverse", new { reversalDate = "2021-07-01", reason = "Redo" }))["value"]!["status"]!.GetValue<int>());
+    }
+
+    private async Task<JsonNode> UploadAsync(byte[] workbook, (string Name, string Value)[] fields)
+    {
+        using var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(workbook);
+        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+        form.Add(file, "file", "tb.xlsx");
+        foreach (var (name, value) in fields)
+            form.Add(new StringContent(value), name);
+        using var response = await host.Client.PostAsync($"{Batches}/trial-balance", form);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {text}");
+        return JsonNode.Parse(text)!;
     }
 }
