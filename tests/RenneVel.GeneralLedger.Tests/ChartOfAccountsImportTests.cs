@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using NPOI.SS.UserModel;
@@ -20,18 +19,8 @@ public class ChartOfAccountsImportTests(HostFixture host)
         return new XSSFWorkbook(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
     }
 
-    private async Task<JsonNode> UploadAsync(string action, byte[] workbook, object input)
-    {
-        using var form = new MultipartFormDataContent();
-        var file = new ByteArrayContent(workbook);
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
-        form.Add(file, "file", "chart.xlsx");
-        form.Add(new StringContent(System.Text.Json.JsonSerializer.Serialize(input)), "input");
-        using var response = await host.Client.PostAsync($"{Url}/{action}", form);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{action}: {(int)response.StatusCode} {text}");
-        return JsonNode.Parse(text)!;
-    }
+    private Task<JsonNode> UploadAsync(string action, byte[] workbook, object input) =>
+        host.UploadAsync($"{Url}/{action}", workbook, ("input", System.Text.Json.JsonSerializer.Serialize(input)));
 
     [Fact]
     public async Task The_template_setup_and_the_template_workbook_hold_the_catalog()

@@ -31,15 +31,8 @@ public class FixedAssetTests(HostFixture host)
         return created.Id();
     }
 
-    private async Task<JsonNode> UploadAsync(string action, byte[] workbook)
-    {
-        using var form = new MultipartFormDataContent();
-        form.Add(new ByteArrayContent(workbook), "file", "assets.xlsx");
-        using var response = await host.Client.PostAsync("/api/app/fixed-asset-import/" + action, form);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{action}: {(int)response.StatusCode} {text}");
-        return JsonNode.Parse(text)!;
-    }
+    private Task<JsonNode> UploadAsync(string action, byte[] workbook) =>
+        host.UploadAsync("/api/app/fixed-asset-import/" + action, workbook);
 
     private async Task<XSSFWorkbook> DownloadAsync(string action)
     {

@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -50,6 +51,21 @@ public class HostFixture : IAsyncLifetime
     {
         using var response = await Client.SendAsync(new HttpRequestMessage(method, url) { Content = JsonContent.Create(body) });
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>Posts an .xlsx workbook as the multipart field "file", with the given form fields beside it.</summary>
+    public async Task<JsonNode> UploadAsync(string url, byte[] workbook, params (string Name, string Value)[] fields)
+    {
+        using var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(workbook);
+        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+        form.Add(file, "file", "upload.xlsx");
+        foreach (var (name, value) in fields)
+            form.Add(new StringContent(value), name);
+        using var response = await Client.PostAsync(url, form);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {text}");
+        return JsonNode.Parse(text)!;
     }
 
     public async Task<JsonNode> SendAsync(HttpMethod method, string url, object? body = null)

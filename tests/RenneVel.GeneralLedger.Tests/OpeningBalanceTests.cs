@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -19,12 +18,8 @@ public class OpeningBalanceTests(HostFixture host)
         var loan = await host.AccountAsync("OB-LOAN", accountType: 2, nature: 2);
         var (obe, capital, retained) = (await host.RoleAsync("OpeningBalanceEquity", 3), await host.RoleAsync("CapitalAccount", 3), await host.RoleAsync("RetainedEarnings", 3));
 
-        using var form = new MultipartFormDataContent();
-        var file = new ByteArrayContent(PayableTests.Workbook("TB", ["Code", "Debit", "Credit", "Notes"], ["OB-ASSET", 500m, "", "Stock"], ["OB-LOAN", "", 100m, ""]));
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
-        form.Add(file, "file", "tb.xlsx");
-        using var response = await host.Client.PostAsync("/api/app/opening-balance/parse-file", form);
-        var parsed = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+        var parsed = await host.UploadAsync("/api/app/opening-balance/parse-file",
+            PayableTests.Workbook("TB", ["Code", "Debit", "Credit", "Notes"], ["OB-ASSET", 500m, "", "Stock"], ["OB-LOAN", "", 100m, ""]));
         var lines = parsed["value"]!.AsArray();
         Assert.Equal(["OB-ASSET", "OB-LOAN"], lines.Select(l => l!["accountCode"]!.GetValue<string>()));
 
@@ -103,13 +98,13 @@ public class OpeningBalanceTests(HostFixture host)
         var rounding = await host.RoleAsync("ContractualAdjustment");
         (string, string)[] dates = [("cutoffDate", "2021-06-30"), ("postingDate", "2021-07-01"), ("roundingRoleIdentifier", "ContractualAdjustment")];
 
-        var flagged = await UploadAsync(PayableTests.Workbook("TB", ["Code", "Debit", "Credit"], ["OB-TB-LAND", 10m, ""], ["NO-SUCH", "", 10m]), dates);
+        var flagged = await host.UploadAsync($"{Batches}/trial-balance", PayableTests.Workbook("TB", ["Code", "Debit", "Credit"], ["OB-TB-LAND", 10m, ""], ["NO-SUCH", "", 10m]), dates);
         Assert.False(flagged["value"]!["canPost"]!.GetValue<bool>());
         Assert.Equal("No account has the code NO-SUCH.", flagged["value"]!["lines"]![1]!["issue"]!.GetValue<string>());
         await host.SendAsync(HttpMethod.Post, $"{Batches}/{flagged["value"]!["batch"]!["id"]}/discard");
 
         // The patient row stays out of the load; the 0.40 by which the file is off goes to rounding.
-        var created = await UploadAsync(PayableTests.Workbook("TB", ["Code", "Debit", "Credit"],
+        var created = await host.UploadAsync($"{Batches}/trial-balance", PayableTests.Workbook("TB", ["Code", "Debit", "Credit"],
             ["OB-TB-LAND", 1000.40m, ""], ["OB-TB-LOAN", "", 1300m], ["OB-TB-PAT", 300m, ""]), dates);
         Assert.True(created["value"]!["canPost"]!.GetValue<bool>(), created.ToJsonString());
         Assert.Equal(300m, created["value"]!["batch"]!["excludedPatientNet"]!.GetValue<decimal>());
@@ -142,19 +137,5 @@ public class OpeningBalanceTests(HostFixture host)
         // Both are reversed, so the other tests find no posted trial balance.
         foreach (var batch in new[] { id, created["value"]!["batch"]!["id"]!.GetValue<Guid>() })
             Assert.Equal(3, (await host.SendAsync(HttpMethod.Post, $"{Batches}/{batch}/reverse", new { reversalDate = "2021-07-01", reason = "Redo" }))["value"]!["status"]!.GetValue<int>());
-    }
-
-    private async Task<JsonNode> UploadAsync(byte[] workbook, (string Name, string Value)[] fields)
-    {
-        using var form = new MultipartFormDataContent();
-        var file = new ByteArrayContent(workbook);
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
-        form.Add(file, "file", "tb.xlsx");
-        foreach (var (name, value) in fields)
-            form.Add(new StringContent(value), name);
-        using var response = await host.Client.PostAsync($"{Batches}/trial-balance", form);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {text}");
-        return JsonNode.Parse(text)!;
     }
 }

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
 using NPOI.XSSF.UserModel;
 
@@ -24,20 +23,6 @@ public class PayableTests(HostFixture host)
         using var stream = new MemoryStream();
         workbook.Write(stream);
         return stream.ToArray();
-    }
-
-    private async Task<JsonNode> UploadAsync(string url, byte[] workbook, params (string Name, string Value)[] fields)
-    {
-        using var form = new MultipartFormDataContent();
-        var file = new ByteArrayContent(workbook);
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
-        form.Add(file, "file", "upload.xlsx");
-        foreach (var (name, value) in fields)
-            form.Add(new StringContent(value), name);
-        using var response = await host.Client.PostAsync(url, form);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {text}");
-        return JsonNode.Parse(text)!;
     }
 
     [Fact]
@@ -72,23 +57,23 @@ public class PayableTests(HostFixture host)
     {
         var master = Workbook("Master", ["Supplier Code", "Name", "VAT registered", "WHT %", "Payment Method"],
             ["SUP-A", "Alpha Supplies", "Yes", 3m, "Bank Transfer"], ["SUP-B", "Beta Trading", "no", 0m, "wire"]);
-        var suppliers = await UploadAsync("/api/app/opening-payable-import/validate-suppliers", master);
+        var suppliers = await host.UploadAsync("/api/app/opening-payable-import/validate-suppliers", master);
         Assert.Equal((2, true), (suppliers["value"]!["createCount"]!.GetValue<int>(), suppliers["value"]!["canImport"]!.GetValue<bool>()));
-        Assert.True((await UploadAsync("/api/app/opening-payable-import/import-suppliers", master))["value"]!["imported"]!.GetValue<bool>());
+        Assert.True((await host.UploadAsync("/api/app/opening-payable-import/import-suppliers", master))["value"]!["imported"]!.GetValue<bool>());
 
         var openItems = Workbook("OpenItems", ["Supplier Code", "Invoice No", "Invoice Date", "Due Date", "Amount"],
             ["sup-a", "INV-1", "2024-12-20", "2025-01-20", 250m], ["SUP-B", "INV-7", "2024-12-28", "2025-01-28", 40.5m]);
         (string, string)[] options = [("openingDate", "2024-12-31"), ("force", "true")];
-        var report = await UploadAsync("/api/app/opening-payable-import/validate", openItems, options);
+        var report = await host.UploadAsync("/api/app/opening-payable-import/validate", openItems, options);
         Assert.Equal((2, 290.5m, true), (report["value"]!["payableCount"]!.GetValue<int>(),
             report["value"]!["totalAmount"]!.GetValue<decimal>(), report["value"]!["canImport"]!.GetValue<bool>()));
 
-        var imported = await UploadAsync("/api/app/opening-payable-import/import", openItems, options);
+        var imported = await host.UploadAsync("/api/app/opening-payable-import/import", openItems, options);
         Assert.True(imported["value"]!["imported"]!.GetValue<bool>(), imported.ToJsonString());
         var payables = await host.SendAsync(HttpMethod.Get, "/api/app/payable?Search=Alpha");
         Assert.Equal(250m, payables["value"]!["items"]!.AsArray().Single()!["amount"]!.GetValue<decimal>());
 
-        var again = await UploadAsync("/api/app/opening-payable-import/validate", openItems, options);
+        var again = await host.UploadAsync("/api/app/opening-payable-import/validate", openItems, options);
         Assert.Contains("AlreadyImported", again.ToJsonString());
         Assert.False(again["value"]!["canImport"]!.GetValue<bool>());
     }
