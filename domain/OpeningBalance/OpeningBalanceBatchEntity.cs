@@ -55,57 +55,47 @@ public class OpeningBalanceBatchEntity : FullAuditedAggregateRoot<Guid>, IMultiT
     {
     }
 
+    /// <summary>The draft that every kind starts as: its dates are kept as days.</summary>
+    private OpeningBalanceBatchEntity(Guid id, Guid? tenantId, OpeningBalanceBatchKind kind, DateTime cutoffDate,
+        DateTime postingDate, string? description, Guid? userId) : base(id)
+    {
+        TenantId = tenantId;
+        Kind = kind;
+        Status = OpeningBalanceBatchStatus.Draft;
+        AsOfDate = cutoffDate.Date;
+        PostingDate = postingDate.Date;
+        Description = description;
+        CreatedBy = userId;
+    }
+
     public static OpeningBalanceBatchEntity CreateTrialBalance(Guid id, Guid? tenantId, DateTime cutoffDate,
         DateTime postingDate, string? description, string? sourceFileName, Guid? roundingAccountId,
-        decimal excludedPatientNet, Guid? userId) => new OpeningBalanceBatchEntity
-    {
-        Id = id,
-        TenantId = tenantId,
-        Kind = OpeningBalanceBatchKind.TrialBalance,
-        Status = OpeningBalanceBatchStatus.Draft,
-        AsOfDate = cutoffDate.Date,
-        PostingDate = postingDate.Date,
-        Description = description,
-        SourceFileName = sourceFileName,
-        RoundingAccountId = roundingAccountId,
-        ExcludedPatientNet = excludedPatientNet,
-        CreatedBy = userId
-    };
+        decimal excludedPatientNet, Guid? userId)
+        => new(id, tenantId, OpeningBalanceBatchKind.TrialBalance, cutoffDate, postingDate, description, userId)
+        {
+            SourceFileName = sourceFileName,
+            RoundingAccountId = roundingAccountId,
+            ExcludedPatientNet = excludedPatientNet
+        };
 
     public static OpeningBalanceBatchEntity CreateCutoverZero(Guid id, Guid? tenantId, DateTime cutoffDate,
-        DateTime postingDate, string? description, Guid? userId) => new OpeningBalanceBatchEntity
-    {
-        Id = id,
-        TenantId = tenantId,
-        Kind = OpeningBalanceBatchKind.CutoverZero,
-        Status = OpeningBalanceBatchStatus.Draft,
-        AsOfDate = cutoffDate.Date,
-        PostingDate = postingDate.Date,
-        Description = description,
-        CreatedBy = userId
-    };
+        DateTime postingDate, string? description, Guid? userId)
+        => new(id, tenantId, OpeningBalanceBatchKind.CutoverZero, cutoffDate, postingDate, description, userId);
 
     public static OpeningBalanceBatchEntity CreatePatientReconciliation(Guid id, Guid? tenantId, DateTime cutoffDate,
         DateTime postingDate, string? description, Guid reconciliationAccountId, decimal clientRemainder,
-        decimal clientAdvance, decimal ledgerReceivable, decimal ledgerCredit, Guid? userId) => new OpeningBalanceBatchEntity
-    {
-        Id = id,
-        TenantId = tenantId,
-        Kind = OpeningBalanceBatchKind.PatientReconciliation,
-        Status = OpeningBalanceBatchStatus.Draft,
-        AsOfDate = cutoffDate.Date,
-        PostingDate = postingDate.Date,
-        Description = description,
-        ReconciliationAccountId = reconciliationAccountId,
-        ClientPatientRemainder = clientRemainder,
-        ClientPatientAdvance = clientAdvance,
-        ClientPatientNet = clientRemainder - clientAdvance,
-        LedgerPatientReceivable = Math.Round(ledgerReceivable, 2, MidpointRounding.AwayFromZero),
-        LedgerPatientCredit = Math.Round(ledgerCredit, 2, MidpointRounding.AwayFromZero),
-        LedgerPatientNet = ledgerReceivable - ledgerCredit,
-        RequiresApproval = true,
-        CreatedBy = userId
-    };
+        decimal clientAdvance, decimal ledgerReceivable, decimal ledgerCredit, Guid? userId)
+        => new(id, tenantId, OpeningBalanceBatchKind.PatientReconciliation, cutoffDate, postingDate, description, userId)
+        {
+            ReconciliationAccountId = reconciliationAccountId,
+            ClientPatientRemainder = clientRemainder,
+            ClientPatientAdvance = clientAdvance,
+            ClientPatientNet = clientRemainder - clientAdvance,
+            LedgerPatientReceivable = Math.Round(ledgerReceivable, 2, MidpointRounding.AwayFromZero),
+            LedgerPatientCredit = Math.Round(ledgerCredit, 2, MidpointRounding.AwayFromZero),
+            LedgerPatientNet = ledgerReceivable - ledgerCredit,
+            RequiresApproval = true
+        };
 
     public void AddLine(Guid id, OpeningBalanceBatchLineArgs args) => Lines.Add(OpeningBalanceBatchLineEntity.Create(id, args));
 
