@@ -12,12 +12,7 @@ public class ChartOfAccountsImportTests(HostFixture host)
 {
     private const string Url = "/api/app/chart-of-accounts-import";
 
-    private async Task<XSSFWorkbook> DownloadAsync(string action)
-    {
-        using var response = await host.Client.PostAsync($"{Url}/{action}", null);
-        Assert.True(response.IsSuccessStatusCode, action);
-        return new XSSFWorkbook(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
-    }
+    private Task<XSSFWorkbook> DownloadAsync(string action) => host.DownloadAsync($"{Url}/{action}");
 
     private Task<JsonNode> UploadAsync(string action, byte[] workbook, object input) =>
         host.UploadAsync($"{Url}/{action}", workbook, ("input", System.Text.Json.JsonSerializer.Serialize(input)));

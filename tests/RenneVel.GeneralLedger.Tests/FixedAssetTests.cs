@@ -34,12 +34,8 @@ public class FixedAssetTests(HostFixture host)
     private Task<JsonNode> UploadAsync(string action, byte[] workbook) =>
         host.UploadAsync("/api/app/fixed-asset-import/" + action, workbook);
 
-    private async Task<XSSFWorkbook> DownloadAsync(string action)
-    {
-        using var response = await host.Client.PostAsync("/api/app/fixed-asset-import/" + action, null);
-        Assert.True(response.IsSuccessStatusCode, $"{action}: {(int)response.StatusCode}");
-        return new XSSFWorkbook(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
-    }
+    private Task<XSSFWorkbook> DownloadAsync(string action) =>
+        host.DownloadAsync("/api/app/fixed-asset-import/" + action);
 
     [Fact]
     public async Task Categories_are_created_read_listed_updated_and_deleted()

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Npgsql;
+using NPOI.XSSF.UserModel;
 
 namespace RenneVel.GeneralLedger.Tests;
 
@@ -66,6 +67,14 @@ public class HostFixture : IAsyncLifetime
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {text}");
         return JsonNode.Parse(text)!;
+    }
+
+    /// <summary>Posts to a download action and reads the .xlsx workbook it returns.</summary>
+    public async Task<XSSFWorkbook> DownloadAsync(string url)
+    {
+        using var response = await Client.PostAsync(url, null);
+        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode}");
+        return new XSSFWorkbook(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
     }
 
     public async Task<JsonNode> SendAsync(HttpMethod method, string url, object? body = null)
