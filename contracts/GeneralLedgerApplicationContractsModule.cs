@@ -2,6 +2,7 @@ using RenneVel.GeneralLedger.Localization;
 using Volo.Abp.Application;
 using Volo.Abp.Authorization;
 using Volo.Abp.Localization;
+using Volo.Abp.Localization.ExceptionHandling;
 using Volo.Abp.Modularity;
 using Volo.Abp.VirtualFileSystem;
 
@@ -20,5 +21,7 @@ public class GeneralLedgerApplicationContractsModule : AbpModule
         Configure<AbpLocalizationOptions>(options =>
             options.Resources.Add<GeneralLedgerResource>("en")
                 .AddVirtualJson("/Localization/GeneralLedger"));
+        Configure<AbpExceptionLocalizationOptions>(options =>
+            options.MapCodeNamespace("GeneralLedger", typeof(GeneralLedgerResource)));
     }
 }

@@ -36,4 +36,8 @@ public class GeneralLedgerHttpApiHostModule : AbpModule
         app.UseAuthorization();
         app.UseConfiguredEndpoints();
     }
+
+    /// <summary>Runs after the EF Core module has created the schema.</summary>
+    public override async Task OnPostApplicationInitializationAsync(ApplicationInitializationContext context) =>
+        await context.ServiceProvider.GetRequiredService<MasterdataCurrencyFeed>().PublishConfiguredCurrenciesAsync();
 }

@@ -1,6 +1,7 @@
 // Stand-in for Volo.Abp.FluentValidation (not served by the package registry): registers the
 // FluentValidation validators of each module and runs them in ABP's object validation, so an
-// app-service input that a validator refuses fails with AbpValidationException (HTTP 400).
+// app-service input that a validator refuses fails with AbpValidationException (HTTP 400). ABP's validation
+// module adds FluentObjectValidationContributor to its contributors itself, as it does every registered one.
 using System.ComponentModel.DataAnnotations;
 using FluentValidation;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,12 +18,6 @@ public class AbpFluentValidationModule : AbpModule
     public override void PreConfigureServices(ServiceConfigurationContext context)
     {
         context.Services.AddConventionalRegistrar(new AbpFluentValidationConventionalRegistrar());
-    }
-
-    public override void ConfigureServices(ServiceConfigurationContext context)
-    {
-        Configure<AbpValidationOptions>(options =>
-            options.ObjectValidationContributors.Add<FluentObjectValidationContributor>());
     }
 }
 

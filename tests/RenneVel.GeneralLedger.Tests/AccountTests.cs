@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
+using RenneVel.GeneralLedger.Account;
 using RenneVel.GeneralLedger.Currency;
 using RenneVel.GeneralLedger.LocalEvents;
 using Volo.Abp.Domain.Entities.Events.Distributed;
@@ -11,17 +12,6 @@ namespace RenneVel.GeneralLedger.Tests;
 [Collection(nameof(HostCollection))]
 public class AccountTests(HostFixture host)
 {
-    /// <summary>Accounts take the currency that the master-data service publishes.</summary>
-    public static async Task PublishCurrencyAsync(HostFixture host, string name = "Saudi riyal", int version = 1)
-    {
-        var bus = host.Factory.Services.GetRequiredService<IDistributedEventBus>();
-        var eto = new CurrencyEto { Id = CurrencyId, Code = "SAR", Name = name, ExchangeRate = 1, IsDefault = true, IsActive = true, EntityVersion = version };
-        if (version == 1)
-            await bus.PublishAsync(new EntityCreatedEto<CurrencyEto>(eto));
-        else
-            await bus.PublishAsync(new EntityUpdatedEto<CurrencyEto>(eto));
-    }
-
     private static readonly Guid CurrencyId = Guid.Parse("7c9e6679-7425-40de-944b-e07fc1f90ae7");
 
     private static object Account(string code, Guid? parentId = null) => new
@@ -32,8 +22,10 @@ public class AccountTests(HostFixture host)
     [Fact]
     public async Task A_published_currency_is_created_then_updated_locally()
     {
-        await PublishCurrencyAsync(host);
-        await PublishCurrencyAsync(host, "Riyal", 2);
+        var bus = host.Factory.Services.GetRequiredService<IDistributedEventBus>();
+        CurrencyEto Eto(string name, int version) => new() { Id = CurrencyId, Code = "SAR", Name = name, ExchangeRate = 1, IsDefault = true, IsActive = true, EntityVersion = version };
+        await bus.PublishAsync(new EntityCreatedEto<CurrencyEto>(Eto("Saudi riyal", 1)));
+        await bus.PublishAsync(new EntityUpdatedEto<CurrencyEto>(Eto("Riyal", 2)));
 
         var currencies = host.Factory.Services.GetRequiredService<IRepository<CurrencyEntity, Guid>>();
         var currency = await currencies.GetAsync(CurrencyId);
@@ -43,10 +35,12 @@ public class AccountTests(HostFixture host)
     [Fact]
     public async Task Accounts_are_created_read_updated_listed_and_deleted()
     {
-        await PublishCurrencyAsync(host);
         var created = await host.SendAsync(HttpMethod.Post, "/api/app/account", Account("A-100"));
         Assert.True(created["isSuccess"]!.GetValue<bool>(), created.ToJsonString());
         var id = created["value"]!["id"]!.GetValue<Guid>();
+        // The currency is the one of the master-data stand-in's configuration, published when the host started.
+        var account = await host.Factory.Services.GetRequiredService<IRepository<AccountEntity, Guid>>().GetAsync(id);
+        Assert.Equal((CurrencyId, "SAR"), (account.CurrencyId, account.CurrencyCode));
 
         var updated = await host.SendAsync(HttpMethod.Put, $"/api/app/account/{id}", Account("A-101"));
         Assert.Equal("A-101", updated["value"]!["code"]!.GetValue<string>());
@@ -67,7 +61,6 @@ public class AccountTests(HostFixture host)
     [Fact]
     public async Task Get_or_create_by_identifier_creates_once_under_the_parent_role_and_restores_a_deleted_one()
     {
-        await PublishCurrencyAsync(host);
         var parent = await host.SendAsync(HttpMethod.Get, "/api/app/account/or-create-by-identifier?identifier=PatientReceivables");
         var child = await host.SendAsync(HttpMethod.Get,
             "/api/app/account/or-create-by-identifier?identifier=patient_77&name=Patient%2077&parentIdentifier=PatientReceivables");
@@ -89,7 +82,6 @@ public class AccountTests(HostFixture host)
     [Fact]
     public async Task Tree_nodes_are_created_updated_shown_and_deleted_and_a_parent_with_children_stays()
     {
-        await PublishCurrencyAsync(host);
         var root = await host.SendAsync(HttpMethod.Post, "/api/app/account-hierarchy/node",
             new { code = "T-1", englishName = "Tree root", arabicName = "جذر", defaultType = 1, accountType = 1, isPostable = false });
         Assert.True(root["isSuccess"]!.GetValue<bool>(), root.ToJsonString());
@@ -118,7 +110,6 @@ public class AccountTests(HostFixture host)
     [Fact]
     public async Task Roles_are_listed_and_assigned_only_to_an_account_of_their_nature()
     {
-        await PublishCurrencyAsync(host);
         var account = await host.SendAsync(HttpMethod.Post, "/api/app/account", Account("R-1"));
         var id = account["value"]!["id"]!.GetValue<Guid>();
 

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace RenneVel.GeneralLedger.Tests;
 
@@ -32,6 +34,9 @@ public class AccountTypeTests(HostFixture host)
     {
         var response = await host.Client.PostAsJsonAsync("/api/app/account-type", new { name = " " });
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-        Assert.Contains("Name is required for Account Type.", await response.Content.ReadAsStringAsync());
+        var error = JsonNode.Parse(await response.Content.ReadAsStringAsync())!["error"]!;
+        // Each validator runs once: its message stands once in the details and once among the errors.
+        Assert.Single(Regex.Matches(error["details"]!.GetValue<string>(), "Name is required for Account Type."));
+        Assert.Equal("Name is required for Account Type.", error["validationErrors"]!.AsArray().Single()!["message"]!.GetValue<string>());
     }
 }

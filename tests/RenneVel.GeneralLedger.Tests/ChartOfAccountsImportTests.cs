@@ -33,7 +33,6 @@ public class ChartOfAccountsImportTests(HostFixture host)
     [Fact]
     public async Task A_workbook_is_validated_imported_exported_and_reimported_parking_the_left_out_account_which_is_then_closed()
     {
-        await AccountTests.PublishCurrencyAsync(host);
         var input = new { roots = new[] { new { code = "Q7", accountType = 1 } } };
         // The chart is imported whole: the accounts that other tests made stand in the file beside the new ones.
         using var current = await DownloadAsync("download-export");

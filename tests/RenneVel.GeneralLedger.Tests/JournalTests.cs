@@ -8,7 +8,6 @@ public class JournalTests(HostFixture host)
     /// <summary>A postable leaf account (debit nature) for journals to post to.</summary>
     public static async Task<Guid> PostableAccountAsync(HostFixture host, string code)
     {
-        await AccountTests.PublishCurrencyAsync(host);
         var node = await host.SendAsync(HttpMethod.Post, "/api/app/account-hierarchy/node",
             new { code, englishName = "Account " + code, arabicName = "ح " + code, defaultType = 1, accountType = 1, isPostable = true });
         Assert.True(node["isSuccess"]!.GetValue<bool>(), node.ToJsonString());
@@ -78,6 +77,13 @@ public class JournalTests(HostFixture host)
         });
         Assert.Equal(400, refused.Status);
         Assert.Contains("The total debit must equal the total credit.", refused.Body);
+
+        var branchless = await host.SendRefusedAsync(HttpMethod.Post, "/api/app/manual-journal", new
+        {
+            requestDate = "2025-04-01",
+            lines = new[] { new { accountId = expense, debit = (decimal?)5m, credit = (decimal?)null }, new { accountId = cash, debit = (decimal?)null, credit = (decimal?)5m } }
+        });
+        Assert.Contains("The journal line needs a branch.", branchless.Body);
     }
 
     [Fact]

@@ -10,7 +10,6 @@ public static class LedgerHelpers
     /// <summary>A postable account (1 Asset, 2 Liability, 3 Equity, 4 Revenue, 5 Expense) of the given nature.</summary>
     public static async Task<Guid> AccountAsync(this HostFixture host, string code, int accountType = 1, int nature = 1, Guid? parentId = null)
     {
-        await AccountTests.PublishCurrencyAsync(host);
         var created = await host.SendAsync(HttpMethod.Post, "/api/app/account",
             new { code, parentId, arabicName = "ح " + code, englishName = "Account " + code, defaultType = nature, accountType });
         Assert.True(created["isSuccess"]!.GetValue<bool>(), created.ToJsonString());
