@@ -314,11 +314,11 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 	[Authorize("GeneralLedger.Reports.BalanceSheet")]
 	public async Task<ResultDto<BalanceSheetDto>> GetBalanceSheetAsync(GetBalanceSheetInput input)
 	{
-		// The journal manager's filter is limited to entries up to input.AsOf, and AsNoTracking is
-		// used because the rows are only summed.
+		// The journal manager's filter is limited to entries up to the last tick of the input.AsOf
+		// day, and AsNoTracking is used because the rows are only summed.
 		IQueryable<JournalEntity> journalQuery = ((await this._journalManager.CreateFilteredQuery(new JournalCreateFilteredQueryArgs
 		{
-			RequestDateTo = input.AsOf
+			RequestDateTo = input.AsOf?.Date.AddDays(1).AddTicks(-1)
 		})).Value).AsNoTracking();
 		IQueryable<AccountEntity> accountQueryable = await _accountRepository.GetQueryableAsync();
 		// Only top-level accounts (those with no parent) become balance-sheet lines. Their
@@ -533,8 +533,8 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			}
 		}
 		// The file is reopened for reading after the write stream is disposed. The returned
-		// content owns this stream.
-		FileStream stream = new FileStream(fileName, FileMode.Open);
+		// content owns this stream, and closing it deletes the file.
+		FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 		return new RemoteStreamContent(stream, "ChartOfAccounts_" + DateTime.UtcNow.ToString("yyyyMMdd_HHmmss") + ".xlsx");
 	}
 

@@ -97,12 +97,12 @@ public class AccountingReportAppService : GeneralLedgerAppService, IAccountingRe
 
     List<RevenueCollectionsLineDto> lines = AccountingReportMapper.ToLines(reportResult.Value.Summary);
 
-    // The temp file is not deleted here. The stream is disposed with the response through
-    // autoDisposeStream.
+    // The temp file is deleted when the stream, disposed with the response through
+    // autoDisposeStream, closes.
     string fileName = Path.GetTempPath() + Guid.NewGuid() + ".xlsx";
     WriteLinesToExcel(lines, fileName);
 
-    FileStream stream = new FileStream(fileName, FileMode.Open);
+    FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
     return new RemoteStreamContent(
       stream,
       $"RevenueCollections_{DateTime.UtcNow:yyyyMMdd_HHmmss}.xlsx",
@@ -252,7 +252,7 @@ public class AccountingReportAppService : GeneralLedgerAppService, IAccountingRe
       workbook.Write(fileStream, false);
     }
 
-    FileStream stream = new FileStream(fileName, FileMode.Open);
+    FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
     return new RemoteStreamContent(
       stream,
       $"{fileBaseName}_{DateTime.UtcNow:yyyyMMdd_HHmmss}.xlsx",
@@ -372,7 +372,7 @@ public class AccountingReportAppService : GeneralLedgerAppService, IAccountingRe
   public async Task<ResultDto<TrialBalanceDto>> GetTrialBalanceAsync(GetTrialBalanceInput input)
   {
     IQueryable<JournalEntity> journalQuery = (await _journalManager.CreateFilteredQuery(
-        new JournalCreateFilteredQueryArgs { RequestDateTo = input.AsOf })).Value
+        new JournalCreateFilteredQueryArgs { RequestDateTo = input.AsOf?.Date.AddDays(1).AddTicks(-1) })).Value
       .AsNoTracking();
 
     List<TrialBalanceLineDto> candidates = new List<TrialBalanceLineDto>();
@@ -496,7 +496,7 @@ public class AccountingReportAppService : GeneralLedgerAppService, IAccountingRe
   public async Task<ResultDto<BalanceSheetDto>> GetBalanceSheetAsync(GetBalanceSheetInput input)
   {
     IQueryable<JournalEntity> journalQuery = (await _journalManager.CreateFilteredQuery(
-        new JournalCreateFilteredQueryArgs { RequestDateTo = input.AsOf })).Value
+        new JournalCreateFilteredQueryArgs { RequestDateTo = input.AsOf?.Date.AddDays(1).AddTicks(-1) })).Value
       .AsNoTracking();
 
     IQueryable<AccountEntity> accountQueryable = await _accountRepository.GetQueryableAsync();

@@ -111,9 +111,9 @@ public partial class AccountingReportAppService(
         string fileName = Path.GetTempPath() + Guid.NewGuid().ToString() + ".xlsx";
         WriteLinesToExcel(lines, fileName);
 
-        FileStream stream = new(fileName, FileMode.Open);
+        FileStream stream = new(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
         // Passes no content type or length; the final true asks RemoteStreamContent to dispose the
-        // file stream along with it.
+        // file stream along with it, which deletes the temporary file.
         return new RemoteStreamContent(
             stream,
             $"RevenueCollections_{DateTime.UtcNow:yyyyMMdd_HHmmss}.xlsx",
@@ -200,7 +200,7 @@ public partial class AccountingReportAppService(
 
     /// <summary>
     /// Writes a two-column sheet with the headers in row 0 and each tuple at row i + 1, then
-    /// returns the file reopened for reading.
+    /// returns the file reopened for reading, deleted when that stream closes.
     /// </summary>
     private static IRemoteStreamContent WriteStatementSheet(
         string sheetName,
@@ -236,7 +236,7 @@ public partial class AccountingReportAppService(
             workbook.Write(fileStream, false);
         }
 
-        FileStream readStream = new(fileName, FileMode.Open);
+        FileStream readStream = new(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
         return new RemoteStreamContent(
             readStream,
             $"{fileBaseName}_{DateTime.UtcNow:yyyyMMdd_HHmmss}.xlsx",

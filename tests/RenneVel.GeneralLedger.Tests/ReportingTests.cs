@@ -19,12 +19,15 @@ public class ReportingTests(HostFixture host)
         Assert.True(posted["isSuccess"]!.GetValue<bool>(), posted.ToJsonString());
     }
 
-    /// <summary>The workbook's cells as text, row by row.</summary>
+    /// <summary>The workbook's cells as text, row by row; the export leaves no copy of it in the temp folder.</summary>
     private async Task<List<string>> ExportAsync(string url, object? input = null)
     {
+        var before = Directory.GetFiles(Path.GetTempPath(), "*.xlsx");
         using var response = await host.Client.PostAsync(url, System.Net.Http.Json.JsonContent.Create(input ?? new { }));
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
-        using var book = new XSSFWorkbook(await response.Content.ReadAsStreamAsync());
+        var bytes = await response.Content.ReadAsByteArrayAsync();
+        Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "*.xlsx").Except(before), f => File.ReadAllBytes(f).SequenceEqual(bytes));
+        using var book = new XSSFWorkbook(new MemoryStream(bytes));
         var sheet = book.GetSheetAt(0);
         return Enumerable.Range(0, sheet.LastRowNum + 1).Select(i => string.Join("|", sheet.GetRow(i)?.Cells.Select(c => c.ToString()) ?? [])).ToList();
     }
@@ -55,6 +58,11 @@ public class ReportingTests(HostFixture host)
         var tree = (await host.SendAsync(HttpMethod.Get, $"{Api}/account-tree"))["value"]!;
         Assert.Equal(500m, Line(tree["roots"]!, cash)["balance"]!.GetValue<decimal>());
         Assert.Contains(await ExportAsync($"{Api}/export-account-tree"), r => r.StartsWith("0|RPT-1|Account RPT-1|") && r.EndsWith("|500"));
+
+        // A journal timed later on the as-of day counts in that day's balance sheet.
+        await PostAsync("2031-01-31T15:00:00", cash, loan, 5m);
+        sheet = (await host.SendAsync(HttpMethod.Get, $"{Api}/balance-sheet?AsOf=2031-01-31"))["value"]!;
+        Assert.Equal(505m, Line(sheet["assets"]!, cash)["amount"]!.GetValue<decimal>());
     }
 
     [Fact]
