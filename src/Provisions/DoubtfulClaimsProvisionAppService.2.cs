@@ -162,8 +162,8 @@ public class DoubtfulClaimsProvisionAppService : GeneralLedgerAppService, IDoubt
         var target = buckets.Sum(b => b.Provision);
         var allowanceId = allowanceParent.Value.Id;
 
-        // Accumulated (net credit-normal) balance of this allowance, summed over all postings.
-        var current = (await (await _journalRepository.GetQueryableAsync()).Where(j => j.AccountId == allowanceId).SumAsync(j => (decimal?)(j.Credit - j.Debit))).GetValueOrDefault();
+        // Accumulated (net credit-normal) balance of this allowance, summed over postings up to the as-of day.
+        var current = (await (await _journalRepository.GetQueryableAsync()).Where(j => j.AccountId == allowanceId && j.RequestDate < asOf.AddDays(1)).SumAsync(j => (decimal?)(j.Credit - j.Debit))).GetValueOrDefault();
 
         var preview = new DoubtfulClaimsProvisionPreviewDto
         {

@@ -178,13 +178,13 @@ public class DoubtfulClaimsProvisionAppService
         var targetAllowance = buckets.Sum(b => b.Provision);
 
         var allowanceId = allowanceRoot.Value.Id;
-        // The balance query filters only by account, so every journal line on the allowance
-        // account counts, whatever its date.
+        // The balance query takes every journal line on the allowance account dated up to the
+        // end of the as-of day, the same day the aging is read for.
         var queryable = await _journalRepository.GetQueryableAsync();
 
         // Net credit balance on the allowance account (credits - debits).
         var currentAllowance = await queryable
-            .Where(j => j.AccountId == allowanceId)
+            .Where(j => j.AccountId == allowanceId && j.RequestDate < asOf.AddDays(1))
             .SumAsync(j => (decimal?)(j.Credit - j.Debit));
 
         // The sum is cast to nullable so that an account with no journal lines comes back as null

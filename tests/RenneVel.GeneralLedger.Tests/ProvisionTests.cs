@@ -30,5 +30,8 @@ public class ProvisionTests(HostFixture host)
 
         var again = await host.SendAsync(HttpMethod.Post, "/api/app/doubtful-claims-provision", input);
         Assert.Equal((0m, false), (again["value"]!["increment"]!.GetValue<decimal>(), again["value"]!["posted"]!.GetValue<bool>()));
+
+        var earlier = (await host.SendAsync(HttpMethod.Post, "/api/app/doubtful-claims-provision/preview", input with { asOf = "2021-05-31" }))["value"]!;
+        Assert.Equal((1000m, 0m), (earlier["targetAllowance"]!.GetValue<decimal>(), earlier["currentAllowance"]!.GetValue<decimal>()));
     }
 }
