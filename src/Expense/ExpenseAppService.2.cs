@@ -616,8 +616,8 @@ public class ExpenseAppService : GeneralLedgerAppService, IExpenseAppService
 
     /// <summary>
     /// This finds the incur pair by the debit journal's reference instead of by id. It keeps only
-    /// Posted rows, takes the two earliest by creation time, and fails unless exactly two are
-    /// found.
+    /// Posted rows, takes the two latest by creation time (an edit's new pair shares the reference
+    /// with the pairs it replaced), and fails unless exactly two are found.
     /// </summary>
     private async Task<Result<List<JournalDto>>> LoadOriginalPostedPairAsync(JournalEntity originalDebitJournal)
     {
@@ -631,7 +631,7 @@ public class ExpenseAppService : GeneralLedgerAppService, IExpenseAppService
         var pair = (await AsyncExecuter.ToListAsync(
             queryableResult.Value
                 .Where(x => x.Status == JournalStatusEnum.Posted)
-                .OrderBy(x => x.CreationTime)
+                .OrderByDescending(x => x.CreationTime)
                 .Take(2)))
             .Select(x => x.ToJournalDto())
             .ToList();

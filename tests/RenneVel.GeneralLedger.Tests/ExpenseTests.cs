@@ -50,9 +50,13 @@ public class ExpenseTests(HostFixture host)
         var list = await host.SendAsync(HttpMethod.Get, $"/api/app/expense?CategoryId={category}");
         Assert.Equal(id, list["value"]!["items"]!.AsArray().Single()!["id"]!.GetValue<Guid>());
 
-        var updated = await host.SendAsync(HttpMethod.Put, $"/api/app/expense/{id}",
-            new { amount = 50m, expenseDate = "2025-05-03", categoryId = category, settlementType = 1, cashBankAccountId = cash });
-        Assert.True(updated["isSuccess"]!.GetValue<bool>(), updated.ToJsonString());
+        foreach (var amount in new[] { 50m, 30m })
+        {
+            var updated = await host.SendAsync(HttpMethod.Put, $"/api/app/expense/{id}",
+                new { amount, expenseDate = "2025-05-03", categoryId = category, settlementType = 1, cashBankAccountId = cash });
+            Assert.True(updated["isSuccess"]!.GetValue<bool>(), updated.ToJsonString());
+            Assert.Equal((amount, -amount), (await host.BalanceAsync(expenseAccount), await host.BalanceAsync(cash)));
+        }
         await host.SendAsync(HttpMethod.Delete, $"/api/app/expense/{id}");
         Assert.Contains("was not found", (await host.SendAsync(HttpMethod.Get, $"/api/app/expense/{id}")).ToJsonString());
         Assert.Equal((0m, 0m), (await host.BalanceAsync(expenseAccount), await host.BalanceAsync(cash)));
