@@ -130,6 +130,11 @@ public class CashBankAppService : GeneralLedgerAppService, ICashBankAppService
     [Authorize("GeneralLedger.CashBank.Fund")]
     public async Task<ResultDto> FundAsync(FundCashBankAccountDto input)
     {
+        // Zero and negative amounts are rejected before any account lookups.
+        if (input.Amount <= 0)
+            return Result.Fail(new Error(Localizer["CashBankAmountMustBePositive"])
+                .WithMetadata("code", "CashBankAmountMustBePositive")).ToResultDto();
+
         // The three roots and the chosen account are all resolved before any journal is built, so
         // a missing one fails the call without posting anything.
         var rootResult = await AccountManager.GetParentAccountByIdentifierAsync("CashBankAccount");
