@@ -3,9 +3,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using RenneVel.GeneralLedger.Args.Account;
 using RenneVel.GeneralLedger.Currency;
+using RenneVel.GeneralLedger.Localization;
 using FluentResults;
 using Melteria.Masterdata.Extensions;
 using Melteria.Shared.Common;
+using Microsoft.Extensions.Localization;
+using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
@@ -79,8 +82,11 @@ public class AccountAppService : ApplicationService, IAccountAppService
                 ParentId = parentAccount?.Id
             };
 
-            // The result of this call is not checked for failure before its Value is read below.
+            // A failed create is returned as it is, so its Value is read below only on success.
             var createdAccount = await this.CreateAsync(createAccountInput);
+
+            if (createdAccount.IsFailed)
+                return createdAccount;
 
             // The identifier is set in a second step, after the account exists.
             return await this.AddIdentifierAsync(createdAccount.Value.Id, identifier);
@@ -119,6 +125,9 @@ public class AccountAppService : ApplicationService, IAccountAppService
         // filter is applied.
         var currency = await LazyServiceProvider.LazyGetRequiredService<IRepository<CurrencyEntity, Guid>>()
             .FirstOrDefaultAsync();
+
+        if (currency == null)
+            return Result.Fail<AccountDto>(LazyServiceProvider.LazyGetRequiredService<IStringLocalizer<GeneralLedgerResource>>()["ChartOfAccountsNoCurrency"]).ToResultDto();
 
         var args = new CreateAccountArgs()
         {
@@ -164,9 +173,12 @@ public class AccountAppService : ApplicationService, IAccountAppService
         };
 
         // Loads the current entity so the manager can apply the new values to it.
-        var entity = (await AccountManager.GetAsync(id)).Value;
+        var entity = await AccountManager.GetAsync(id);
 
-        var accountEntity = await AccountManager.UpdateAsync(entity, args);
+        if (entity.IsFailed)
+            return Result.Fail<AccountDto>(entity.Errors).ToResultDto();
+
+        var accountEntity = await AccountManager.UpdateAsync(entity.Value, args);
 
         if (accountEntity.IsFailed)
             return Result.Fail<AccountDto>(accountEntity.Errors).ToResultDto();
@@ -180,7 +192,10 @@ public class AccountAppService : ApplicationService, IAccountAppService
 
     public async Task DeleteAsync(Guid id)
     {
-        await AccountManager.DeleteAsync(id);
+        var result = await AccountManager.DeleteAsync(id);
+
+        if (result.IsFailed)
+            throw new UserFriendlyException(result.Errors[0].Message);
     }
 
     /// <summary>
@@ -202,7 +217,10 @@ public class AccountAppService : ApplicationService, IAccountAppService
         // args.
         account.Value.UpdateIdentifier(identifier);
 
-        await this.AccountManager.UpdateAsync(account.ValueOrDefault, new UpdateAccountArgs());
+        var updated = await this.AccountManager.UpdateAsync(account.ValueOrDefault, new UpdateAccountArgs());
+
+        if (updated.IsFailed)
+            return Result.Fail<AccountDto>(updated.Errors).ToResultDto();
 
         return Result.Ok(
                 account.ValueOrDefault.ToAccountDto()

@@ -127,6 +127,8 @@ public class AccountAppService : ApplicationService, IAccountAppService
     private async Task<ResultDto<AccountDto>> CreateAsync(CreateAccountDto input, bool allowSubLedgerLeaf)
     {
         var currency = await LazyServiceProvider.LazyGetRequiredService<IRepository<CurrencyEntity, Guid>>().FirstOrDefaultAsync();
+        if (currency is null)
+            return Result.Fail<AccountDto>(LazyServiceProvider.LazyGetRequiredService<IStringLocalizer<GeneralLedgerResource>>()["ChartOfAccountsNoCurrency"]).ToResultDto();
 
         var args = new Args.Account.CreateAccountArgs
         {
@@ -197,7 +199,9 @@ public class AccountAppService : ApplicationService, IAccountAppService
 
         accountResult.Value.UpdateIdentifier(identifier);
 
-        await AccountManager.UpdateAsync(accountResult.ValueOrDefault, new Args.Account.UpdateAccountArgs());
+        var updatedResult = await AccountManager.UpdateAsync(accountResult.ValueOrDefault, new Args.Account.UpdateAccountArgs());
+        if (updatedResult.IsFailed)
+            return Result.Fail<AccountDto>(updatedResult.Errors).ToResultDto();
 
         return Result.Ok(accountResult.ValueOrDefault.ToAccountDto()).ToResultDto();
     }

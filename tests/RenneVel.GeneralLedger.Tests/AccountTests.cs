@@ -20,7 +20,7 @@ public class AccountTests(HostFixture host)
     };
 
     [Fact]
-    public async Task A_published_currency_is_created_then_updated_locally()
+    public async Task A_published_currency_is_kept_locally_and_without_one_an_account_is_refused()
     {
         var bus = host.Factory.Services.GetRequiredService<IDistributedEventBus>();
         CurrencyEto Eto(string name, int version) => new() { Id = CurrencyId, Code = "SAR", Name = name, ExchangeRate = 1, IsDefault = true, IsActive = true, EntityVersion = version };
@@ -30,6 +30,18 @@ public class AccountTests(HostFixture host)
         var currencies = host.Factory.Services.GetRequiredService<IRepository<CurrencyEntity, Guid>>();
         var currency = await currencies.GetAsync(CurrencyId);
         Assert.Equal(("Riyal", 2), (currency.Name, currency.EntityVersion));
+
+        // While master data has deleted its one currency, an account is refused as a failed result.
+        await bus.PublishAsync(new EntityDeletedEto<CurrencyEto>(Eto("Riyal", 3)));
+        try
+        {
+            var refused = await host.SendAsync(HttpMethod.Post, "/api/app/account", Account("C-1"));
+            Assert.Equal("No currency is set up.", refused["errors"]![0]!["message"]!.GetValue<string>());
+        }
+        finally
+        {
+            await bus.PublishAsync(new EntityCreatedEto<CurrencyEto>(Eto("Saudi riyal", 1)));
+        }
     }
 
     [Fact]
