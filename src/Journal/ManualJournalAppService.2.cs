@@ -230,10 +230,10 @@ public class ManualJournalAppService : GeneralLedgerAppService, IManualJournalAp
     {
         var debitTotal = lines.Where(x => x.Debit.HasValue && x.Debit.Value > 0).Sum(x => x.Debit.Value);
         var creditTotal = lines.Where(x => x.Credit.HasValue && x.Credit.Value > 0).Sum(x => x.Credit.Value);
-        // Only positive amounts count toward the totals, so zero or negative values are ignored
-        // rather than rejected. Debits of 100 and 50 against one credit of 150 pass; totals of
-        // zero on both sides fail.
-        return debitTotal > 0 && debitTotal == creditTotal;
+        // Only positive amounts count toward the totals and zero values are ignored, while a
+        // negative amount on any line rejects the entry. Debits of 100 and 50 against one credit
+        // of 150 pass; totals of zero on both sides fail.
+        return debitTotal > 0 && debitTotal == creditTotal && !lines.Any(x => x.Debit < 0 || x.Credit < 0);
     }
 
     /// <summary>

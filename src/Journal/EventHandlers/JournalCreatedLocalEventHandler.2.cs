@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using RenneVel.GeneralLedger.Account;
+using RenneVel.GeneralLedger.Localization;
 using Melteria;
+using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
+using Volo.Abp;
 
 namespace RenneVel.GeneralLedger.Journal.EventHandlers;
 
@@ -31,9 +34,12 @@ public class JournalCreatedLocalEventHandler : LocalEventHandlerBase<JournalCrea
         // account balance.
         var account = await AccountManager.GetAsync(eventData.AccountId);
 
-        // The credit and debit go in that order. If the account lookup failed, ValueOrDefault
-        // passes the default account rather than stopping the handler.
-        await AccountManager.UpdateBalanceAsync(account.ValueOrDefault, eventData.Credit, eventData.Debit);
+        // If the account lookup failed, the handler stops before any balance change.
+        if (account.IsFailed)
+            throw new UserFriendlyException(LazyServiceProvider.LazyGetRequiredService<IStringLocalizer<GeneralLedgerResource>>()["JournalAccountNotFound", eventData.AccountId], logLevel: LogLevel.Warning);
+
+        // The credit and debit go in that order.
+        await AccountManager.UpdateBalanceAsync(account.Value, eventData.Credit, eventData.Debit);
 
         Logger.LogDebug("Journal Created Distributed Event Published : {service}, Method : {method}",
                         nameof(JournalCreatedLocalEventHandler), nameof(ProcessEventAsync));
