@@ -122,7 +122,7 @@ public class AccountRoleAppService : GeneralLedgerAppService, IAccountRoleAppSer
             AccountEnglishName = target.EnglishName,
             AccountArabicName = target.ArabicName,
             AccountType = target.AccountType,
-            HasJournals = false
+            HasJournals = await (await JournalRepository.GetQueryableAsync()).AnyAsync(j => j.AccountId == target.Id)
         };
 
         return Result.Ok(row).ToResultDto();

@@ -92,8 +92,9 @@ public class ChartOfAccountsImportAppService(
         }
 
         // The file is reopened only after the using block has flushed and closed the writing
-        // handle, so the reader sees the complete workbook.
-        var file = new FileStream(tempFilePath, FileMode.Open);
+        // handle, so the reader sees the complete workbook; DeleteOnClose removes it when the
+        // returned stream closes.
+        var file = new FileStream(tempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
         return Task.FromResult<IRemoteStreamContent>(
             new RemoteStreamContent(file, "ChartOfAccountsTemplate.xlsx"));
     }
