@@ -132,7 +132,7 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
             return Fail(_localizer["OpeningBalanceNetNotPositive"]);
 
         // Example: debits 1,000, credits 400 give a plug of 600; capital 500 plus retained 100.005
-        // is within one cent and passes.
+        // is within one cent and passes; Opening Balance Equity keeps the 0.005 between them.
         if (Math.Abs((input.CapitalAmount + input.RetainedEarningsAmount) - plug) > Epsilon)
             return Fail(_localizer["OpeningBalanceEquitySplitMismatch"]);
 
@@ -172,9 +172,10 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
             return Fail(importResult.Errors); // no split doc follows a failed import doc
 
         // Step 2 — split-aware OBE plug -> Capital + Retained. Capital first, then Retained.
+        // OBE is debited by the split itself, so this document balances too.
         var capitalDoc = new List<CreateJournalDto>
         {
-            NewLeg(obeRoot.Value.Id, debit: plug, credit: null, requestDate, notes, referenceId)
+            NewLeg(obeRoot.Value.Id, debit: input.CapitalAmount + input.RetainedEarningsAmount, credit: null, requestDate, notes, referenceId)
         };
         // Zero parts are left out; because the split must match a positive plug, at least one
         // credit leg is always added.

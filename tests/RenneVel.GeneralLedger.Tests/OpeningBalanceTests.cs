@@ -27,11 +27,12 @@ public class OpeningBalanceTests(HostFixture host)
         Assert.Equal(400, refused.Status);
         Assert.Contains("At least one balance line is required", refused.Body);
 
+        // A split within one cent of the plug is taken; the cent stays on opening balance equity.
         var posted = await host.SendAsync(HttpMethod.Post, "/api/app/opening-balance",
-            new { cutoverDate = "2021-01-01", lines, capitalAmount = 300m, retainedEarningsAmount = 100m, referenceId = "T1" });
+            new { cutoverDate = "2021-01-01", lines, capitalAmount = 300m, retainedEarningsAmount = 99.99m, referenceId = "T1" });
         Assert.True(posted["isSuccess"]!.GetValue<bool>(), posted.ToJsonString());
         Assert.Equal(400m, posted["value"]!["openingBalanceEquityPlug"]!.GetValue<decimal>());
-        (Guid, decimal, decimal)[] legs = [(asset, 500m, 0m), (loan, 0m, 100m), (obe, 0m, 400m), (obe, 400m, 0m), (capital, 0m, 300m), (retained, 0m, 100m)];
+        (Guid, decimal, decimal)[] legs = [(asset, 500m, 0m), (loan, 0m, 100m), (obe, 0m, 400m), (obe, 399.99m, 0m), (capital, 0m, 300m), (retained, 0m, 99.99m)];
         Assert.Equal(legs.Order(), (await host.JournalsAsync("OPENING_T1")).Order());
         var again = await host.SendAsync(HttpMethod.Post, "/api/app/opening-balance",
             new { cutoverDate = "2021-01-01", lines, capitalAmount = 300m, retainedEarningsAmount = 100m });
