@@ -82,7 +82,7 @@ public static class CutoverLedgerQueries
         // The subtree query is nested into the journal filter through Any, so it runs inside the
         // same database query rather than being loaded first.
         var subtree = InSubtree(accounts, patientParentIds);
-        // The clearing account is excluded here but not in PatientNetPerAccount. A group whose
+        // The clearing account is excluded here as in PatientNetPerAccount. A group whose
         // debits of 100 are offset by credits of 100 nets to zero and is dropped by the final
         // filter.
         return journals
@@ -114,16 +114,18 @@ public static class CutoverLedgerQueries
         IQueryable<JournalEntity> journals,
         IQueryable<AccountEntity> accounts,
         DateTime cutoffDate,
-        List<Guid> patientParentIds)
+        List<Guid> patientParentIds,
+        Guid clearingAccountId)
     {
-        // Unlike ZeroingGroups, this keeps clearing-account rows if that account lies in the
-        // subtree, and keeps accounts whose net is zero.
+        // Like ZeroingGroups, this leaves out clearing-account rows even if that account lies in
+        // the subtree; unlike it, this keeps accounts whose net is zero.
         var cutoffExclusive = CutoffExclusive(cutoffDate);
         var subtree = InSubtree(accounts, patientParentIds);
         // Yields bare nets with no account id, one per account that has journal rows before the
         // cutoff.
         return journals
             .Where(j => j.RequestDate < cutoffExclusive
+                        && j.AccountId != clearingAccountId
                         && subtree.Any(a => a.Id == j.AccountId))
             .GroupBy(j => j.AccountId)
             .Select(g => g.Sum(x => x.Debit - x.Credit));
@@ -140,6 +142,7 @@ public static class CutoverLedgerQueries
         IQueryable<AccountEntity> accounts,
         DateTime cutoffDate,
         List<Guid> patientParentIds,
+        Guid clearingAccountId,
         IAsyncQueryableExecuter executer)
     {
         // With no patient parents nothing can match, so both totals are returned without querying.
@@ -147,7 +150,7 @@ public static class CutoverLedgerQueries
         {
             return (0m, 0m);
         }
-        var perAccount = PatientNetPerAccount(journals, accounts, cutoffDate, patientParentIds);
+        var perAccount = PatientNetPerAccount(journals, accounts, cutoffDate, patientParentIds, clearingAccountId);
         // Each SumAsync is a separate round trip. For account nets 50, -20, 30 and -5, receivable
         // is 80 and credit is -25.
         var receivable = await executer.SumAsync(perAccount.Where(x => x > 0));

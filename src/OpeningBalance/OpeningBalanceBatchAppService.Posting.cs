@@ -423,11 +423,12 @@ public partial class OpeningBalanceBatchAppService
     /// <summary>الرصيدان الموحّدان لشجرة المرضى بتاريخ الجرد.</summary>
     private async Task<(decimal Receivable, decimal Credit)> PatientTotalsAsync(DateTime cutoffDate)
     {
-        // Receivable and credit as of the cutoff, summed over the current patient subtree.
+        // Receivable and credit as of the cutoff, summed over the current patient subtree without
+        // the clearing account (none when it is unmapped).
         return await CutoverLedgerQueries.PatientTotalsAsync(
             await JournalRepository.GetQueryableAsync(),
             await AccountRepository.GetQueryableAsync(),
-            cutoffDate, await PatientParentsAsync(), AsyncExecuter);
+            cutoffDate, await PatientParentsAsync(), (await ClearingAccountAsync())?.Id ?? Guid.Empty, AsyncExecuter);
     }
 
     /// <summary>معرّفات آباء شجرة المرضى.</summary>

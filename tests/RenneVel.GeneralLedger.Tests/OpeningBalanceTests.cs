@@ -42,14 +42,19 @@ public class OpeningBalanceTests(HostFixture host)
     [Fact]
     public async Task A_cutover_zero_batch_is_made_read_listed_posted_reversed_and_discarded_and_reconciliation_waits_for_a_load()
     {
-        var patient = await host.AccountAsync("OB-PAT-1", parentId: await host.RoleAsync("PatientAccount"));
+        var root = await host.RoleAsync("PatientAccount");
+        var patient = await host.AccountAsync("OB-PAT-1", parentId: root);
         var cash = await host.AccountAsync("OB-CASH");
         var clearing = await host.RoleAsync("CutoverClearing");
         await host.RoleAsync("UnclassifiedReceivableSuspense");
+        // The clearing account moved into the patient subtree: its 100 stays out of the patient totals.
+        await host.SendAsync(HttpMethod.Put, $"/api/app/account/{clearing}", new { code = "ROLE-CutoverClearing", parentId = root,
+            arabicName = "ح ROLE-CutoverClearing", englishName = "Account ROLE-CutoverClearing", defaultType = 1, accountType = 1 });
         await host.SendAsync(HttpMethod.Post, "/api/app/journal", new[]
         {
             new { accountId = patient, requestDate = "2021-03-01", debit = (decimal?)250m, credit = (decimal?)null, referenceId = "OB-PAT" },
-            new { accountId = cash, requestDate = "2021-03-01", debit = (decimal?)null, credit = (decimal?)250m, referenceId = "OB-PAT" }
+            new { accountId = clearing, requestDate = "2021-03-01", debit = (decimal?)100m, credit = (decimal?)null, referenceId = "OB-PAT" },
+            new { accountId = cash, requestDate = "2021-03-01", debit = (decimal?)null, credit = (decimal?)350m, referenceId = "OB-PAT" }
         });
 
         var totals = await host.SendAsync(HttpMethod.Get, $"{Batches}/patient-totals?cutoffDate=2021-03-31");
@@ -69,7 +74,7 @@ public class OpeningBalanceTests(HostFixture host)
 
         var posted = await host.SendAsync(HttpMethod.Post, $"{Batches}/{id}");
         Assert.True(posted["isSuccess"]!.GetValue<bool>(), posted.ToJsonString());
-        Assert.Equal((0m, 250m), (await host.BalanceAsync(patient), await host.BalanceAsync(clearing)));
+        Assert.Equal((0m, 350m), (await host.BalanceAsync(patient), await host.BalanceAsync(clearing)));
         var reconciliation = await host.SendAsync(HttpMethod.Post, $"{Batches}/patient-reconciliation", new
         {
             cutoffDate = "2021-03-31", postingDate = "2021-03-31", reconciliationRoleIdentifier = "UnclassifiedReceivableSuspense",
@@ -81,7 +86,7 @@ public class OpeningBalanceTests(HostFixture host)
         Assert.Contains("2021-03-31", pinned.ToJsonString());
         var reversed = await host.SendAsync(HttpMethod.Post, $"{Batches}/{id}/reverse", new { reversalDate = "2021-03-31", reason = "Redo" });
         Assert.Equal(3, reversed["value"]!["status"]!.GetValue<int>());
-        Assert.Equal((250m, 0m), (await host.BalanceAsync(patient), await host.BalanceAsync(clearing)));
+        Assert.Equal((250m, 100m), (await host.BalanceAsync(patient), await host.BalanceAsync(clearing)));
 
         var draft = (await host.SendAsync(HttpMethod.Post, $"{Batches}/cutover-zero", new { cutoffDate = "2021-03-31", postingDate = "2021-03-31" }))["value"]!["batch"]!["id"]!.GetValue<Guid>();
         Assert.True((await host.SendAsync(HttpMethod.Post, $"{Batches}/{draft}/discard"))["isSuccess"]!.GetValue<bool>());
