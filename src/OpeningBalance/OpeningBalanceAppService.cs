@@ -257,12 +257,11 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
     /// Numeric cells are formatted in the invariant culture, so a numeric code such as 1010 reads
     /// as "1010" whatever the server culture.
     /// </summary>
-    private static string? GetStringCell(ICell? cell) => cell?.CellType switch
+    private static string? GetStringCell(ICell? cell) => (cell?.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell?.CellType) switch
     {
-        CellType.String => cell.StringCellValue?.Trim(),
-        CellType.Numeric => cell.NumericCellValue
+        CellType.String => cell!.StringCellValue?.Trim(),
+        CellType.Numeric => cell!.NumericCellValue
             .ToString(CultureInfo.InvariantCulture),
-        CellType.Formula => cell.ToString()?.Trim(),
         _ => cell?.ToString()?.Trim()
     };
 
@@ -270,10 +269,11 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
     {
         if (cell is null) return null;
 
-        if (cell.CellType == CellType.Numeric)
+        // A formula cell is read through its cached result, the value saved with the file.
+        if ((cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType) == CellType.Numeric)
             return (decimal)cell.NumericCellValue;
 
-        var raw = cell.ToString();
+        var raw = GetStringCell(cell);
         // Text cells parse with the invariant culture and any number style; text that cannot be
         // parsed yields null, which is treated as zero.
         return decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : null;

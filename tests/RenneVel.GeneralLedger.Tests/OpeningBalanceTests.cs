@@ -19,7 +19,7 @@ public class OpeningBalanceTests(HostFixture host)
         var (obe, capital, retained) = (await host.RoleAsync("OpeningBalanceEquity", 3), await host.RoleAsync("CapitalAccount", 3), await host.RoleAsync("RetainedEarnings", 3));
 
         var parsed = await host.UploadAsync("/api/app/opening-balance/parse-file",
-            PayableTests.Workbook("TB", ["Code", "Debit", "Credit", "Notes"], ["OB-ASSET", 500m, "", "Stock"], ["OB-LOAN", "", 100m, ""]));
+            PayableTests.Workbook("TB", ["Code", "Debit", "Credit", "Notes"], ["OB-ASSET", "=200+300", "", "Stock"], ["OB-LOAN", "", 100m, ""]));
         var lines = parsed["value"]!.AsArray();
         Assert.Equal(["OB-ASSET", "OB-LOAN"], lines.Select(l => l!["accountCode"]!.GetValue<string>()));
 

@@ -6,7 +6,7 @@ namespace RenneVel.GeneralLedger.Tests;
 [Collection(nameof(HostCollection))]
 public class PayableTests(HostFixture host)
 {
-    /// <summary>An .xlsx workbook with one sheet: a header row, then the rows.</summary>
+    /// <summary>An .xlsx workbook with one sheet: a header row, then the rows (text that starts with "=" is a formula, saved with its value).</summary>
     internal static byte[] Workbook(string sheetName, string[] header, params object[][] rows)
     {
         using var workbook = new XSSFWorkbook();
@@ -17,9 +17,11 @@ public class PayableTests(HostFixture host)
             for (var c = 0; c < cells.Length; c++)
             {
                 if (cells[c] is decimal number) row.CreateCell(c).SetCellValue((double)number);
+                else if (cells[c] is string formula && formula.StartsWith('=')) row.CreateCell(c).SetCellFormula(formula[1..]);
                 else row.CreateCell(c).SetCellValue(cells[c].ToString());
             }
         }
+        XSSFFormulaEvaluator.EvaluateAllFormulaCells(workbook);
         using var stream = new MemoryStream();
         workbook.Write(stream);
         return stream.ToArray();
