@@ -184,8 +184,9 @@ namespace RenneVel.GeneralLedger.Payables
         }
 
         /// <summary>
-        /// Tries each header name in order and returns the first existing, non-blank cell; for
-        /// Invoice Date then Month, a blank Invoice Date cell falls through to Month.
+        /// Tries each header name in order and returns the first existing, non-blank cell (blank as
+        /// Text reads it, so empty or whitespace-only text too); for Invoice Date then Month, a blank
+        /// Invoice Date cell falls through to Month.
         /// </summary>
         private static ICell Cell(SheetRead sheet, IRow row, params string[] names)
         {
@@ -193,7 +194,7 @@ namespace RenneVel.GeneralLedger.Payables
             {
                 if (!sheet.Columns.TryGetValue(name, out var col)) continue;
                 var cell = row.GetCell(col);
-                if (cell != null && cell.CellType != CellType.Blank) return cell;
+                if (cell != null && Text(cell) != null) return cell;
             }
             return null;
         }

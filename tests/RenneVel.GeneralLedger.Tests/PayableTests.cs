@@ -78,5 +78,11 @@ public class PayableTests(HostFixture host)
         var again = await host.UploadAsync("/api/app/opening-payable-import/validate", openItems, options);
         Assert.Contains("AlreadyImported", again.ToJsonString());
         Assert.False(again["value"]!["canImport"]!.GetValue<bool>());
+
+        // An Invoice Date cell of spaces is blank: the date comes from Month.
+        var byMonth = await host.UploadAsync("/api/app/opening-payable-import/validate", Workbook("OpenItems",
+            ["Supplier Code", "Invoice No", "Invoice Date", "Month", "Amount"], ["SUP-A", "INV-9", "  ", "2024-12", 10m]), options);
+        Assert.True(byMonth["value"]!["canImport"]!.GetValue<bool>(), byMonth.ToJsonString());
+        Assert.StartsWith("2024-12-01", byMonth["value"]!["rows"]![0]!["invoiceDate"]!.GetValue<string>());
     }
 }
