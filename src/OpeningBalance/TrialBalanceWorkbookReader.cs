@@ -79,8 +79,8 @@ public static class TrialBalanceWorkbookReader
     {
         tooManyRows = false;
         // XSSFWorkbook reads only the OOXML .xlsx format and loads the whole stream when it is
-        // built.
-        IWorkbook workbook = new XSSFWorkbook(stream);
+        // built; it is closed (and the stream with it) on every way out.
+        using IWorkbook workbook = new XSSFWorkbook(stream);
         if (workbook.NumberOfSheets == 0)
         {
             // A workbook with no sheets yields null rather than an empty list, with tooManyRows
