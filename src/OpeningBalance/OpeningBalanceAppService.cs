@@ -132,7 +132,7 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
             return Fail(_localizer["OpeningBalanceNetNotPositive"]);
 
         // Example: debits 1,000, credits 400 give a plug of 600; capital 500 plus retained 100.005
-        // is within one cent and passes.
+        // is within one cent and passes; Opening Balance Equity keeps the 0.005 between them.
         if (Math.Abs((input.CapitalAmount + input.RetainedEarningsAmount) - plug) > Epsilon)
             return Fail(_localizer["OpeningBalanceEquitySplitMismatch"]);
 
@@ -172,9 +172,10 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
             return Fail(importResult.Errors); // no split doc follows a failed import doc
 
         // Step 2 — split-aware OBE plug -> Capital + Retained. Capital first, then Retained.
+        // OBE is debited by the split itself, so this document balances too.
         var capitalDoc = new List<CreateJournalDto>
         {
-            NewLeg(obeRoot.Value.Id, debit: plug, credit: null, requestDate, notes, referenceId)
+            NewLeg(obeRoot.Value.Id, debit: input.CapitalAmount + input.RetainedEarningsAmount, credit: null, requestDate, notes, referenceId)
         };
         // Zero parts are left out; because the split must match a positive plug, at least one
         // credit leg is always added.
@@ -256,12 +257,11 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
     /// Numeric cells are formatted in the invariant culture, so a numeric code such as 1010 reads
     /// as "1010" whatever the server culture.
     /// </summary>
-    private static string? GetStringCell(ICell? cell) => cell?.CellType switch
+    private static string? GetStringCell(ICell? cell) => (cell?.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell?.CellType) switch
     {
-        CellType.String => cell.StringCellValue?.Trim(),
-        CellType.Numeric => cell.NumericCellValue
+        CellType.String => cell!.StringCellValue?.Trim(),
+        CellType.Numeric => cell!.NumericCellValue
             .ToString(CultureInfo.InvariantCulture),
-        CellType.Formula => cell.ToString()?.Trim(),
         _ => cell?.ToString()?.Trim()
     };
 
@@ -269,10 +269,11 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
     {
         if (cell is null) return null;
 
-        if (cell.CellType == CellType.Numeric)
+        // A formula cell is read through its cached result, the value saved with the file.
+        if ((cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType) == CellType.Numeric)
             return (decimal)cell.NumericCellValue;
 
-        var raw = cell.ToString();
+        var raw = GetStringCell(cell);
         // Text cells parse with the invariant culture and any number style; text that cannot be
         // parsed yields null, which is treated as zero.
         return decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : null;
