@@ -69,7 +69,8 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     /// once per month (idempotent on Year/Month per asset). Per-period transactional
     /// semantics: a single failed period does not block sibling assets.
     /// </summary>
-    [UnitOfWork(IsDisabled = true)]
+    [Authorize("GeneralLedger.FixedAssets.Edit")]
+    [UnitOfWork(isTransactional: false)]
     public async Task<ResultDto<RunDepreciationResultDto>> RunDueDepreciationAsync(DateTime? asOf = null)
     {
         var asOfUtc = NotLaterThanNow(DateTime.SpecifyKind(asOf ?? DateTime.UtcNow, DateTimeKind.Utc));
@@ -95,10 +96,12 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
 
         foreach (var asset in assets)
         {
-            var (periodsPosted, amountPosted) = await PostDuePeriodsForAssetAsync(
+            var (periodsPosted, amountPosted, errors) = await PostDuePeriodsForAssetAsync(
                 asset.Id, asset.AcquisitionDate, asOfUtc, expenseRootId, accumDepRootId);
             summary.PeriodsPosted += periodsPosted;
             summary.TotalAmountPosted += amountPosted;
+            if (errors.Count > 0)
+                summary.AssetsFailed++;
         }
 
         return Result.Ok(summary).ToResultDto();
@@ -107,7 +110,8 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     /// <summary>
     /// Per-asset variant of <see cref="RunDueDepreciationAsync"/>.
     /// </summary>
-    [UnitOfWork(IsDisabled = true)]
+    [Authorize("GeneralLedger.FixedAssets.Edit")]
+    [UnitOfWork(isTransactional: false)]
     public async Task<Result> RunDueForAssetAsync(Guid fixedAssetId, DateTime asOf)
     {
         var asOfUtc = NotLaterThanNow(DateTime.SpecifyKind(asOf, DateTimeKind.Utc));
@@ -129,8 +133,8 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
         if (asset.Status != FixedAssetStatusEnum.Active)
             return Result.Ok();
 
-        await PostDuePeriodsForAssetAsync(asset.Id, asset.AcquisitionDate, asOfUtc, expenseRootId, accumDepRootId);
-        return Result.Ok();
+        var (_, _, errors) = await PostDuePeriodsForAssetAsync(asset.Id, asset.AcquisitionDate, asOfUtc, expenseRootId, accumDepRootId);
+        return errors.Count > 0 ? Result.Fail(errors) : Result.Ok();
     }
 
     /// <summary>
@@ -160,7 +164,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     /// active, or the journal post fails. A month that fails on a database
     /// conflict does not abort subsequent months.
     /// </summary>
-    private async Task<(int PeriodsPosted, decimal AmountPosted)> PostDuePeriodsForAssetAsync(
+    private async Task<(int PeriodsPosted, decimal AmountPosted, List<IError> Errors)> PostDuePeriodsForAssetAsync(
         Guid assetId,
         DateTime acquisitionDate,
         DateTime asOf,
@@ -169,6 +173,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     {
         int periodsPosted = 0;
         decimal amountPosted = 0m;
+        var errors = new List<IError>();
 
         var firstPeriod = FirstDayOfMonthUtc(acquisitionDate).AddMonths(1);
         var lastPeriod = FirstDayOfMonthUtc(asOf).AddMonths(-1);
@@ -220,6 +225,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
                             if (journalResult.IsFailed)
                             {
                                 await uow.RollbackAsync();
+                                errors.AddRange(journalResult.Errors);
                                 stop = true;
                             }
                             else
@@ -264,7 +270,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
             period = period.AddMonths(1);
         }
 
-        return (periodsPosted, amountPosted);
+        return (periodsPosted, amountPosted, errors);
     }
 
     /// <summary>

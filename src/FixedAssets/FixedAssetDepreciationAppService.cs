@@ -59,6 +59,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
         return Result.Ok(new PagedResultDto<FixedAssetDepreciationDto>(totalCount, dtos)).ToResultDto();
     }
 
+    [Authorize("GeneralLedger.FixedAssets.Edit")]
     [UnitOfWork(isTransactional: false)] // holds the reads; each period commits in its own unit of work
     public async Task<ResultDto<RunDepreciationResultDto>> RunDueDepreciationAsync(DateTime? asOf = null)
     {
@@ -98,7 +99,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
             var category = categories.FirstOrDefault(c => c.Id == asset.CategoryId);
             try
             {
-                var (periodsPosted, amountPosted) = await PostDuePeriodsForAssetAsync(
+                var (periodsPosted, amountPosted, errors) = await PostDuePeriodsForAssetAsync(
                     asset.Id,
                     asset.FirstDepreciationPeriod(),
                     asOfUtc,
@@ -107,6 +108,13 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
 
                 summary.PeriodsPosted += periodsPosted;
                 summary.TotalAmountPosted += amountPosted;
+                if (errors.Count > 0)
+                {
+                    Logger.LogWarning(
+                        "Depreciation stopped for fixed asset {Code} ({Id}): {Message}",
+                        asset.Code, asset.Id, string.Join("; ", errors.Select(e => e.Message)));
+                    summary.AssetsFailed++;
+                }
             }
             catch (UserFriendlyException ex) when (ex.Code == "ErrorCode:GeneralLedger:514")
             {
@@ -124,6 +132,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     /// Same posting logic as <see cref="RunDueDepreciationAsync"/>, scoped to one asset and to periods
     /// before the month of <paramref name="asOf"/>.
     /// </summary>
+    [Authorize("GeneralLedger.FixedAssets.Edit")]
     [UnitOfWork(isTransactional: false)] // holds the reads; each period commits in its own unit of work
     public async Task<Result> RunDueForAssetAsync(Guid fixedAssetId, DateTime asOf)
     {
@@ -146,14 +155,14 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
 
         var assetCategory = await CategoryRepository.FindAsync(c => c.Id == asset.CategoryId, includeDetails: true);
 
-        await PostDuePeriodsForAssetAsync(
+        var (_, _, errors) = await PostDuePeriodsForAssetAsync(
             asset.Id,
             asset.FirstDepreciationPeriod(),
             asOfUtc,
             assetCategory?.DepreciationExpenseAccountId ?? expenseRootId,
             assetCategory?.AccumulatedDepreciationAccountId ?? accumDepRootId);
 
-        return Result.Ok();
+        return errors.Count > 0 ? Result.Fail(errors) : Result.Ok();
     }
 
     private async Task<Result<(Guid expenseRootId, Guid accumDepRootId)>> ResolveDepreciationRootsAsync()
@@ -169,7 +178,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
         return Result.Ok((expenseRoot.Value.Id, accumDepRoot.Value.Id));
     }
 
-    private async Task<(int PeriodsPosted, decimal AmountPosted)> PostDuePeriodsForAssetAsync(
+    private async Task<(int PeriodsPosted, decimal AmountPosted, List<IError> Errors)> PostDuePeriodsForAssetAsync(
         Guid assetId,
         DateTime firstPeriod,
         DateTime asOf,
@@ -178,6 +187,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     {
         var periodsPosted = 0;
         var amountPosted = 0m;
+        var errors = new List<IError>();
 
         var lastPeriod = FirstDayOfMonthUtc(asOf).AddMonths(-1);
 
@@ -241,6 +251,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
                             if (journalResult.IsFailed)
                             {
                                 await uow.RollbackAsync();
+                                errors.AddRange(journalResult.Errors);
                                 // Subsequent periods would post against the same (now-stale) NBV.
                                 stop = true;
                             }
@@ -286,7 +297,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
             period = period.AddMonths(1);
         }
 
-        return (periodsPosted, amountPosted);
+        return (periodsPosted, amountPosted, errors);
     }
 
     private static DateTime FirstDayOfMonthUtc(DateTime dt) => new(dt.Year, dt.Month, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -1,4 +1,7 @@
+using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using NPOI.XSSF.UserModel;
 
 namespace RenneVel.GeneralLedger.Tests;
@@ -89,6 +92,15 @@ public class FixedAssetTests(HostFixture host)
         var (expense, accumulated) = (await host.RoleAsync("ExpenseAccount"), await host.RoleAsync("AccumulatedDepreciation"));
         var one = await AssetAsync(category, bank, "FA-D1", "2024-01-10");
         var other = await AssetAsync(category, bank, "FA-D2", "2024-01-20");
+
+        // A user who may not edit fixed assets runs no depreciation.
+        using (var refused = host.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+            c.AddInMemoryCollection(new Dictionary<string, string?> { ["LocalUser:RefusedPermissions:0"] = "GeneralLedger.FixedAssets.Edit" }))))
+        {
+            var client = refused.CreateClient();
+            foreach (var run in new[] { $"run-due-for-asset/{one}", "run-due-depreciation" })
+                Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync($"/api/app/fixed-asset-depreciation/{run}?asOf=2024-04-05", null)).StatusCode);
+        }
 
         var single = await host.SendAsync(HttpMethod.Post, $"/api/app/fixed-asset-depreciation/run-due-for-asset/{one}?asOf=2024-04-05");
         Assert.True(single["isSuccess"]!.GetValue<bool>(), single.ToJsonString());
