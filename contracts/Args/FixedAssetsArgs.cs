@@ -32,6 +32,7 @@ public class CreateTakeOnFixedAssetArgs
     public decimal SalvageValue { get; set; }
     public DateTime AcquisitionDate { get; set; }
     public int UsefulLifeMonths { get; set; }
+    public DepreciationMethodEnum? DepreciationMethod { get; set; }
     public decimal OpeningAccumulatedDepreciation { get; set; }
     public DateTime DepreciatedThroughDate { get; set; }
     public decimal? AnnualRatePercent { get; set; }

@@ -69,7 +69,7 @@ public class FixedAssetEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         SalvageValue = args.SalvageValue,
         AcquisitionDate = args.AcquisitionDate,
         UsefulLifeMonths = args.UsefulLifeMonths,
-        DepreciationMethod = DepreciationMethodEnum.StraightLine,
+        DepreciationMethod = args.DepreciationMethod ?? DepreciationMethodEnum.StraightLine,
         IsTakeOn = true,
         OpeningAccumulatedDepreciation = args.OpeningAccumulatedDepreciation,
         AccumulatedDepreciation = args.OpeningAccumulatedDepreciation,

@@ -207,6 +207,7 @@ public class FixedAssetImportAppService(
                 SalvageValue = row.SalvageValue ?? 0m,
                 AcquisitionDate = row.AcquisitionDate!.Value,
                 UsefulLifeMonths = asset.UsefulLifeMonths,
+                DepreciationMethod = asset.DepreciationMethod,
                 OpeningAccumulatedDepreciation = row.OpeningAccumulatedDepreciation ?? 0m,
                 DepreciatedThroughDate = row.DepreciatedThroughDate!.Value,
                 AnnualRatePercent = asset.AnnualRatePercent,

@@ -150,6 +150,7 @@ public class FixedAssetTests(HostFixture host)
             [kind, code, "Asset " + code, "Vehicles WB", cost, "0", acquired, 12m, opening, through, funding, bankCode, "", "", "", "", branch];
         object[] purchase = Row("New Purchase", "WB-1", 600m, "2025-01-15", "", "", "CashBank", "BANK-WB", LocalUserBranch);
         object[] takeOn = Row("TakeOn", "WB-2", 1200m, "2024-01-15", 500m, "2024-05", "", "", "");
+        takeOn[13] = "Declining balance";
         object[] unknownBranch = Row("New Purchase", "WB-3", 600m, "2025-01-15", "", "", "CashBank", "BANK-WB", Guid.NewGuid().ToString());
 
         var report = await UploadAsync("validate", PayableTests.Workbook("Assets", headers, purchase, takeOn, unknownBranch));
@@ -162,7 +163,7 @@ public class FixedAssetTests(HostFixture host)
         var list = await host.SendAsync(HttpMethod.Get, "/api/app/fixed-asset?SearchTerm=WB-");
         var assets = list["value"]!["items"]!.AsArray().ToDictionary(a => a!["code"]!.GetValue<string>());
         Assert.Equal(Guid.Parse(LocalUserBranch), assets["WB-1"]!["branchId"]!.GetValue<Guid>());
-        Assert.Equal((true, 700m), (assets["WB-2"]!["isTakeOn"]!.GetValue<bool>(), assets["WB-2"]!["netBookValue"]!.GetValue<decimal>()));
+        Assert.Equal((true, 700m, 2), (assets["WB-2"]!["isTakeOn"]!.GetValue<bool>(), assets["WB-2"]!["netBookValue"]!.GetValue<decimal>(), assets["WB-2"]!["depreciationMethod"]!.GetValue<int>()));
 
         var export = (await DownloadAsync("download-export")).GetSheet("Register");
         Assert.Contains(Enumerable.Range(1, export.LastRowNum).Select(r => export.GetRow(r)), r => r.GetCell(0).StringCellValue == "WB-2" && r.GetCell(11).StringCellValue == "TakeOn");
