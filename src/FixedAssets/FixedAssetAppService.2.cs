@@ -304,8 +304,8 @@ public class FixedAssetAppService(
 
         // Proceeds are rounded to 5 decimals before use, matching the rounding of the plug amount,
         // so the legs sum consistently. Zero or negative proceeds skip the cash/bank lookup and
-        // the proceeds leg.
-        var proceeds = decimal.Round(input.ProceedsAmount, 5);
+        // the proceeds leg, and count as zero in the plug.
+        var proceeds = decimal.Round(Math.Max(input.ProceedsAmount, decimal.Zero), 5);
         Guid? proceedsAccountId = null;
         if (proceeds > decimal.Zero)
         {
