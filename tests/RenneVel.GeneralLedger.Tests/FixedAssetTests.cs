@@ -1,4 +1,7 @@
+using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using NPOI.XSSF.UserModel;
 
 namespace RenneVel.GeneralLedger.Tests;
@@ -90,6 +93,15 @@ public class FixedAssetTests(HostFixture host)
         var one = await AssetAsync(category, bank, "FA-D1", "2024-01-10");
         var other = await AssetAsync(category, bank, "FA-D2", "2024-01-20");
 
+        // A user who may not edit fixed assets runs no depreciation.
+        using (var refused = host.Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+            c.AddInMemoryCollection(new Dictionary<string, string?> { ["LocalUser:RefusedPermissions:0"] = "GeneralLedger.FixedAssets.Edit" }))))
+        {
+            var client = refused.CreateClient();
+            foreach (var run in new[] { $"run-due-for-asset/{one}", "run-due-depreciation" })
+                Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync($"/api/app/fixed-asset-depreciation/{run}?asOf=2024-04-05", null)).StatusCode);
+        }
+
         var single = await host.SendAsync(HttpMethod.Post, $"/api/app/fixed-asset-depreciation/run-due-for-asset/{one}?asOf=2024-04-05");
         Assert.True(single["isSuccess"]!.GetValue<bool>(), single.ToJsonString());
         var otherList = await host.SendAsync(HttpMethod.Get, $"/api/app/fixed-asset-depreciation?FixedAssetId={other}");
@@ -138,6 +150,7 @@ public class FixedAssetTests(HostFixture host)
             [kind, code, "Asset " + code, "Vehicles WB", cost, "0", acquired, 12m, opening, through, funding, bankCode, "", "", "", "", branch];
         object[] purchase = Row("New Purchase", "WB-1", 600m, "2025-01-15", "", "", "CashBank", "BANK-WB", LocalUserBranch);
         object[] takeOn = Row("TakeOn", "WB-2", 1200m, "2024-01-15", 500m, "2024-05", "", "", "");
+        takeOn[13] = "Declining balance";
         object[] unknownBranch = Row("New Purchase", "WB-3", 600m, "2025-01-15", "", "", "CashBank", "BANK-WB", Guid.NewGuid().ToString());
 
         var report = await UploadAsync("validate", PayableTests.Workbook("Assets", headers, purchase, takeOn, unknownBranch));
@@ -150,7 +163,7 @@ public class FixedAssetTests(HostFixture host)
         var list = await host.SendAsync(HttpMethod.Get, "/api/app/fixed-asset?SearchTerm=WB-");
         var assets = list["value"]!["items"]!.AsArray().ToDictionary(a => a!["code"]!.GetValue<string>());
         Assert.Equal(Guid.Parse(LocalUserBranch), assets["WB-1"]!["branchId"]!.GetValue<Guid>());
-        Assert.Equal((true, 700m), (assets["WB-2"]!["isTakeOn"]!.GetValue<bool>(), assets["WB-2"]!["netBookValue"]!.GetValue<decimal>()));
+        Assert.Equal((true, 700m, 2), (assets["WB-2"]!["isTakeOn"]!.GetValue<bool>(), assets["WB-2"]!["netBookValue"]!.GetValue<decimal>(), assets["WB-2"]!["depreciationMethod"]!.GetValue<int>()));
 
         var export = (await DownloadAsync("download-export")).GetSheet("Register");
         Assert.Contains(Enumerable.Range(1, export.LastRowNum).Select(r => export.GetRow(r)), r => r.GetCell(0).StringCellValue == "WB-2" && r.GetCell(11).StringCellValue == "TakeOn");
