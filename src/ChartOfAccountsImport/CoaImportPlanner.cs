@@ -194,12 +194,12 @@ public static class CoaImportPlanner
 
         // A role stays with the account that holds it: a row may not claim a role held by an account under
         // another code unless that account is the one being relocated.
-        var identified = existing.ById.Values
+        var roleHolders = existing.ById.Values
             .Where(a => AccountRoleCatalog.Find(a.Identifier) != null)
             .GroupBy(a => a.Identifier, StringComparer.Ordinal)
             .Select(g => g.OrderBy(a => a.Code.Length).First())
             .ToDictionary(a => a.Identifier, a => a, StringComparer.Ordinal);
-        // identified maps each catalog-known role to one stored holder, choosing the shortest code
+        // roleHolders maps each catalog-known role to one stored holder, choosing the shortest code
         // when several hold it (1101 over 110101). matchedExistingIds lists the accounts being
         // moved, which may carry their role to a new code.
         var matchedExistingIds = new HashSet<Guid>(relocations.Values.Select(r => r.Current.Id));
@@ -207,13 +207,13 @@ public static class CoaImportPlanner
         foreach (var row in byCode.Values)
         {
             // Refused rows and rows naming no role are skipped. A role the catalog does not know
-            // has no holder in identified and passes at the next check.
+            // has no holder in roleHolders and passes at the next check.
             if (rejected.Contains(row.Code) || string.IsNullOrWhiteSpace(row.Identifier))
             {
                 continue;
             }
 
-            if (!identified.TryGetValue(row.Identifier.Trim(), out var holder))
+            if (!roleHolders.TryGetValue(row.Identifier.Trim(), out var holder))
             {
                 continue;
             }
@@ -269,7 +269,7 @@ public static class CoaImportPlanner
                 // The prefix parent is computed here only to compare with the stored parent. For
                 // example, a stored 110101 under 1101, while the file also brings 11010, resolves
                 // to 11010 and draws ParentKept.
-                var resolved = rootMappings.ContainsKey(row.Code) ? null : FindPrefixParent(row.Code, wantedCodes, rootMappings);
+                var resolved = rootMappings.ContainsKey(row.Code) ? null : FindPrefixParent(row.Code, wantedCodes);
                 if (!string.Equals(resolved, current.ParentCode, StringComparison.OrdinalIgnoreCase)
                     && (resolved != null || rootMappings.ContainsKey(row.Code)))
                 {
@@ -288,7 +288,7 @@ public static class CoaImportPlanner
 
             // A root-mapped code is a root even when a shorter wanted code prefixes it. Otherwise,
             // for example, 110101 with 1 and 1101 wanted hangs under 1101.
-            parentOf[row.Code] = rootMappings.ContainsKey(row.Code) ? null : FindPrefixParent(row.Code, wantedCodes, rootMappings);
+            parentOf[row.Code] = rootMappings.ContainsKey(row.Code) ? null : FindPrefixParent(row.Code, wantedCodes);
             // The code is neither mapped as a root nor prefixed by any wanted code, so there is
             // nowhere to place it.
             if (parentOf[row.Code] == null && !rootMappings.ContainsKey(row.Code))
@@ -322,9 +322,9 @@ public static class CoaImportPlanner
 
             // PlanRelocation returns null when it refuses the row, and it records the refusal
             // itself.
-            if (relocations.TryGetValue(row.Code, out var rel))
+            if (relocations.TryGetValue(row.Code, out var relocation))
             {
-                var planned = PlanRelocation(row, rel.Current, rel.OldCode, ParentCodeOf, rootMappings, existing, plannedByCode, newChildParents, plan, rejected);
+                var planned = PlanRelocation(row, relocation.Current, relocation.OldCode, ParentCodeOf, rootMappings, existing, plannedByCode, newChildParents, plan, rejected);
                 if (planned != null)
                 {
                     plan.Accounts.Add(planned);
@@ -850,7 +850,7 @@ public static class CoaImportPlanner
     /// <summary>
     /// The longest wanted code that is a proper prefix of <paramref name="code"/>.
     /// </summary>
-    private static string FindPrefixParent(string code, IEnumerable<string> codes, Dictionary<string, CoaRootMappingInput> roots)
+    private static string FindPrefixParent(string code, IEnumerable<string> codes)
     {
         var set = new HashSet<string>(codes, StringComparer.OrdinalIgnoreCase);
         // Tries prefixes from length minus one down to 1. For 110101 with wanted codes {1, 11,
@@ -919,8 +919,8 @@ public static class CoaImportPlanner
         // Assets and Expenses default to debit, and every other section defaults to credit.
         var stock = section.Type switch
         {
-            AccountTypeEnum.Assets => AccountDefaultTypeEnum.Debit,
-            AccountTypeEnum.Expenses => AccountDefaultTypeEnum.Debit,
+            AccountTypeEnum.Asset => AccountDefaultTypeEnum.Debit,
+            AccountTypeEnum.Expense => AccountDefaultTypeEnum.Debit,
             _ => AccountDefaultTypeEnum.Credit,
         };
 
