@@ -63,6 +63,9 @@ public class ChartOfAccountsImportAppService(
     private static readonly JsonSerializerOptions InputJsonOptions =
         new() { PropertyNameCaseInsensitive = true };
 
+    /// <summary>The most levels the chart may have.</summary>
+    private const int MaxLevels = 5;
+
     /// <summary>The canonical hierarchy the import builds.</summary>
     public Task<ResultDto<CoaImportInput>> GetTemplateSetupAsync() =>
         Task.FromResult(Result.Ok(new CoaImportInput
@@ -106,7 +109,7 @@ public class ChartOfAccountsImportAppService(
     /// </summary>
     private void WriteTemplateSheet(XSSFWorkbook workbook)
     {
-        var sheet = workbook.CreateSheet("Chart of Accounts");
+        var sheet = workbook.CreateSheet(CoaWorkbookParser.SheetName);
 
         var headerFont = workbook.CreateFont();
         headerFont.IsBold = true;
@@ -217,7 +220,7 @@ public class ChartOfAccountsImportAppService(
         using (var stream = new FileStream(tempFilePath, FileMode.Create))
         using (var workbook = new XSSFWorkbook())
         {
-            var sheet = workbook.CreateSheet("Chart of Accounts");
+            var sheet = workbook.CreateSheet(CoaWorkbookParser.SheetName);
 
             var headerFont = workbook.CreateFont();
             headerFont.IsBold = true;
@@ -1105,7 +1108,6 @@ public class ChartOfAccountsImportAppService(
         CoaExistingChart existing,
         CoaImportInput input)
     {
-        const int maxLevels = 5;
         // Depth is zero-based, so the number of levels is the maximum depth plus one. A deepest
         // depth of 4 needs 5 levels and passes; a depth of 5 needs 6 and blocks.
         var levelsRequired = plan.Accounts.Count == 0
@@ -1133,7 +1135,7 @@ public class ChartOfAccountsImportAppService(
             RowsRejected = plan.RowsRejected,
             RootCount = plan.Accounts.Count(a => a.ParentCode is null),
             LevelsRequired = levelsRequired,
-            LevelsAllowed = maxLevels,
+            LevelsAllowed = MaxLevels,
             WillCreate = plan.Accounts.Count(a => a.Existing is null),
             WillUpdate = plan.Accounts.Count(a => a.Existing is not null && a.Changed),
             WillKeep = plan.Accounts.Count(a => a.Existing is not null && !a.Changed),
@@ -1142,7 +1144,7 @@ public class ChartOfAccountsImportAppService(
             Issues = [.. plan.Issues]
         };
 
-        if (levelsRequired > maxLevels)
+        if (levelsRequired > MaxLevels)
         {
             report.Issues.Add(new CoaImportIssueDto
             {
@@ -1243,7 +1245,7 @@ public class ChartOfAccountsImportAppService(
 
         // An account another module still refers to must not be left out of
         // the file.
-        await AddReferencedAccountIssuesAsync(plan, existing, report);
+        AddReferencedAccountIssues(plan, existing, report);
 
         // An account another module refers to by its code cannot be moved to
         // a different code.
@@ -1266,7 +1268,7 @@ public class ChartOfAccountsImportAppService(
     /// no relocated ancestor carries along. All references to one account become one issue listing
     /// its distinct non-blank reference keys; keys "A", "A" and a blank one give just "A".
     /// </summary>
-    private async Task AddReferencedAccountIssuesAsync(
+    private void AddReferencedAccountIssues(
         CoaImportPlan plan,
         CoaExistingChart existing,
         CoaImportReportDto report)
@@ -1301,8 +1303,6 @@ public class ChartOfAccountsImportAppService(
                 Message = Localizer["CoaIssue:ReferencedAccount", references].Value
             });
         }
-
-        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -1412,7 +1412,7 @@ public class ChartOfAccountsImportAppService(
             // A park root sits at level 1 and the parked account at level 2, so its subtree
             // reaches level 2 plus its Height. Height 3 reaches level 5 and passes; Height 4
             // reaches level 6 and blocks, against the same limit of 5 that DescribeAsync uses.
-            if (2 + account.Height > 5)
+            if (2 + account.Height > MaxLevels)
             {
                 report.Issues.Add(new CoaImportIssueDto
                 {
