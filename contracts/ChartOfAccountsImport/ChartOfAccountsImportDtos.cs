@@ -103,7 +103,7 @@ public class CoaImportReportDto
 public class CoaReferencedAccount
 {
     public Guid AccountId { get; set; }
-    public string? ReferenceKey { get; set; }
+    public string? Reason { get; set; }
     public bool ByCode { get; set; }
 }
 

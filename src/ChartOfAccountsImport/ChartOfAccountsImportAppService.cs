@@ -1266,7 +1266,7 @@ public class ChartOfAccountsImportAppService(
     /// <summary>
     /// Blocks the import for each referenced account the plan neither keeps nor relocates and that
     /// no relocated ancestor carries along. All references to one account become one issue listing
-    /// its distinct non-blank reference keys; keys "A", "A" and a blank one give just "A".
+    /// its distinct non-blank reasons; reasons "A", "A" and a blank one give just "A".
     /// </summary>
     private void AddReferencedAccountIssues(
         CoaImportPlan plan,
@@ -1292,7 +1292,7 @@ public class ChartOfAccountsImportAppService(
             if (IsUnderRelocated(account, existing, relocatedIds)) continue;
 
             var references = string.Join(", ", group
-                .Select(r => r.ReferenceKey)
+                .Select(r => r.Reason)
                 .Where(k => !string.IsNullOrWhiteSpace(k))
                 .Distinct());
             report.Issues.Add(new CoaImportIssueDto
@@ -1326,7 +1326,7 @@ public class ChartOfAccountsImportAppService(
                           && !string.Equals(a.Code, a.Existing.Code, StringComparison.OrdinalIgnoreCase)))
         {
             var references = string.Join(", ",
-                byCode[planned.Existing!.Id].Select(r => r.ReferenceKey).Distinct());
+                byCode[planned.Existing!.Id].Select(r => r.Reason).Distinct());
             report.Issues.Add(new CoaImportIssueDto
             {
                 RowNumber = planned.RowNumber,

@@ -86,7 +86,7 @@ public class CoaReferencedAccountsContributor : ICoaReferencedAccountsContributo
         {
             if (accountId.HasValue)
             {
-                result.Add(new CoaReferencedAccount { AccountId = accountId.Value, ReferenceKey = Localizer[key].Value });
+                result.Add(new CoaReferencedAccount { AccountId = accountId.Value, Reason = Localizer[key].Value });
             }
         }
 
@@ -154,7 +154,7 @@ public class CoaReferencedAccountsContributor : ICoaReferencedAccountsContributo
                 result.Add(new CoaReferencedAccount
                 {
                     AccountId = labRevenue.Id,
-                    ReferenceKey = Localizer["CoaReference:LabRevenue"].Value,
+                    Reason = Localizer["CoaReference:LabRevenue"].Value,
                     ByCode = true,
                 });
             }
