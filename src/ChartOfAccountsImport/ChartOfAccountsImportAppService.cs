@@ -770,8 +770,8 @@ public class ChartOfAccountsImportAppService(
     {
         // The snapshot is loaded without tracking. ImportAsync therefore loads tracked entities
         // again through GetAsync before it changes anything.
-        var loaded = await AccountRepository.GetQueryableAsync();
-        var all = await loaded.AsNoTracking().ToListAsync();
+        var accountQueryable = await AccountRepository.GetQueryableAsync();
+        var all = await accountQueryable.AsNoTracking().ToListAsync();
         var byId = all.ToDictionary(a => a.Id);
         // childrenOf maps each parent id to its child ids. It is built once and shared by the
         // subtree walks and by Height.

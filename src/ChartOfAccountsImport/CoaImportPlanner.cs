@@ -200,9 +200,9 @@ public static class CoaImportPlanner
             .Select(g => g.OrderBy(a => a.Code.Length).First())
             .ToDictionary(a => a.Identifier, a => a, StringComparer.Ordinal);
         // roleHolders maps each catalog-known role to one stored holder, choosing the shortest code
-        // when several hold it (1101 over 110101). matchedExistingIds lists the accounts being
+        // when several hold it (1101 over 110101). relocatedIds lists the accounts being
         // moved, which may carry their role to a new code.
-        var matchedExistingIds = new HashSet<Guid>(relocations.Values.Select(r => r.Current.Id));
+        var relocatedIds = new HashSet<Guid>(relocations.Values.Select(r => r.Current.Id));
 
         foreach (var row in byCode.Values)
         {
@@ -220,7 +220,7 @@ public static class CoaImportPlanner
 
             // Allowed when the row is the holder's own code, or when the holder is being moved by
             // a relocation.
-            if (string.Equals(holder.Code, row.Code, StringComparison.OrdinalIgnoreCase) || matchedExistingIds.Contains(holder.Id))
+            if (string.Equals(holder.Code, row.Code, StringComparison.OrdinalIgnoreCase) || relocatedIds.Contains(holder.Id))
             {
                 continue;
             }
@@ -460,7 +460,7 @@ public static class CoaImportPlanner
         }
 
         // A role account the file never mentions is reported.
-        matchedExistingIds = new HashSet<Guid>(plan.Accounts.Where(a => a.Existing != null).Select(a => a.Existing!.Id));
+        var matchedExistingIds = new HashSet<Guid>(plan.Accounts.Where(a => a.Existing != null).Select(a => a.Existing!.Id));
         foreach (var account in existing.ById.Values.Where(a => AccountRoleCatalog.Find(a.Identifier) != null && !matchedExistingIds.Contains(a.Id)))
         {
             plan.Issues.Add(new CoaImportIssueDto

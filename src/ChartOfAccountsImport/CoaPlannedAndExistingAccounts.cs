@@ -91,8 +91,7 @@ public sealed class CoaExistingChart
     public HashSet<string> MachineCodes { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public HashSet<Guid> MachineAccountIds { get; set; } = new();
 
-    /// <summary>Codes that match a row root in the existing chart but live under a non-importing
-    /// branch.</summary>
+    /// <summary>Codes of the park roots in the chart.</summary>
     public HashSet<string> ParkRootCodes { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public HashSet<Guid> ParkedAccountIds { get; set; } = new();
 
