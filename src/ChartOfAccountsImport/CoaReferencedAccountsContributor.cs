@@ -32,14 +32,14 @@ public class CoaReferencedAccountsContributor : ICoaReferencedAccountsContributo
     /// <summary>
     /// Each repository is only read, once per call, with GetListAsync; nothing here writes to them.
     /// </summary>
-    private readonly IRepository<RevenueAccountMapEntity, System.Guid> RevenueMaps;
-    private readonly IRepository<PaymentInstrumentEntity, System.Guid> PaymentInstruments;
-    private readonly IRepository<ReceiptAccountEntity, System.Guid> ReceiptAccounts;
-    private readonly IRepository<ExpenseEntity, System.Guid> Expenses;
-    private readonly IRepository<ExpenseCategoryEntity, System.Guid> ExpenseCategories;
-    private readonly IRepository<FixedAssetCategoryEntity, System.Guid> FixedAssetCategories;
-    private readonly IRepository<ChartOfAccountEntity, System.Guid> ChartGroups;
-    private readonly IRepository<AccountEntity, System.Guid> Accounts;
+    private readonly IRepository<RevenueAccountMapEntity, Guid> RevenueMaps;
+    private readonly IRepository<PaymentInstrumentEntity, Guid> PaymentInstruments;
+    private readonly IRepository<ReceiptAccountEntity, Guid> ReceiptAccounts;
+    private readonly IRepository<ExpenseEntity, Guid> Expenses;
+    private readonly IRepository<ExpenseCategoryEntity, Guid> ExpenseCategories;
+    private readonly IRepository<FixedAssetCategoryEntity, Guid> FixedAssetCategories;
+    private readonly IRepository<ChartOfAccountEntity, Guid> ChartGroups;
+    private readonly IRepository<AccountEntity, Guid> Accounts;
     /// <summary>
     /// Supplies the lab revenue account code, which is compared against Accounts by exact Code.
     /// </summary>
@@ -47,14 +47,14 @@ public class CoaReferencedAccountsContributor : ICoaReferencedAccountsContributo
     private readonly IStringLocalizer<GeneralLedgerResource> Localizer;
 
     public CoaReferencedAccountsContributor(
-        IRepository<RevenueAccountMapEntity, System.Guid> revenueMaps,
-        IRepository<PaymentInstrumentEntity, System.Guid> paymentInstruments,
-        IRepository<ReceiptAccountEntity, System.Guid> receiptAccounts,
-        IRepository<ExpenseEntity, System.Guid> expenses,
-        IRepository<ExpenseCategoryEntity, System.Guid> expenseCategories,
-        IRepository<FixedAssetCategoryEntity, System.Guid> fixedAssetCategories,
-        IRepository<ChartOfAccountEntity, System.Guid> chartGroups,
-        IRepository<AccountEntity, System.Guid> accounts,
+        IRepository<RevenueAccountMapEntity, Guid> revenueMaps,
+        IRepository<PaymentInstrumentEntity, Guid> paymentInstruments,
+        IRepository<ReceiptAccountEntity, Guid> receiptAccounts,
+        IRepository<ExpenseEntity, Guid> expenses,
+        IRepository<ExpenseCategoryEntity, Guid> expenseCategories,
+        IRepository<FixedAssetCategoryEntity, Guid> fixedAssetCategories,
+        IRepository<ChartOfAccountEntity, Guid> chartGroups,
+        IRepository<AccountEntity, Guid> accounts,
         ISettingProvider settingProvider,
         IStringLocalizer<GeneralLedgerResource> localizer)
     {
@@ -82,7 +82,7 @@ public class CoaReferencedAccountsContributor : ICoaReferencedAccountsContributo
         // Closes over result and skips null ids, so an unset optional link adds nothing. The
         // reason text is resolved for every entry; a key missing from the resource yields the key
         // name itself, as IStringLocalizer does.
-        void Add(System.Guid? accountId, string key)
+        void Add(Guid? accountId, string key)
         {
             if (accountId.HasValue)
             {
