@@ -43,7 +43,7 @@ public static class CutoverLedgerQueries
 
     /// <summary>
     /// Accounts in the subtree of the given parents: ids in the set, or direct
-    /// children of a member (matches the recursive-CTE expansion in TB2901-F3).
+    /// children of a member (matches the recursive-CTE expansion).
     /// </summary>
     public static IQueryable<AccountEntity> InSubtree(IQueryable<AccountEntity> accounts, List<Guid> parentIds)
     {
@@ -160,7 +160,7 @@ public static class CutoverLedgerQueries
     }
 
     /// <summary>
-    /// Well-known patient role identifiers (TB2901-F1); the subtree of these roots
+    /// Well-known patient role identifiers; the subtree of these roots
     /// is the patient-account optional scope. Never matches a configured ancestor.
     /// </summary>
     public static readonly string[] PatientRoleIdentifiers =
@@ -170,7 +170,7 @@ public static class CutoverLedgerQueries
         "PatientAdvances"
     };
 
-    /// <summary>Containment graph → transitive closure from the patient roots (TB2901-F3 B), as CTE mining.</summary>
+    /// <summary>Containment graph → transitive closure from the patient roots, as a recursive CTE would mine it.</summary>
     public static async Task<List<Guid>> GetPatientSubtreeParentIdsAsync(IQueryable<AccountEntity> accounts, IAsyncQueryableExecuter executer)
     {
         // Roots are kept even when they have no children, so InSubtree still matches the root
