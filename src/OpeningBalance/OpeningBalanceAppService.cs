@@ -173,20 +173,20 @@ public class OpeningBalanceAppService : GeneralLedgerAppService, IOpeningBalance
 
         // Step 2 — split-aware OBE plug -> Capital + Retained. Capital first, then Retained.
         // OBE is debited by the split itself, so this document balances too.
-        var capitalDoc = new List<CreateJournalDto>
+        var splitDoc = new List<CreateJournalDto>
         {
             NewLeg(obeRoot.Value.Id, debit: input.CapitalAmount + input.RetainedEarningsAmount, credit: null, requestDate, notes, referenceId)
         };
         // Zero parts are left out; because the split must match a positive plug, at least one
         // credit leg is always added.
         if (input.CapitalAmount > 0)
-            capitalDoc.Add(NewLeg(capitalRoot.Value.Id, debit: null, credit: input.CapitalAmount, requestDate, notes, referenceId));
+            splitDoc.Add(NewLeg(capitalRoot.Value.Id, debit: null, credit: input.CapitalAmount, requestDate, notes, referenceId));
         if (input.RetainedEarningsAmount > 0)
-            capitalDoc.Add(NewLeg(retainedRoot.Value.Id, debit: null, credit: input.RetainedEarningsAmount, requestDate, notes, referenceId));
+            splitDoc.Add(NewLeg(retainedRoot.Value.Id, debit: null, credit: input.RetainedEarningsAmount, requestDate, notes, referenceId));
 
-        var capitalResult = await journalAppService.CreateAsync(capitalDoc);
-        if (capitalResult.IsFailed)
-            return Fail(capitalResult.Errors);
+        var splitResult = await journalAppService.CreateAsync(splitDoc);
+        if (splitResult.IsFailed)
+            return Fail(splitResult.Errors);
 
         return Result.Ok(new OpeningBalancePostedDto
         {

@@ -378,7 +378,7 @@ public partial class OpeningBalanceBatchAppService
         // Recomputes the groups exactly as CreateCutoverZeroAsync does: rounded, zero nets
         // dropped, the same sign mapping.
         var current = (await ZeroingGroupsAsync(batch.AsOfDate, clearingAccountId))
-            .Select(g => (AccountId: g.AccountId, BranchId: g.BranchId, PartyType: g.PartyType, PartyId: g.PartyId, Net: Piastre(g.Net)))
+            .Select(g => (g.AccountId, g.BranchId, g.PartyType, g.PartyId, Net: Piastre(g.Net)))
             .Where(x => x.Net != 0m)
             .Select(x => (x.AccountId, x.BranchId, x.PartyType, x.PartyId, Debit: x.Net < 0m ? -x.Net : 0m, Credit: x.Net > 0m ? x.Net : 0m))
             .OrderBy(x => x.AccountId).ThenBy(x => x.BranchId).ThenBy(x => x.PartyType).ThenBy(x => x.PartyId)
@@ -386,7 +386,7 @@ public partial class OpeningBalanceBatchAppService
 
         // A stored line without an account compares as Guid.Empty.
         var stored = batch.Lines
-            .Select(x => (AccountId: x.AccountId ?? Guid.Empty, BranchId: x.BranchId, x.PartyType, x.PartyId, x.Debit, x.Credit))
+            .Select(x => (AccountId: x.AccountId ?? Guid.Empty, x.BranchId, x.PartyType, x.PartyId, x.Debit, x.Credit))
             .OrderBy(x => x.AccountId).ThenBy(x => x.BranchId).ThenBy(x => x.PartyType).ThenBy(x => x.PartyId)
             .ToList();
 

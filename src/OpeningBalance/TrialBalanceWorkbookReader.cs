@@ -299,8 +299,7 @@ public static class TrialBalanceWorkbookReader
 
         // For example, 12.345 rounds to 12.35, which differs, so it is tagged; 12.30 equals its
         // rounding and passes.
-        bool sub = Math.Round(value, 2) != value;
-        if (sub)
+        if (Math.Round(value, 2) != value)
         {
             issue ??= IssueInvalidAmount;
         }
