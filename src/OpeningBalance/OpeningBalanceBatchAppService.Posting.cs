@@ -440,7 +440,7 @@ public partial class OpeningBalanceBatchAppService
             await AccountRepository.GetQueryableAsync(), AsyncExecuter);
     }
 
-    private async Task<Account.AccountEntity> ClearingAccountAsync()
+    private async Task<AccountEntity> ClearingAccountAsync()
     {
         // An account mapped to CutoverClearing that is not postable counts as unmapped.
         var query = (await AccountRepository.GetQueryableAsync())
@@ -590,7 +590,7 @@ public partial class OpeningBalanceBatchAppService
     /// هوية الطرف من شجرة الحساب: طفل معرّفه مطابق لمعرّف الأب بالصورة المتوقعة
     /// (&lt;parent&gt;_&lt;id&gt;، أو &lt;id&gt; خام).
     /// </summary>
-    private static (JournalPartyType Type, Guid Id)? DeriveParty(Account.AccountEntity account, IReadOnlyDictionary<Guid, string> parentIdentifiers)
+    private static (JournalPartyType Type, Guid Id)? DeriveParty(AccountEntity account, IReadOnlyDictionary<Guid, string> parentIdentifiers)
     {
         // A party can only be derived when the account has a parent whose identifier is in the
         // supplied map.
@@ -674,7 +674,7 @@ public partial class OpeningBalanceBatchAppService
     /// <summary>
     /// Uses the English name unless it is blank, then the Arabic name, then an empty string.
     /// </summary>
-    private static string NameOf(Account.AccountEntity account)
+    private static string NameOf(AccountEntity account)
         => !string.IsNullOrWhiteSpace(account.EnglishName) ? account.EnglishName : account.ArabicName ?? string.Empty;
 
     /// <summary>

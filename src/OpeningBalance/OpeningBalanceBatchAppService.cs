@@ -16,6 +16,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using RenneVel.GeneralLedger.Account;
+using RenneVel.GeneralLedger.Journal;
 using RenneVel.GeneralLedger.Localization;
 using RenneVel.GeneralLedger.Posting;
 using FluentResults;
@@ -61,9 +62,9 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
     /// JournalRepository supplies the balances and the journal rows used to match a record.
     /// </summary>
     private readonly IRepository<OpeningBalanceBatchEntity, Guid> BatchRepository;
-    private readonly IRepository<Account.AccountEntity, Guid> AccountRepository;
-    private readonly IRepository<Journal.JournalEntity, Guid> JournalRepository;
-    private readonly IRepository<Posting.PostingRecordEntity, Guid> PostingRecordRepository;
+    private readonly IRepository<AccountEntity, Guid> AccountRepository;
+    private readonly IRepository<JournalEntity, Guid> JournalRepository;
+    private readonly IRepository<PostingRecordEntity, Guid> PostingRecordRepository;
     private readonly IPostingService PostingService;
     /// <summary>
     /// Serializes post, reverse and discard per tenant and batch kind through the key built by
@@ -74,9 +75,9 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
 
     public OpeningBalanceBatchAppService(
         IRepository<OpeningBalanceBatchEntity, Guid> batchRepository,
-        IRepository<Account.AccountEntity, Guid> accountRepository,
-        IRepository<Journal.JournalEntity, Guid> journalRepository,
-        IRepository<Posting.PostingRecordEntity, Guid> postingRecordRepository,
+        IRepository<AccountEntity, Guid> accountRepository,
+        IRepository<JournalEntity, Guid> journalRepository,
+        IRepository<PostingRecordEntity, Guid> postingRecordRepository,
         IPostingService postingService,
         IAccountPostingLock postingLock,
         IStringLocalizer<GeneralLedgerResource> localizer)
@@ -342,7 +343,7 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
         }
 
         // The rounding role is optional: without it a rounding line has no account and blocks posting.
-        Account.AccountEntity rounding = null;
+        AccountEntity rounding = null;
         var role = input.RoundingRoleIdentifier?.Trim();
         if (!string.IsNullOrEmpty(role))
         {
@@ -404,7 +405,7 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
         var patientParents = await PatientParentsAsync();
 
         var excludedPatientNet = 0m;
-        var loaded = new List<(TrialBalanceRow Row, Account.AccountEntity Account, int Matches)>();
+        var loaded = new List<(TrialBalanceRow Row, AccountEntity Account, int Matches)>();
         foreach (var row in rows)
         {
             var matches = byCode[row.Code].ToList();
@@ -422,7 +423,7 @@ public partial class OpeningBalanceBatchAppService : GeneralLedgerAppService, IO
             GuidGenerator.Create(), CurrentTenant.Id, input.CutoffDate, input.PostingDate,
             Clip(input.Description, 512), Clip(file.FileName, 256), rounding?.Id, excludedPatientNet, CurrentUser.Id);
 
-        var seen = new HashSet<(string, Guid?, Journal.JournalPartyType?, Guid?)>();
+        var seen = new HashSet<(string, Guid?, JournalPartyType?, Guid?)>();
         var number = 0;
         foreach (var (row, account, matches) in loaded)
         {
