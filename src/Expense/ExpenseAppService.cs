@@ -86,7 +86,7 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// T8 — Read a single Expense with its linked journal status (so the UI
+        /// Read a single Expense with its linked journal status (so the UI
         /// can disable Edit/Delete on already-settled or already-voided expenses).
         /// </summary>
         [Authorize("GeneralLedger.Expenses")]
@@ -239,14 +239,14 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// T8 — Edit an existing expense.
+        /// Edit an existing expense.
         /// <para>
         /// <b>Constraint:</b> editing is only allowed while the linked journal is neither reversed
         /// nor voided AND, if a payable is attached, the payable has zero <c>AmountSettled</c>.
         /// The original journal pair is reversed here and a replacement pair is inserted.
         /// </para>
         /// <para>
-        /// <b>Items 5 / 6:</b> any previous payable row is removed (no orphan vendor liability).
+        /// Any previous payable row is removed (no orphan vendor liability).
         /// If the new expense is on credit, a fresh payable is opened with origin
         /// <see cref="PayableOriginEnum.Expense"/>.
         /// </para>
@@ -270,11 +270,11 @@ namespace RenneVel.GeneralLedger.Expense
             if (entity is null)
                 return Result.Fail<ExpenseDto>(Localizer["ExpenseNotFound"]).ToResultDto();
 
-            // Item 2 — Drawer-origin expenses are read-only; only the cash receipt may be corrected.
+            // Drawer-origin expenses are read-only; only the cash receipt may be corrected.
             if (entity.SettlementType == ExpenseSettlementTypeEnum.FromDrawer)
                 return Result.Fail<ExpenseDto>(Localizer["ExpenseFromDrawerReadOnly"]).ToResultDto();
 
-            // Item 4 — Validate cheque fields when the new settlement type is Cheque.
+            // Validate cheque fields when the new settlement type is Cheque.
             var chequeGuard = ValidateChequeFields(input.SettlementType, input.ChequeNumber, input.ChequeDate);
             if (chequeGuard.IsFailed)
                 return Result.Fail<ExpenseDto>(chequeGuard.Errors).ToResultDto();
@@ -309,7 +309,7 @@ namespace RenneVel.GeneralLedger.Expense
                 return Result.Fail<ExpenseDto>(expenseAccountResult.Errors).ToResultDto();
             var newExpenseAccountId = expenseAccountResult.Value;
 
-            // Item 2 — Resolve the new credit leg from settlement type: Cash/Bank posts to the chosen leaf account;
+            // Resolve the new credit leg from settlement type: Cash/Bank posts to the chosen leaf account;
             // Payable posts to TradePayables (EntryType.Payable).
             var creditLegResult = await ResolveCreditLegAsync(input.SettlementType, input.CashBankAccountId);
             if (creditLegResult.IsFailed)
@@ -393,7 +393,7 @@ namespace RenneVel.GeneralLedger.Expense
             if (journalResult.IsFailed)
                 return Result.Fail<ExpenseDto>(journalResult.Errors).ToResultDto();
 
-            // Item 1 — Reversal legs also live in this group, so the debit-leg lookup is
+            // Reversal legs also live in this group, so the debit-leg lookup is
             // narrowed to the new reference id and the Normal transaction type.
             var newDebitJournalId = PickNewDebitJournalId(journalResult.Value, newExpenseAccountId, newReferenceId);
             // Guid.Empty here means neither the strict nor the looser filter matched a new debit
@@ -405,7 +405,7 @@ namespace RenneVel.GeneralLedger.Expense
             if (existingPayable is not null)
                 await PayableRepository.DeleteAsync(existingPayable, autoSave: true);
 
-            // Item 5 — Open a new payable only if the new settlement is on credit.
+            // Open a new payable only if the new settlement is on credit.
             Guid? newPayableId = null;
             // The new payable reuses the expense id as its origin and the new reference as its
             // incur reference.
@@ -442,13 +442,13 @@ namespace RenneVel.GeneralLedger.Expense
                 JournalId = newDebitJournalId
             });
 
-            // Items 4 + 6 — Apply or clear cheque metadata based on the new settlement type.
+            // Apply or clear cheque metadata based on the new settlement type.
             entity.SetCheque(
                 chequeNumber: input.SettlementType == ExpenseSettlementTypeEnum.Cheque ? input.ChequeNumber : null,
                 chequeDate: input.SettlementType == ExpenseSettlementTypeEnum.Cheque ? input.ChequeDate : null,
                 chequeBankName: input.SettlementType == ExpenseSettlementTypeEnum.Cheque ? input.ChequeBankName : null);
 
-            // Items 4 + 6 — A new voucher is issued when the new leg is Cheque and the prior expense had none.
+            // A new voucher is issued when the new leg is Cheque and the prior expense had none.
             if (input.SettlementType == ExpenseSettlementTypeEnum.Cheque && entity.VoucherNo == null)
             {
                 // This only runs when VoucherNo is null, so an expense that already had a voucher
@@ -594,7 +594,7 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// Item 2 — Resolves the credit-leg GL account + entry type.
+        /// Resolves the credit-leg GL account + entry type.
         /// <list type="bullet">
         /// <item>Payable → TradePayables GL root + <see cref="EntryTypeEnum.Payable"/> so the payables report voucher retains its current shape.</item>
         /// <item>Cash/Bank/Cheque → leaf account under CashBankAccount with <see cref="EntryTypeEnum.Normal"/>.</item>
@@ -649,7 +649,7 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// Item 4 — Cheque fields are validated only when the chosen leg is Cheque. Both
+        /// Cheque fields are validated only when the chosen leg is Cheque. Both
         /// number and date become required as a pair in that case.
         /// </summary>
         private Result ValidateChequeFields(
@@ -672,7 +672,7 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// Item 6 — Issues a Cheque voucher via the shared <see cref="ExpenseVoucherNumberIssuer"/>.
+        /// Issues a Cheque voucher via the shared <see cref="ExpenseVoucherNumberIssuer"/>.
         /// Resolves the current request's authority branch (if any) so the voucher is keyed per
         /// branch + series + fiscal year.
         /// </summary>
@@ -694,7 +694,7 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// Item 5 — Opens a fresh payable for an expense settled on the credit leg.
+        /// Opens a fresh payable for an expense settled on the credit leg.
         /// The origin metadata distinguishes expense-born open payables from PO/GRN-born
         /// settlement queue items.
         /// </summary>
@@ -749,7 +749,7 @@ namespace RenneVel.GeneralLedger.Expense
             Guid? branchId,
             Guid? supplierId)
         {
-            // Sub-item B — For the AP leg we annotate the journal with the supplier as the party
+            // For the AP leg we annotate the journal with the supplier as the party
             // so per-supplier balance / settlement queries can find this entry. Cash/Bank legs
             // carry no party.
             bool carryParty = entryType == EntryTypeEnum.Payable && supplierId.HasValue && supplierId.Value != Guid.Empty;
@@ -811,7 +811,7 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// Item 1 — Locates the brand-new debit-leg Journal id in the post-reversal batch.
+        /// Locates the brand-new debit-leg Journal id in the post-reversal batch.
         /// Filters on the new ReferenceId, Debit direction, Normal TransactionType, and the
         /// new expense account so the prior reversal leg cannot be misidentified.
         /// </summary>
@@ -872,7 +872,7 @@ namespace RenneVel.GeneralLedger.Expense
         private static string BuildReversalNotes(Guid expenseId) => $"Reversal of Expense {expenseId}";
 
         /// <summary>
-        /// §1.10 + T8 — Adds CategoryName / CashBankAccount* / JournalStatus to the given Expense DTOs.
+        /// Adds CategoryName / CashBankAccount* / JournalStatus to the given Expense DTOs.
         /// </summary>
         private async Task<List<ExpenseDto>> EnrichExpensesAsync(List<ExpenseEntity> entities)
         {
@@ -948,7 +948,7 @@ namespace RenneVel.GeneralLedger.Expense
         }
 
         /// <summary>
-        /// T8 — Loads the legs (Debit and Credit) of the original journal group that share
+        /// Loads the legs (Debit and Credit) of the original journal group that share
         /// the linked journal's reference id.
         /// </summary>
         private async Task<Result<List<JournalDto>>> LoadOriginalPostedPairAsync(JournalEntity originalDebitJournal)
