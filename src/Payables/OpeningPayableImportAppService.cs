@@ -679,13 +679,13 @@ public class OpeningPayableImportAppService : GeneralLedgerAppService, IOpeningP
         // Worked example: upload 1,000.00, prior imports 500.00 and ledger 1,500.00 give a
         // register of 1,500.00 and a difference of 0, which matches. A ledger of 1,500.02 gives a
         // difference of 0.02, which exceeds the one-cent tolerance and is a mismatch.
-        var priorOpenItems = Math.Round(registerTotal + priorImported, 2);
-        var difference = Math.Round(ledgerBalance - priorOpenItems, 2);
+        var registerWithPriorImports = Math.Round(registerTotal + priorImported, 2);
+        var difference = Math.Round(ledgerBalance - registerWithPriorImports, 2);
 
         return new OpeningPayableReconciliationDto
         {
             OpeningDate = openingDate,
-            RegisterTotal = priorOpenItems,
+            RegisterTotal = registerWithPriorImports,
             LedgerBalance = ledgerBalance,
             Difference = difference,
             Matches = Math.Abs(difference) <= ReconciliationTolerance,
