@@ -163,7 +163,7 @@ namespace RenneVel.GeneralLedger.Payables
             // reference.
             var referenceId = $"PAYABLE-SETTLE-{id:N}-{Guid.NewGuid():N}";
             var notes = string.IsNullOrWhiteSpace(input.Notes)
-                ? (string)Localizer["PayableSettlementNotes", payable.SupplierName ?? string.Empty]
+                ? Localizer["PayableSettlementNotes", payable.SupplierName ?? string.Empty]
                 : input.Notes;
 
             // Balanced pair: the trade payables root is debited and the cash or bank account is
