@@ -73,7 +73,7 @@ namespace RenneVel.GeneralLedger.Payables
                     DocumentNumber = Text(Cell(sheet, row, "Invoice No")),
                     InvoiceDate = Date(Cell(sheet, row, "Invoice Date", "Month"), nameof(OpeningPayableParsedRow.InvoiceDate), errors),
                     DueDate = Date(Cell(sheet, row, "Due Date"), nameof(OpeningPayableParsedRow.DueDate), errors),
-                    Amount = Money(Cell(sheet, row, "Amount"), nameof(OpeningPayableParsedRow.Amount), errors),
+                    Amount = Number(Cell(sheet, row, "Amount"), nameof(OpeningPayableParsedRow.Amount), errors),
                 };
                 parsed.Errors.AddRange(errors);
                 rows.Add(parsed);
@@ -107,7 +107,7 @@ namespace RenneVel.GeneralLedger.Payables
                     TaxId = Text(Cell(sheet, row, "Tax Id")),
                     VatRegistered = Text(Cell(sheet, row, "VAT registered")),
                     PaymentMethod = Text(Cell(sheet, row, "Payment Method")),
-                    WhtPercent = Money(Cell(sheet, row, "WHT %"), nameof(SupplierParsedRow.WhtPercent), errors),
+                    WhtPercent = Number(Cell(sheet, row, "WHT %"), nameof(SupplierParsedRow.WhtPercent), errors),
                 };
                 parsed.Errors.AddRange(errors);
                 rows.Add(parsed);
@@ -222,7 +222,7 @@ namespace RenneVel.GeneralLedger.Payables
         /// invariant rules, e.g. "1,234.567891" becomes 1234.567891 and is rounded to 1234.56789.
         /// Unparsable text adds InvalidNumber:&lt;field&gt;.
         /// </summary>
-        private static decimal? Money(ICell cell, string field, List<string> errors)
+        private static decimal? Number(ICell cell, string field, List<string> errors)
         {
             if (cell == null) return null;
             var type = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
