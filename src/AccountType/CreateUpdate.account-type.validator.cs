@@ -1,9 +1,8 @@
 using FluentValidation;
-using RenneVel.GeneralLedger.AccountType;
 using RenneVel.GeneralLedger.Localization;
 using Microsoft.Extensions.Localization;
 
-namespace gardenor.lims.adminpanel.Country;
+namespace RenneVel.GeneralLedger.AccountType;
 
 /// <summary>
 /// Validates the create/update input for an account type; only the name is checked.

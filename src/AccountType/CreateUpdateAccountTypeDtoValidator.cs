@@ -1,8 +1,7 @@
-using RenneVel.GeneralLedger.AccountType;
 using FluentValidation;
 using Microsoft.Extensions.Localization;
 
-namespace gardenor.lims.adminpanel.Country;
+namespace RenneVel.GeneralLedger.AccountType;
 
 public sealed class CreateUpdateAccountTypeDtoValidator : AbstractValidator<CreateUpdateAccountTypeDto>
 {
