@@ -73,12 +73,12 @@ public class AccountTypeAppService : ApplicationService, IAccountTypeAppService
 
         var nextId = lastId + 1;
         
-        var countryEntity = AccountTypeEnumEntity.Create(
+        var accountTypeEntity = AccountTypeEnumEntity.Create(
             id: nextId,
             name: input.Name
         );
 
-        var entity = await Manager.CreateAsync(countryEntity);
+        var entity = await Manager.CreateAsync(accountTypeEntity);
 
         // Manager failures are passed on as errors rather than thrown.
         if (entity.IsFailed)

@@ -55,8 +55,8 @@ namespace RenneVel.GeneralLedger.AccountType
 
             var nextId = lastId + 1;
 
-            var countryEntity = AccountTypeEnumEntity.Create(nextId, input.Name);
-            var entity = await Manager.CreateAsync(countryEntity);
+            var accountTypeEntity = AccountTypeEnumEntity.Create(nextId, input.Name);
+            var entity = await Manager.CreateAsync(accountTypeEntity);
             if (entity.IsFailed)
                 return Result.Fail<AccountTypeDto>(entity.Errors).ToResultDto();
 
