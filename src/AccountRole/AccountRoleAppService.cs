@@ -44,7 +44,7 @@ public class AccountRoleAppService : GeneralLedgerAppService, IAccountRoleAppSer
         var accounts = await (await AccountRepository.GetQueryableAsync())
             .Where(a => a.Identifier != null && identifiers.Contains(a.Identifier))
             .ToListAsync();
-        var journalCounts = await (await JournalRepository.GetQueryableAsync())
+        var accountIdsWithJournals = await (await JournalRepository.GetQueryableAsync())
             .Where(j => accounts.Select(a => a.Id).Contains(j.AccountId))
             .Select(j => j.AccountId)
             .Distinct()
@@ -63,7 +63,7 @@ public class AccountRoleAppService : GeneralLedgerAppService, IAccountRoleAppSer
                 AccountEnglishName = account?.EnglishName,
                 AccountArabicName = account?.ArabicName,
                 AccountType = account?.AccountType,
-                HasJournals = account != null && journalCounts.Contains(account.Id)
+                HasJournals = account != null && accountIdsWithJournals.Contains(account.Id)
             };
         }).ToList();
 
