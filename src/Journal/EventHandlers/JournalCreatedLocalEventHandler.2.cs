@@ -13,9 +13,9 @@ public class JournalCreatedLocalEventHandler : LocalEventHandlerBase<JournalCrea
 {
     private readonly AccountManager AccountManager;
 
-    public JournalCreatedLocalEventHandler(AccountManager accountManaget)
+    public JournalCreatedLocalEventHandler(AccountManager accountManager)
     {
-        AccountManager = accountManaget;
+        AccountManager = accountManager;
     }
 
     public override async Task ProcessEventAsync(JournalCreated eventData, string? tenantName)
