@@ -59,7 +59,7 @@ public class JournalAppService : ApplicationService, IJournalAppService
         await EnforcePeriodLockAsync(input);
 
         // Validate that all of the transaction has the same exchange rate
-        if (!AllTrasactionsHaveTheSameExchangeRate(input))
+        if (!AllTransactionsHaveTheSameExchangeRate(input))
             throw new UserFriendlyException(
                 Localizer["ErrorCode:GeneralLedger:511"],
                 "ErrorCode:GeneralLedger:511");
@@ -77,7 +77,7 @@ public class JournalAppService : ApplicationService, IJournalAppService
                 "ErrorCode:GeneralLedger:510");
 
         // Validate that journal that has exchange rate should have either foreign currency debit or credit
-        if (TrasactionsHaveExchangeRateWithoutForeignDebitOrCredit(input))
+        if (TransactionsHaveExchangeRateWithoutForeignDebitOrCredit(input))
             throw new UserFriendlyException(
                 Localizer["ErrorCode:GeneralLedger:513"],
                 "ErrorCode:GeneralLedger:513");
@@ -133,10 +133,10 @@ public class JournalAppService : ApplicationService, IJournalAppService
             (foreignCurrencyDebitSum != 0 && foreignCurrencyCreditSum != 0 && foreignCurrencyDebitSum == foreignCurrencyCreditSum);
     }
 
-    private bool AllTrasactionsHaveTheSameExchangeRate(List<CreateJournalDto> journals)
+    private bool AllTransactionsHaveTheSameExchangeRate(List<CreateJournalDto> journals)
         => journals.Select(t => t.ExchangeRate).Distinct().ToList().Count == 1;
 
-    private bool TrasactionsHaveExchangeRateWithoutForeignDebitOrCredit(List<CreateJournalDto> journals)
+    private bool TransactionsHaveExchangeRateWithoutForeignDebitOrCredit(List<CreateJournalDto> journals)
         => journals.Any(t => t.ExchangeRate > 0 && (!t.ForeignCurrencyDebit.HasValue && !t.ForeignCurrencyCredit.HasValue));
     private CreateJournalDto CalculateDebitOrCredit(CreateJournalDto journal)
     {

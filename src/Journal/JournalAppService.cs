@@ -38,8 +38,8 @@ namespace RenneVel.GeneralLedger.Journal
 
         internal async Task<ResultDto<PagedResultDto<JournalDto>>> GetListWithoutCallerAuthorizationAsync(JournalGetListDto input)
         {
-            var debitFilteredQuery = await JournalManager.CreateFilteredQuery(input.ToJournalCreateFilteredQueryArgs());
-            var filteredQuery = debitFilteredQuery.Value;
+            var filteredQueryResult = await JournalManager.CreateFilteredQuery(input.ToJournalCreateFilteredQueryArgs());
+            var filteredQuery = filteredQueryResult.Value;
 
             var totalCount = await AsyncExecuter.CountAsync(filteredQuery);
 
@@ -77,13 +77,13 @@ namespace RenneVel.GeneralLedger.Journal
         {
             await EnforcePeriodLockAsync(input);
 
-            if (!AllTrasactionsHaveTheSameExchangeRate(input))
+            if (!AllTransactionsHaveTheSameExchangeRate(input))
                 throw new UserFriendlyException(Localizer["ErrorCode:GeneralLedger:511"], "ErrorCode:GeneralLedger:511");
             if (input.Any(x => JournalHasDebitAndCredit(x)))
                 throw new UserFriendlyException(Localizer["ErrorCode:GeneralLedger:512"], "ErrorCode:GeneralLedger:512");
             if (input.Any(x => JournalHasNegativeAmount(x)))
                 throw new UserFriendlyException(Localizer["ErrorCode:GeneralLedger:515"], "ErrorCode:GeneralLedger:515");
-            if (TrasactionsHaveExchangeRateWithoutForeignDebitOrCredit(input))
+            if (TransactionsHaveExchangeRateWithoutForeignDebitOrCredit(input))
                 throw new UserFriendlyException(Localizer["ErrorCode:GeneralLedger:513"], "ErrorCode:GeneralLedger:513");
             input = input.Select(t => CalculateDebitOrCredit(t)).ToList();
             if (!balanced(input))
@@ -161,12 +161,12 @@ namespace RenneVel.GeneralLedger.Journal
                 x.ForeignCurrencyCredit.GetValueOrDefault() == 0m);
         }
 
-        private bool AllTrasactionsHaveTheSameExchangeRate(List<CreateJournalDto> journals)
+        private bool AllTransactionsHaveTheSameExchangeRate(List<CreateJournalDto> journals)
         {
             return journals.Select(t => t.ExchangeRate).Distinct().ToList().Count == 1;
         }
 
-        private bool TrasactionsHaveExchangeRateWithoutForeignDebitOrCredit(List<CreateJournalDto> journals)
+        private bool TransactionsHaveExchangeRateWithoutForeignDebitOrCredit(List<CreateJournalDto> journals)
         {
             return journals.Any(t => t.ExchangeRate > 0 && t.ForeignCurrencyDebit is null && t.ForeignCurrencyCredit is null);
         }

@@ -26,8 +26,8 @@ namespace RenneVel.GeneralLedger.Ledger
 
         public async Task<ResultDto<PagedResultDto<LedgerDto>>> GetListAsync(LedgerGetListDto input)
         {
-            var debitFilteredQuery = await Manager.CreateFilteredQuery(input.ToLedgerCreateFilteredQueryArgs());
-            var filteredQuery = debitFilteredQuery.Value;
+            var filteredQueryResult = await Manager.CreateFilteredQuery(input.ToLedgerCreateFilteredQueryArgs());
+            var filteredQuery = filteredQueryResult.Value;
 
             var totalCount = await AsyncExecuter.CountAsync(filteredQuery);
 
