@@ -71,10 +71,10 @@ public class LedgerAppService : ApplicationService, ILedgerAppService
         };
 
         var entity = LedgerEntity.Create(args);
-        var accountEntity = await Manager.CreateAsync(entity);
-        if (accountEntity.IsFailed)
-            return Result.Fail<LedgerDto>(accountEntity.Errors).ToResultDto();
+        var createdLedger = await Manager.CreateAsync(entity);
+        if (createdLedger.IsFailed)
+            return Result.Fail<LedgerDto>(createdLedger.Errors).ToResultDto();
 
-        return Result.Ok(accountEntity.ValueOrDefault.ToLedgerDto()).ToResultDto();
+        return Result.Ok(createdLedger.ValueOrDefault.ToLedgerDto()).ToResultDto();
     }
 }
