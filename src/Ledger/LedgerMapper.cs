@@ -6,7 +6,7 @@ public static class LedgerMapper
 {
     public static LedgerDto ToLedgerDto(this LedgerEntity source)
     {
-        var result = new LedgerDto(
+        return new LedgerDto(
             source.Id,
             source.Code,
             source.DebitBalance,
@@ -25,8 +25,6 @@ public static class LedgerMapper
             source.Journal.Debit,
             source.Journal.Credit
         );
-
-        return result;
     }
 
     public static LedgerCreateFilteredQueryArgs ToLedgerCreateFilteredQueryArgs(this LedgerGetListDto source)

@@ -98,8 +98,7 @@ public class LedgerTransactionAppService : GeneralLedgerAppService, ILedgerTrans
         int totalCount = await AsyncExecuter.CountAsync(query);
 
         List<LedgerTransactionDto> dtos = await EnrichAsync(entities);
-        ResultDto<PagedResultDto<LedgerTransactionDto>> result = dtos.ToResultDto(totalCount);
-        return result;
+        return dtos.ToResultDto(totalCount);
     }
 
     private async Task<List<LedgerTransactionDto>> EnrichAsync(List<JournalEntity> entities)
