@@ -290,7 +290,7 @@ public class PostingService : GeneralLedgerAppService, IPostingService
         // References are limited to 252 characters.
         if (input.ReferenceId.Length > 252) return Fail("Posting:ReferenceIdTooLong");
         // The "REV:" prefix is refused in any letter case.
-        if (input.ReferenceId.StartsWith("REV:", StringComparison.OrdinalIgnoreCase))
+        if (input.ReferenceId.StartsWith(PostingConsts.ReversalPrefix, StringComparison.OrdinalIgnoreCase))
             return Fail("Posting:ReferenceIdReserved");
         // A missing rule key and one longer than 128 characters share one error key.
         if (string.IsNullOrWhiteSpace(input.RuleKey) || input.RuleKey.Length > 128)
