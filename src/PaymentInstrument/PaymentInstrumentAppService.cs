@@ -53,7 +53,7 @@ public class PaymentInstrumentAppService : GeneralLedgerAppService, IPaymentInst
             query = query.Where(x => x.DisplayName.Contains(input.DisplayName));
 
         if (input.InstrumentType.HasValue)
-            query = query.Where(x => (int)x.InstrumentType == (int)input.InstrumentType.Value);
+            query = query.Where(x => x.InstrumentType == input.InstrumentType.Value);
 
         if (input.IsActive.HasValue)
             query = query.Where(x => x.IsActive == input.IsActive.Value);
@@ -119,7 +119,7 @@ public class PaymentInstrumentAppService : GeneralLedgerAppService, IPaymentInst
     public async Task<ResultDto<List<SettlementAccountDto>>> GetSettlementAccountsAsync(PaymentInstrumentTypeEnum instrumentType)
     {
         // Sorted by account code; the name uses the Arabic name when the English name is null.
-        var accounts = await GetSettlementAccountQueryAsync(instrumentType);
+        var accounts = await LoadEligibleSettlementAccountsAsync(instrumentType);
         var items = accounts
             .OrderBy(x => x.Code)
             .Select(x => new SettlementAccountDto
@@ -209,7 +209,7 @@ public class PaymentInstrumentAppService : GeneralLedgerAppService, IPaymentInst
     /// </summary>
     private async Task<Result> EnsureSettlementAccountIsEligibleAsync(PaymentInstrumentTypeEnum instrumentType, Guid accountId)
     {
-        var eligible = await GetSettlementAccountQueryAsync(instrumentType);
+        var eligible = await LoadEligibleSettlementAccountsAsync(instrumentType);
         return eligible.Any(x => x.Id == accountId)
             ? Result.Ok()
             : Result.Fail(_localizer["SettlementAccountNotEligible"]);
@@ -220,7 +220,7 @@ public class PaymentInstrumentAppService : GeneralLedgerAppService, IPaymentInst
     /// accounts under the account whose Identifier is "CashBankAccount". All other types may use
     /// postable Asset accounts that have no Identifier.
     /// </summary>
-    private async Task<List<AccountEntity>> GetSettlementAccountQueryAsync(PaymentInstrumentTypeEnum instrumentType)
+    private async Task<List<AccountEntity>> LoadEligibleSettlementAccountsAsync(PaymentInstrumentTypeEnum instrumentType)
     {
         var query = await _accountRepository.GetQueryableAsync();
 
