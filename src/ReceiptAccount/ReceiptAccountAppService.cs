@@ -105,7 +105,7 @@ public class ReceiptAccountAppService : GeneralLedgerAppService, IReceiptAccount
     [Authorize("GeneralLedger.ReceiptAccounts")]
     public async Task<ResultDto<List<SettlementAccountDto>>> GetPostableAccountsAsync()
     {
-        var accounts = await GetPostableAccountQueryAsync();
+        var accounts = await LoadPostableAccountsAsync();
         // Sorted by account code, and the name uses the English name, or the Arabic one when the
         // English name is null.
         var items = accounts
@@ -203,7 +203,7 @@ public class ReceiptAccountAppService : GeneralLedgerAppService, IReceiptAccount
     /// </summary>
     private async Task<Result> EnsureAccountIsPostableAsync(Guid accountId)
     {
-        var eligible = await GetPostableAccountQueryAsync();
+        var eligible = await LoadPostableAccountsAsync();
 
         return eligible.Any(x => x.Id == accountId)
             ? Result.Ok()
@@ -214,7 +214,7 @@ public class ReceiptAccountAppService : GeneralLedgerAppService, IReceiptAccount
     /// Postable means flagged IsPostable with a null Identifier, and the matches are loaded into
     /// memory as a list rather than returned as a query.
     /// </summary>
-    private async Task<List<AccountEntity>> GetPostableAccountQueryAsync()
+    private async Task<List<AccountEntity>> LoadPostableAccountsAsync()
     {
         var query = await _accountRepository.GetQueryableAsync();
         return await AsyncExecuter.ToListAsync(query.Where(x => x.IsPostable && x.Identifier == null));
