@@ -163,15 +163,15 @@ public class DoubtfulClaimsProvisionAppService
         if (!aging.IsSuccess || aging.Value == null)
             return Result.Fail(_localizer["DoubtfulClaimsAgingUnavailable"].Value);
 
-        var d = aging.Value;
+        var report = aging.Value;
         // The bucket names and order are fixed here, and each rate comes from the input as a
         // percentage, not a fraction.
         var buckets = new List<DoubtfulClaimsProvisionBucketDto>
         {
-            MakeBucket("Current",     d.TotalCurrent,    input.CurrentRatePercent),
-            MakeBucket("Days31To60",  d.TotalDays31To60, input.Days31To60RatePercent),
-            MakeBucket("Days61To90",  d.TotalDays61To90, input.Days61To90RatePercent),
-            MakeBucket("Over90",      d.TotalOver90,     input.Over90RatePercent)
+            MakeBucket("Current",     report.TotalCurrent,    input.CurrentRatePercent),
+            MakeBucket("Days31To60",  report.TotalDays31To60, input.Days31To60RatePercent),
+            MakeBucket("Days61To90",  report.TotalDays61To90, input.Days61To90RatePercent),
+            MakeBucket("Over90",      report.TotalOver90,     input.Over90RatePercent)
         };
         // The target sums bucket provisions that are each already rounded, so it can differ by a
         // cent or so from rounding the total of unrounded products.
