@@ -90,13 +90,13 @@ namespace RenneVel.GeneralLedger.CashBank
 
             var entities = await AsyncExecuter.ToListAsync(query);
 
-            var r = new PagedResultDto<CashBankAccountDto>
+            var page = new PagedResultDto<CashBankAccountDto>
             {
                 Items = entities.Select(x => CashBankAccountMapper.ToCashBankAccountDto(x)).ToList(),
                 TotalCount = totalCount
             };
 
-            return Result.Ok(r).ToResultDto();
+            return Result.Ok(page).ToResultDto();
         }
 
         /// <summary>
