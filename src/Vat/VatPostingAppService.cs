@@ -6,7 +6,6 @@ using RenneVel.GeneralLedger.Journal;
 using FluentResults;
 using Melteria.Shared.Common;
 using Microsoft.Extensions.Localization;
-using Volo.Abp.Domain.Entities;
 
 namespace RenneVel.GeneralLedger.Vat;
 
@@ -58,7 +57,6 @@ public class VatPostingAppService : GeneralLedgerAppService, IVatPostingAppServi
         var notes = string.IsNullOrWhiteSpace(input.Notes)
             ? (isReversal ? _localizer["VatReversalJournalNotes"].Value : _localizer["VatJournalNotes"].Value)
             : input.Notes;
-        var referenceId = input.ReferenceId;
 
         var arDebit = isReversal ? (decimal?)null : input.VatAmount;
         var arCredit = isReversal ? input.VatAmount : (decimal?)null;
@@ -75,7 +73,7 @@ public class VatPostingAppService : GeneralLedgerAppService, IVatPostingAppServi
                     Debit = arDebit,
                     Credit = arCredit,
                     Notes = notes,
-                    ReferenceId = referenceId,
+                    ReferenceId = input.ReferenceId,
                     ExchangeRate = 0,
                     TransactionType = isReversal
                         ? TransactionTypeEnum.BillReversed
@@ -94,7 +92,7 @@ public class VatPostingAppService : GeneralLedgerAppService, IVatPostingAppServi
                     Debit = vatDebit,
                     Credit = vatCredit,
                     Notes = notes,
-                    ReferenceId = referenceId,
+                    ReferenceId = input.ReferenceId,
                     ExchangeRate = 0,
                     TransactionType = isReversal
                         ? TransactionTypeEnum.BillReversed
