@@ -22,7 +22,7 @@ public interface IRevenueAccountResolver
     /// <summary>
     /// The lab revenue account's source pms_code ("4321c") — the RevenueType rule source string.
     /// </summary>
-    Task<string> GetLabRevenueAccountCodeAsync();
+    Task<string?> GetLabRevenueAccountCodeAsync();
 
     /// <summary>
     /// The lab revenue account itself (converter identifier revenue_lab), or null when unresolved.
