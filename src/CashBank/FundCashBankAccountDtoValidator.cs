@@ -15,13 +15,13 @@ public sealed class FundCashBankAccountDtoValidator : AbstractValidator<FundCash
         // NotEmpty on a Guid rejects Guid.Empty, so an unset account id fails here.
         RuleFor(x => x.CashBankAccountId)
             .NotEmpty()
-            .WithMessage((string)localizer["CashBankAccountRequired"])
+            .WithMessage(localizer["CashBankAccountRequired"])
             .WithName("CashBankAccountId");
 
         // Zero is rejected as well as negatives; the amount must be strictly above zero.
         RuleFor(x => x.Amount)
             .GreaterThan(decimal.Zero)
-            .WithMessage((string)localizer["CashBankAmountMustBePositive"])
+            .WithMessage(localizer["CashBankAmountMustBePositive"])
             .WithName("Amount");
     }
 }

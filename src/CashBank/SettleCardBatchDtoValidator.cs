@@ -14,19 +14,19 @@ public sealed class SettleCardBatchDtoValidator : AbstractValidator<SettleCardBa
     {
         RuleFor(x => x.CashBankAccountId)
             .NotEmpty()
-            .WithMessage((string)localizer["CashBankAccountRequired"])
+            .WithMessage(localizer["CashBankAccountRequired"])
             .WithName("CashBankAccountId");
 
         RuleFor(x => x.GrossAmount)
             .GreaterThan(decimal.Zero)
-            .WithMessage((string)localizer["CashBankAmountMustBePositive"])
+            .WithMessage(localizer["CashBankAmountMustBePositive"])
             .WithName("GrossAmount");
 
         // Both fee rules share one message, so the caller cannot tell a negative fee from a fee
         // that is too large.
         RuleFor(x => x.FeeAmount)
             .GreaterThanOrEqualTo(decimal.Zero)
-            .WithMessage((string)localizer["CardSettlementFeeInvalid"])
+            .WithMessage(localizer["CardSettlementFeeInvalid"])
             .WithName("FeeAmount");
 
         // A fee equal to the gross fails, so the net left after the fee is always above zero
@@ -34,7 +34,7 @@ public sealed class SettleCardBatchDtoValidator : AbstractValidator<SettleCardBa
         // fails, so both errors can be reported together.
         RuleFor(x => x.FeeAmount)
             .LessThan(x => x.GrossAmount)
-            .WithMessage((string)localizer["CardSettlementFeeInvalid"])
+            .WithMessage(localizer["CardSettlementFeeInvalid"])
             .WithName("FeeAmount");
     }
 }
