@@ -92,7 +92,7 @@ namespace RenneVel.GeneralLedger.CashBank
 
             var page = new PagedResultDto<CashBankAccountDto>
             {
-                Items = entities.Select(x => CashBankAccountMapper.ToCashBankAccountDto(x)).ToList(),
+                Items = entities.Select(x => x.ToCashBankAccountDto()).ToList(),
                 TotalCount = totalCount
             };
 
@@ -381,7 +381,7 @@ namespace RenneVel.GeneralLedger.CashBank
                 ParentId = rootResult.Value.Id
             })).Value;
             var entities = await AsyncExecuter.ToListAsync(query);
-            return Result.Ok(entities.Select(x => CashBankAccountMapper.ToCashBankAccountDto(x)).ToList()).ToResultDto();
+            return Result.Ok(entities.Select(x => x.ToCashBankAccountDto()).ToList()).ToResultDto();
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace RenneVel.GeneralLedger.CashBank
             var query = (await AccountManager.CreateFilteredQuery(new AccountCreateFilteredQueryArgs())).Value
                 .Where(x => x.AccountType == AccountTypeEnum.Asset && x.IsPostable && x.Identifier == null);
             var entities = await AsyncExecuter.ToListAsync(query);
-            return Result.Ok(entities.Select(x => CashBankAccountMapper.ToCashBankAccountDto(x)).ToList()).ToResultDto();
+            return Result.Ok(entities.Select(x => x.ToCashBankAccountDto()).ToList()).ToResultDto();
         }
 
         /// <summary>
