@@ -63,7 +63,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
         foreach (var a in payerRows)
         {
             var aging = AgePayerOpenItems(byAccount[a.Id].Select(r => (r.RequestDate, r.Debit, r.Credit)), asOf);
-            var total = Math.Round(aging.Current + aging.Days30 + aging.Days60 + aging.Days90Plus, 5);
+            var total = Math.Round(aging.Current + aging.Days31To60 + aging.Days61To90 + aging.Over90, 5);
             // Drops balances that would show as zero at two decimals: a total of 0.004 is dropped,
             // while 0.005 or -0.01 is kept.
             if (Math.Abs(total) < 0.005m) continue;
@@ -74,9 +74,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
                 Code = a.Code,
                 EnglishName = a.EnglishName,
                 Current = Math.Round(aging.Current, 5),
-                Days31To60 = Math.Round(aging.Days30, 5),
-                Days61To90 = Math.Round(aging.Days60, 5),
-                Over90 = Math.Round(aging.Days90Plus, 5),
+                Days31To60 = Math.Round(aging.Days31To60, 5),
+                Days61To90 = Math.Round(aging.Days61To90, 5),
+                Over90 = Math.Round(aging.Over90, 5),
                 Total = total,
             });
         }

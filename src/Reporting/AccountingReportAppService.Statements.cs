@@ -542,13 +542,13 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 	/// Ages a payer's open balance first in, first out: each credit settles the oldest open debits,
 	/// and whatever remains is bucketed by its debit's date. Example: a debit of 100 on day 1, a
 	/// debit of 50 on day 40 and a credit of 120 on day 50 leave 30 open from day 40, which lands
-	/// in Days30 when asOf is day 100.
+	/// in Days31To60 when asOf is day 100.
 	/// </summary>
-	private static (decimal Current, decimal Days30, decimal Days60, decimal Days90Plus) AgePayerOpenItems(IEnumerable<(DateTime Date, decimal Debit, decimal Credit)> rows, DateTime asOf)
+	private static (decimal Current, decimal Days31To60, decimal Days61To90, decimal Over90) AgePayerOpenItems(IEnumerable<(DateTime Date, decimal Debit, decimal Credit)> rows, DateTime asOf)
 	{
 		// On the same date, rows without a credit are sorted ahead of rows with one, so a same-day
 		// credit can settle that day's debit.
-		List<(DateTime Date, decimal Debit, decimal Credit)> chronological = rows.OrderBy<(DateTime Date, decimal Debit, decimal Credit), DateTime>(((DateTime Date, decimal Debit, decimal Credit) r) => r.Date).ThenBy<(DateTime Date, decimal Debit, decimal Credit), int>(((DateTime Date, decimal Debit, decimal Credit) r) => (r.Credit > 0m) ? 1 : 0).ToList();
+		List<(DateTime Date, decimal Debit, decimal Credit)> chronological = rows.OrderBy(r => r.Date).ThenBy(r => r.Credit > 0m ? 1 : 0).ToList();
 		LinkedList<(DateTime Date, decimal Amount)> open = new LinkedList<(DateTime, decimal)>();
 		decimal unallocated = 0m;
 		foreach (var entry in chronological)
@@ -582,37 +582,36 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			}
 		}
 		decimal current = 0m;
-		decimal days30 = 0m;
-		decimal days60 = 0m;
-		decimal days90Plus = 0m;
-		foreach (var item in open)
+		decimal days31To60 = 0m;
+		decimal days61To90 = 0m;
+		decimal over90 = 0m;
+		foreach (var (date, amount) in open)
 		{
-			(DateTime, decimal) tuple = item;
 			// Age is counted in whole days between calendar dates. Dates after asOf give negative
 			// ages and fall in current.
-			int ageDays = (asOf.Date - tuple.Item1.Date).Days;
-			// Buckets: 0 to 30 days is current, 31 to 60 is Days30, 61 to 90 is Days60, and over
-			// 90 is Days90Plus.
+			int ageDays = (asOf.Date - date.Date).Days;
+			// Buckets: 0 to 30 days is current, 31 to 60 is Days31To60, 61 to 90 is Days61To90, and
+			// over 90 is Over90.
 			if (ageDays <= 30)
 			{
-				current += tuple.Item2;
+				current += amount;
 			}
 			else if (ageDays <= 60)
 			{
-				days30 += tuple.Item2;
+				days31To60 += amount;
 			}
 			else if (ageDays <= 90)
 			{
-				days60 += tuple.Item2;
+				days61To90 += amount;
 			}
 			else
 			{
-				days90Plus += tuple.Item2;
+				over90 += amount;
 			}
 		}
 		// Subtracting the unmatched credit can make current negative. With no open debits, a
 		// surplus credit of 40 returns current as -40.
 		current -= unallocated;
-		return (Current: current, Days30: days30, Days60: days60, Days90Plus: days90Plus);
+		return (Current: current, Days31To60: days31To60, Days61To90: days61To90, Over90: over90);
 	}
 }
