@@ -316,14 +316,14 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 	{
 		// The journal manager's filter is limited to entries up to the last tick of the input.AsOf
 		// day, and AsNoTracking is used because the rows are only summed.
-		IQueryable<JournalEntity> journalQuery = ((await this._journalManager.CreateFilteredQuery(new JournalCreateFilteredQueryArgs
+		IQueryable<JournalEntity> journalQuery = ((await _journalManager.CreateFilteredQuery(new JournalCreateFilteredQueryArgs
 		{
 			RequestDateTo = input.AsOf?.Date.AddDays(1).AddTicks(-1)
 		})).Value).AsNoTracking();
 		IQueryable<AccountEntity> accountQueryable = await _accountRepository.GetQueryableAsync();
 		// Only top-level accounts (those with no parent) become balance-sheet lines. Their
 		// descendants are reached through RootId.
-		List<AccountEntity> roots = await accountQueryable.Where((AccountEntity a) => a.ParentId == null).ToListAsync();
+		List<AccountEntity> roots = await accountQueryable.Where(a => a.ParentId == null).ToListAsync();
 		BalanceSheetDto sheet = new BalanceSheetDto
 		{
 			AsOf = input.AsOf
@@ -334,12 +334,12 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		{
 			// This subquery is built into the SQL of the sums below rather than run on its own, so
 			// each root costs two sum queries.
-			IQueryable<Guid> subtreeIds = accountQueryable.Where((AccountEntity a) => a.RootId == root.Id).Select((AccountEntity a) => a.Id);
-			IQueryable<JournalEntity> subtreeJournals = journalQuery.Where((JournalEntity j) => subtreeIds.Contains(j.AccountId));
+			IQueryable<Guid> subtreeIds = accountQueryable.Where(a => a.RootId == root.Id).Select(a => a.Id);
+			IQueryable<JournalEntity> subtreeJournals = journalQuery.Where(j => subtreeIds.Contains(j.AccountId));
 			// Casting to decimal? makes an empty subtree sum to null, which GetValueOrDefault
 			// turns into 0, instead of the query failing on an empty set.
-			decimal debit = (await subtreeJournals.SumAsync((JournalEntity j) => (decimal?)j.Debit)).GetValueOrDefault();
-			decimal credit = (await subtreeJournals.SumAsync((JournalEntity j) => (decimal?)j.Credit)).GetValueOrDefault();
+			decimal debit = (await subtreeJournals.SumAsync(j => (decimal?)j.Debit)).GetValueOrDefault();
+			decimal credit = (await subtreeJournals.SumAsync(j => (decimal?)j.Credit)).GetValueOrDefault();
 			decimal net = debit - credit;
 			// Assets keep debit minus credit. Liabilities and equity are negated so that credit
 			// balances show as positive. Revenue and expense roots produce no lines, and root
@@ -350,13 +350,13 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				sheet.Assets.Add(BuildBalanceSheetLine(root, net));
 				break;
 			case AccountTypeEnum.Liability:
-				sheet.Liabilities.Add(BuildBalanceSheetLine(root, 0m - net));
+				sheet.Liabilities.Add(BuildBalanceSheetLine(root, -net));
 				break;
 			case AccountTypeEnum.Equity:
-				sheet.Equity.Add(BuildBalanceSheetLine(root, 0m - net));
+				sheet.Equity.Add(BuildBalanceSheetLine(root, -net));
 				break;
 			case AccountTypeEnum.Revenue:
-				revenueCreditNet += 0m - net;
+				revenueCreditNet += -net;
 				break;
 			case AccountTypeEnum.Expense:
 				expenseDebitNet += net;
@@ -378,16 +378,16 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		});
 		// The lists are sorted by code before totals are taken, so the net-income line is placed
 		// among the equity lines by its code.
-		sheet.Assets = sheet.Assets.OrderBy((BalanceSheetLineDto x) => x.Code).ToList();
-		sheet.Liabilities = sheet.Liabilities.OrderBy((BalanceSheetLineDto x) => x.Code).ToList();
-		sheet.Equity = sheet.Equity.OrderBy((BalanceSheetLineDto x) => x.Code).ToList();
-		sheet.TotalAssets = Math.Round(sheet.Assets.Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalLiabilities = Math.Round(sheet.Liabilities.Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalEquity = Math.Round(sheet.Equity.Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalNonCurrentAssets = Math.Round(sheet.Assets.Where((BalanceSheetLineDto x) => x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalCurrentAssets = Math.Round(sheet.Assets.Where((BalanceSheetLineDto x) => !x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalNonCurrentLiabilities = Math.Round(sheet.Liabilities.Where((BalanceSheetLineDto x) => x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalCurrentLiabilities = Math.Round(sheet.Liabilities.Where((BalanceSheetLineDto x) => !x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
+		sheet.Assets = sheet.Assets.OrderBy(x => x.Code).ToList();
+		sheet.Liabilities = sheet.Liabilities.OrderBy(x => x.Code).ToList();
+		sheet.Equity = sheet.Equity.OrderBy(x => x.Code).ToList();
+		sheet.TotalAssets = Math.Round(sheet.Assets.Sum(x => x.Amount), 5);
+		sheet.TotalLiabilities = Math.Round(sheet.Liabilities.Sum(x => x.Amount), 5);
+		sheet.TotalEquity = Math.Round(sheet.Equity.Sum(x => x.Amount), 5);
+		sheet.TotalNonCurrentAssets = Math.Round(sheet.Assets.Where(x => x.IsNonCurrent).Sum(x => x.Amount), 5);
+		sheet.TotalCurrentAssets = Math.Round(sheet.Assets.Where(x => !x.IsNonCurrent).Sum(x => x.Amount), 5);
+		sheet.TotalNonCurrentLiabilities = Math.Round(sheet.Liabilities.Where(x => x.IsNonCurrent).Sum(x => x.Amount), 5);
+		sheet.TotalCurrentLiabilities = Math.Round(sheet.Liabilities.Where(x => !x.IsNonCurrent).Sum(x => x.Amount), 5);
 		sheet.TotalLiabilitiesAndEquity = Math.Round(sheet.TotalLiabilities + sheet.TotalEquity, 5);
 		// The sheet counts as balanced when the two sides differ by less than one cent after each
 		// total is rounded to five places.
