@@ -45,12 +45,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		{
 			// Shows the first error's message to the user, or the localized "Error" text when
 			// there are no errors or the first one has no message.
-			string message = resultDto.Errors?.FirstOrDefault()?.Message;
-			if (message == null)
-			{
-				message = _localizer["Error"];
-			}
-			throw new UserFriendlyException(message);
+			throw new UserFriendlyException(resultDto.Errors?.FirstOrDefault()?.Message ?? _localizer["Error"]);
 		}
 		MemoryStream output;
 		using (MemoryStream file = new MemoryStream())
@@ -73,7 +68,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			headingAmountStyle.SetFont(headingFont);
 			// Heading amounts use the same number format as ordinary amounts but are bold.
 			headingAmountStyle.DataFormat = amountStyle.DataFormat;
-			string[] headers = new string[11]
+			string[] headers = new string[]
 			{
 				_localizer["TrialBalanceCode"].Value ?? string.Empty,
 				_localizer["TrialBalanceArabicName"].Value ?? string.Empty,
@@ -127,7 +122,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				// Heading lines get bold amount cells. The continue below leaves the text cells of
 				// ordinary lines unstyled, and only headings get bold text in the first five
 				// columns.
-				ICellStyle amountCellStyle = (line.IsHeading ? headingAmountStyle : amountStyle);
+				ICellStyle amountCellStyle = line.IsHeading ? headingAmountStyle : amountStyle;
 				openingDebit.CellStyle = amountCellStyle;
 				openingCredit.CellStyle = amountCellStyle;
 				movementDebit.CellStyle = amountCellStyle;
@@ -138,16 +133,15 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				{
 					continue;
 				}
-				ICell[] textCells = new ICell[5] { code, arabic, english, type, level };
+				ICell[] textCells = new ICell[] { code, arabic, english, type, level };
 				foreach (ICell cell in textCells)
 				{
 					cell.CellStyle = headingStyle;
 				}
 			}
-			int[] columnWidths = new int[11]
+			int[] columnWidths = new int[]
 			{
-				16, 34, 34, 14, 8, 18, 18, 18, 18, 18,
-				18
+				16, 34, 34, 14, 8, 18, 18, 18, 18, 18, 18
 			};
 			for (int c = 0; c < columnWidths.Length; c++)
 			{
@@ -182,7 +176,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		decimal closingNet = total.Debit - total.Credit;
 		if (showGross)
 		{
-			return new AccountAmounts(Math.Max(openingNet, 0m), Math.Max(0m - openingNet, 0m), movementDebit, movementCredit, Math.Max(closingNet, 0m), Math.Max(0m - closingNet, 0m));
+			return new AccountAmounts(Math.Max(openingNet, 0m), Math.Max(-openingNet, 0m), movementDebit, movementCredit, Math.Max(closingNet, 0m), Math.Max(-closingNet, 0m));
 		}
 		return new AccountAmounts(openingNet, 0m, movementDebit, movementCredit, closingNet, 0m);
 	}
@@ -204,8 +198,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			int level = 1;
 			TrialBalanceAccount current = account;
 			HashSet<Guid> visited = new HashSet<Guid> { account.Id };
-			TrialBalanceAccount parent;
-			while (current.ParentId.HasValue && accountsById.TryGetValue(current.ParentId.Value, out parent) && visited.Add(parent.Id))
+			while (current.ParentId.HasValue && accountsById.TryGetValue(current.ParentId.Value, out TrialBalanceAccount parent) && visited.Add(parent.Id))
 			{
 				level++;
 				current = parent;
@@ -275,7 +268,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 					// When both closing sides round to zero but the expected net does not, the
 					// expected net is split into its debit side and credit side.
 					closingDebit = Math.Max(expectedNet, 0m);
-					closingCredit = Math.Max(0m - expectedNet, 0m);
+					closingCredit = Math.Max(-expectedNet, 0m);
 				}
 			}
 		}
@@ -287,9 +280,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			decimal openingNet = Round(amount.OpeningDebit);
 			decimal closingNet = openingNet + movementDebit - movementCredit;
 			openingDebit = Math.Max(openingNet, 0m);
-			openingCredit = Math.Max(0m - openingNet, 0m);
+			openingCredit = Math.Max(-openingNet, 0m);
 			closingDebit = Math.Max(closingNet, 0m);
-			closingCredit = Math.Max(0m - closingNet, 0m);
+			closingCredit = Math.Max(-closingNet, 0m);
 		}
 		line.OpeningDebit = openingDebit;
 		line.OpeningCredit = openingCredit;
@@ -435,12 +428,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		ResultDto<AccountTreeDto> result = await GetAccountTreeAsync();
 		if (!result.IsSuccess || result.Value == null)
 		{
-			string message = result.Errors?.FirstOrDefault()?.Message;
-			if (message == null)
-			{
-				message = _localizer["Error"];
-			}
-			throw new UserFriendlyException(message);
+			throw new UserFriendlyException(result.Errors?.FirstOrDefault()?.Message ?? _localizer["Error"]);
 		}
 		// The tree is flattened into one list so that each node becomes one sheet row, in the
 		// order AccountTreeBuilder.Flatten produces.
@@ -463,7 +451,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			IFont rootFont = workbook.CreateFont();
 			rootFont.IsBold = true;
 			Dictionary<int, ICellStyle> indentStyles = new Dictionary<int, ICellStyle>();
-			string[] headers = new string[10]
+			string[] headers = new string[]
 			{
 				_localizer["AccountTreeLevel"].Value ?? string.Empty,
 				_localizer["AccountTreeCode"].Value ?? string.Empty,
@@ -506,7 +494,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 					row.CreateCell(9).SetCellValue((double)node.HiddenSubAccountsBalance);
 				}
 			}
-			int[] columnWidths = new int[10] { 8, 22, 46, 34, 14, 12, 22, 18, 16, 22 };
+			int[] columnWidths = new int[] { 8, 22, 46, 34, 14, 12, 22, 18, 16, 22 };
 			for (int c = 0; c < columnWidths.Length; c++)
 			{
 				sheet.SetColumnWidth(c, columnWidths[c] * 256);
@@ -519,7 +507,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			{
 				if (!indentStyles.TryGetValue(level, out var value))
 				{
-					value = (indentStyles[level] = workbook.CreateCellStyle());
+					value = indentStyles[level] = workbook.CreateCellStyle();
 					if (level == 0)
 					{
 						value.SetFont(rootFont);
