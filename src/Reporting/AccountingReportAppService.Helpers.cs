@@ -53,12 +53,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
     /// <summary>
     /// Debit and credit totals for one account.
     /// </summary>
-    private readonly record struct AccountSum(decimal Debit, decimal Credit)
-    {
-        public decimal Debit { get; init; } = Debit;
-
-        public decimal Credit { get; init; } = Credit;
-    }
+    private readonly record struct AccountSum(decimal Debit, decimal Credit);
 
     /// <summary>
     /// Opening, movement and closing debit and credit amounts for one account, combinable with +
@@ -72,13 +67,6 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
         decimal ClosingDebit,
         decimal ClosingCredit)
     {
-        public decimal OpeningDebit { get; init; } = OpeningDebit;
-        public decimal OpeningCredit { get; init; } = OpeningCredit;
-        public decimal MovementDebit { get; init; } = MovementDebit;
-        public decimal MovementCredit { get; init; } = MovementCredit;
-        public decimal ClosingDebit { get; init; } = ClosingDebit;
-        public decimal ClosingCredit { get; init; } = ClosingCredit;
-
         /// <summary>
         /// True only when all six amounts are exactly zero; one nonzero field, such as a closing
         /// credit of 0.01, makes it false.
@@ -292,10 +280,6 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 
     private readonly partial record struct BranchScope(Guid[]? BranchIds, bool IncludeUnassigned)
     {
-        public Guid[]? BranchIds { get; init; } = BranchIds;
-
-        public bool IncludeUnassigned { get; init; } = IncludeUnassigned;
-
         public bool IsActive => (BranchIds?.Length ?? 0) > 0 || IncludeUnassigned;
 
         /// <summary>
