@@ -180,17 +180,17 @@ public partial class AccountingReportAppService(
         List<(string Label, decimal? Amount)> rows = new()
         {
             ( _localizer["ProfitAndLossTitle"], null ),
-            ( _localizer["PlGrossRevenue"], (decimal?)pl.GrossRevenue ),
-            ( _localizer["PlRefunds"], (decimal?)pl.Refunds ),
-            ( _localizer["PlDiscount"], (decimal?)pl.Discount ),
-            ( _localizer["PlContractualAdjustment"], (decimal?)pl.ContractualAdjustment ),
-            ( _localizer["PlNetRevenue"], (decimal?)pl.NetRevenue ),
-            ( _localizer["PlCogs"], (decimal?)pl.Cogs ),
-            ( _localizer["PlGrossProfit"], (decimal?)pl.GrossProfit ),
-            ( _localizer["PlOperatingExpenses"], (decimal?)pl.OperatingExpenses ),
-            ( _localizer["PlOperatingProfit"], (decimal?)pl.OperatingProfit ),
-            ( _localizer["PlOtherGainsLosses"], (decimal?)pl.OtherGainsLosses ),
-            ( _localizer["PlNetProfit"], (decimal?)pl.NetProfit ),
+            ( _localizer["PlGrossRevenue"], pl.GrossRevenue ),
+            ( _localizer["PlRefunds"], pl.Refunds ),
+            ( _localizer["PlDiscount"], pl.Discount ),
+            ( _localizer["PlContractualAdjustment"], pl.ContractualAdjustment ),
+            ( _localizer["PlNetRevenue"], pl.NetRevenue ),
+            ( _localizer["PlCogs"], pl.Cogs ),
+            ( _localizer["PlGrossProfit"], pl.GrossProfit ),
+            ( _localizer["PlOperatingExpenses"], pl.OperatingExpenses ),
+            ( _localizer["PlOperatingProfit"], pl.OperatingProfit ),
+            ( _localizer["PlOtherGainsLosses"], pl.OtherGainsLosses ),
+            ( _localizer["PlNetProfit"], pl.NetProfit ),
             ( _localizer["PlExpenseByCategory"], null ),
         };
         rows.AddRange(pl.ExpenseByCategory.Select(c => (c.CategoryName, (decimal?)c.Amount)));
