@@ -63,7 +63,7 @@ public partial class AccountingReportAppService
         // The date is cut to midnight, one day is added and one tick is taken off. This gives the
         // last tick of the ToDate day, so entries with a time later that day are still included.
         // For example, a ToDate of 15:30 becomes 23:59:59.9999999 on that same day.
-        var toDateExclusive = input.ToDate.Date.AddDays(1).AddTicks(-1);
+        var toDateEnd = input.ToDate.Date.AddDays(1).AddTicks(-1);
 
         // Opening balance (RequestDate strictly before FromDate)
         var openingQuery = (await _journalManager.CreateFilteredQuery(new JournalCreateFilteredQueryArgs
@@ -85,7 +85,7 @@ public partial class AccountingReportAppService
         {
             AccountId = input.CashBankAccountId,
             RequestDateFrom = fromDate,
-            RequestDateTo = toDateExclusive
+            RequestDateTo = toDateEnd
         })).Value.AsNoTracking()
          .OrderBy(j => j.RequestDate)
          .ThenBy(j => j.CreationTime);
