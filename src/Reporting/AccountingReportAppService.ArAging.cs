@@ -34,10 +34,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
             return Result.Ok(new ArAgingReportDto { AsOf = asOf }).ToResultDto();
 
         var subtreeIds = await AccountTreeBuilder.GetSubtreeAccountIdsAsync(_accountRepository, rootId.Value, false);
-        var payerSubtreeIds = subtreeIds;
         var payerRows = await
             (await _accountRepository.GetQueryableAsync())
-            .Where(a => payerSubtreeIds.Contains(a.Id))
+            .Where(a => subtreeIds.Contains(a.Id))
             .Select(a => new { a.Id, a.Code, a.EnglishName })
             .ToListAsync();
 
