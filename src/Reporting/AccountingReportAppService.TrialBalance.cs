@@ -177,9 +177,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		}
 
 		var lines = new List<TrialBalanceLineDto>();
-		decimal totalOpeningDebit = 0;
-		decimal totalMovementDebit = 0;
-		decimal totalClosingDebit = 0;
+		decimal netOpening = 0;
+		decimal netMovement = 0;
+		decimal netClosing = 0;
 		foreach (var (accountId, amounts) in rollupAmounts)
 		{
 			if (!accountById.TryGetValue(accountId, out var account))
@@ -194,9 +194,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 
 			// These are net debit totals. They are used only to decide whether a rounding row is
 			// needed.
-			totalOpeningDebit += amounts.OpeningDebit - amounts.OpeningCredit;
-			totalMovementDebit += amounts.MovementDebit - amounts.MovementCredit;
-			totalClosingDebit += amounts.ClosingDebit - amounts.ClosingCredit;
+			netOpening += amounts.OpeningDebit - amounts.OpeningCredit;
+			netMovement += amounts.MovementDebit - amounts.MovementCredit;
+			netClosing += amounts.ClosingDebit - amounts.ClosingCredit;
 
 			lines.Add(BuildTrialBalanceLine(account, levelCache[accountId], amounts, hasChildren.Contains(accountId), input.ShowGrossSubtreeBalances));
 		}
@@ -216,9 +216,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				IsHeading = false
 			};
 			FillAmounts(unmapped, unmappedAmounts, input.ShowGrossSubtreeBalances);
-			totalOpeningDebit += unmappedAmounts.OpeningDebit - unmappedAmounts.OpeningCredit;
-			totalMovementDebit += unmappedAmounts.MovementDebit - unmappedAmounts.MovementCredit;
-			totalClosingDebit += unmappedAmounts.ClosingDebit - unmappedAmounts.ClosingCredit;
+			netOpening += unmappedAmounts.OpeningDebit - unmappedAmounts.OpeningCredit;
+			netMovement += unmappedAmounts.MovementDebit - unmappedAmounts.MovementCredit;
+			netClosing += unmappedAmounts.ClosingDebit - unmappedAmounts.ClosingCredit;
 			lines.Add(unmapped);
 		}
 
@@ -246,9 +246,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 
 		// A difference is taken only when the net is exactly zero. For example, if the net is 0
 		// but the line debits total 100.00 and the line credits 99.99, the difference is 0.01.
-		decimal roundingOpeningDebit = totalOpeningDebit == decimal.Zero ? totalOpeningDebits - totalOpeningCredits : decimal.Zero;
-		decimal roundingMovementDebit = totalMovementDebit == decimal.Zero ? totalMovementDebits - totalMovementCredits : decimal.Zero;
-		decimal roundingClosingDebit = totalClosingDebit == decimal.Zero ? totalClosingDebits - totalClosingCredits : decimal.Zero;
+		decimal roundingOpeningDebit = netOpening == decimal.Zero ? totalOpeningDebits - totalOpeningCredits : decimal.Zero;
+		decimal roundingMovementDebit = netMovement == decimal.Zero ? totalMovementDebits - totalMovementCredits : decimal.Zero;
+		decimal roundingClosingDebit = netClosing == decimal.Zero ? totalClosingDebits - totalClosingCredits : decimal.Zero;
 
 		if (roundingOpeningDebit != decimal.Zero || roundingMovementDebit != decimal.Zero || roundingClosingDebit != decimal.Zero)
 		{
