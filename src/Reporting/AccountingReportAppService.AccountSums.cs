@@ -4,19 +4,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;
 using RenneVel.GeneralLedger.Journal;
-using Melteria.Shared.Application;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Localization;
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
-using Volo.Abp.Application.Dtos;
-using Volo.Abp.Settings;
 namespace RenneVel.GeneralLedger.Reporting;
 
 public partial class AccountingReportAppService : GeneralLedgerAppService, IAccountingReportAppService

@@ -10,7 +10,6 @@
 using RenneVel.GeneralLedger.Account;
 using RenneVel.GeneralLedger.Args.Journal;
 using RenneVel.GeneralLedger.Journal;
-using RenneVel.GeneralLedger.Reporting;
 using FluentResults;
 using Melteria.Shared.Common;
 using Microsoft.AspNetCore.Authorization;

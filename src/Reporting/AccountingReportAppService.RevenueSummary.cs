@@ -8,20 +8,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Threading.Tasks;
 using RenneVel.GeneralLedger.Account;
 using RenneVel.GeneralLedger.Args.Journal;
 using RenneVel.GeneralLedger.Journal;
 using FluentResults;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Localization;
-using Microsoft.Extensions.Logging;
-using AbpExt.BranchAuthority.Abstractions;
-using Volo.Abp.DistributedLocking;
-using Volo.Abp.Uow;
-using RenneVel.GeneralLedger.Localization;
 
 namespace RenneVel.GeneralLedger.Reporting;
 

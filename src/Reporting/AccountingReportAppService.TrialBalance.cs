@@ -8,20 +8,16 @@
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;
-using RenneVel.GeneralLedger.Permissions;
 using FluentResults;
 using RenneVel.GeneralLedger.Account;
 using RenneVel.GeneralLedger.Args.Journal;
 using RenneVel.GeneralLedger.Journal;
 using Melteria.Shared.Common;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Localization;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.MultiTenancy;
 
 namespace RenneVel.GeneralLedger.Reporting;
 
