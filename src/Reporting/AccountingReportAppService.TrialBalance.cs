@@ -33,7 +33,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		// between 1 and 6.
 		if (input.Level is < 1 or > 6)
 		{
-			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidLevel"]).ToResultDto<TrialBalanceDto>();
+			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidLevel"]).ToResultDto();
 		}
 
 		DateTime? dateFrom = input.DateFrom?.Date;
@@ -42,7 +42,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		// days.
 		if (dateFrom != null && dateTo != null && dateFrom.Value > dateTo.Value)
 		{
-			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidDateRange"]).ToResultDto<TrialBalanceDto>();
+			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidDateRange"]).ToResultDto();
 		}
 
 		// Moves the end to the last tick of the day, so every posting made during DateTo (or AsOf,
@@ -319,6 +319,6 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			TotalClosingCredits = totalClosingCredits,
 			TotalDebits = totalClosingDebits,
 			TotalCredits = totalClosingCredits
-		}).ToResultDto<TrialBalanceDto>();
+		}).ToResultDto();
 	}
 }
