@@ -8,20 +8,16 @@
  */
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;
-using RenneVel.GeneralLedger.Permissions;
 using FluentResults;
 using RenneVel.GeneralLedger.Account;
 using RenneVel.GeneralLedger.Args.Journal;
 using RenneVel.GeneralLedger.Journal;
 using Melteria.Shared.Common;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Localization;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.MultiTenancy;
 
 namespace RenneVel.GeneralLedger.Reporting;
 
@@ -37,7 +33,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		// between 1 and 6.
 		if (input.Level is < 1 or > 6)
 		{
-			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidLevel"]).ToResultDto<TrialBalanceDto>();
+			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidLevel"]).ToResultDto();
 		}
 
 		DateTime? dateFrom = input.DateFrom?.Date;
@@ -46,7 +42,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		// days.
 		if (dateFrom != null && dateTo != null && dateFrom.Value > dateTo.Value)
 		{
-			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidDateRange"]).ToResultDto<TrialBalanceDto>();
+			return Result.Fail<TrialBalanceDto>(_localizer["TrialBalanceInvalidDateRange"]).ToResultDto();
 		}
 
 		// Moves the end to the last tick of the day, so every posting made during DateTo (or AsOf,
@@ -177,9 +173,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		}
 
 		var lines = new List<TrialBalanceLineDto>();
-		decimal totalOpeningDebit = 0;
-		decimal totalMovementDebit = 0;
-		decimal totalClosingDebit = 0;
+		decimal netOpening = 0;
+		decimal netMovement = 0;
+		decimal netClosing = 0;
 		foreach (var (accountId, amounts) in rollupAmounts)
 		{
 			if (!accountById.TryGetValue(accountId, out var account))
@@ -194,9 +190,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 
 			// These are net debit totals. They are used only to decide whether a rounding row is
 			// needed.
-			totalOpeningDebit += amounts.OpeningDebit - amounts.OpeningCredit;
-			totalMovementDebit += amounts.MovementDebit - amounts.MovementCredit;
-			totalClosingDebit += amounts.ClosingDebit - amounts.ClosingCredit;
+			netOpening += amounts.OpeningDebit - amounts.OpeningCredit;
+			netMovement += amounts.MovementDebit - amounts.MovementCredit;
+			netClosing += amounts.ClosingDebit - amounts.ClosingCredit;
 
 			lines.Add(BuildTrialBalanceLine(account, levelCache[accountId], amounts, hasChildren.Contains(accountId), input.ShowGrossSubtreeBalances));
 		}
@@ -216,9 +212,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				IsHeading = false
 			};
 			FillAmounts(unmapped, unmappedAmounts, input.ShowGrossSubtreeBalances);
-			totalOpeningDebit += unmappedAmounts.OpeningDebit - unmappedAmounts.OpeningCredit;
-			totalMovementDebit += unmappedAmounts.MovementDebit - unmappedAmounts.MovementCredit;
-			totalClosingDebit += unmappedAmounts.ClosingDebit - unmappedAmounts.ClosingCredit;
+			netOpening += unmappedAmounts.OpeningDebit - unmappedAmounts.OpeningCredit;
+			netMovement += unmappedAmounts.MovementDebit - unmappedAmounts.MovementCredit;
+			netClosing += unmappedAmounts.ClosingDebit - unmappedAmounts.ClosingCredit;
 			lines.Add(unmapped);
 		}
 
@@ -246,9 +242,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 
 		// A difference is taken only when the net is exactly zero. For example, if the net is 0
 		// but the line debits total 100.00 and the line credits 99.99, the difference is 0.01.
-		decimal roundingOpeningDebit = totalOpeningDebit == decimal.Zero ? totalOpeningDebits - totalOpeningCredits : decimal.Zero;
-		decimal roundingMovementDebit = totalMovementDebit == decimal.Zero ? totalMovementDebits - totalMovementCredits : decimal.Zero;
-		decimal roundingClosingDebit = totalClosingDebit == decimal.Zero ? totalClosingDebits - totalClosingCredits : decimal.Zero;
+		decimal roundingOpeningDebit = netOpening == decimal.Zero ? totalOpeningDebits - totalOpeningCredits : decimal.Zero;
+		decimal roundingMovementDebit = netMovement == decimal.Zero ? totalMovementDebits - totalMovementCredits : decimal.Zero;
+		decimal roundingClosingDebit = netClosing == decimal.Zero ? totalClosingDebits - totalClosingCredits : decimal.Zero;
 
 		if (roundingOpeningDebit != decimal.Zero || roundingMovementDebit != decimal.Zero || roundingClosingDebit != decimal.Zero)
 		{
@@ -323,6 +319,6 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			TotalClosingCredits = totalClosingCredits,
 			TotalDebits = totalClosingDebits,
 			TotalCredits = totalClosingCredits
-		}).ToResultDto<TrialBalanceDto>();
+		}).ToResultDto();
 	}
 }

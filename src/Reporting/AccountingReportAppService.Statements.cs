@@ -12,9 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Threading.Tasks;
-using RenneVel.GeneralLedger;
 using RenneVel.GeneralLedger.Account;
 using RenneVel.GeneralLedger.Args.Journal;
 using RenneVel.GeneralLedger.Journal;
@@ -45,12 +43,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		{
 			// Shows the first error's message to the user, or the localized "Error" text when
 			// there are no errors or the first one has no message.
-			string message = resultDto.Errors?.FirstOrDefault()?.Message;
-			if (message == null)
-			{
-				message = _localizer["Error"];
-			}
-			throw new UserFriendlyException(message);
+			throw new UserFriendlyException(resultDto.Errors?.FirstOrDefault()?.Message ?? _localizer["Error"]);
 		}
 		MemoryStream output;
 		using (MemoryStream file = new MemoryStream())
@@ -73,7 +66,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			headingAmountStyle.SetFont(headingFont);
 			// Heading amounts use the same number format as ordinary amounts but are bold.
 			headingAmountStyle.DataFormat = amountStyle.DataFormat;
-			string[] headers = new string[11]
+			string[] headers = new string[]
 			{
 				_localizer["TrialBalanceCode"].Value ?? string.Empty,
 				_localizer["TrialBalanceArabicName"].Value ?? string.Empty,
@@ -127,7 +120,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				// Heading lines get bold amount cells. The continue below leaves the text cells of
 				// ordinary lines unstyled, and only headings get bold text in the first five
 				// columns.
-				ICellStyle amountCellStyle = (line.IsHeading ? headingAmountStyle : amountStyle);
+				ICellStyle amountCellStyle = line.IsHeading ? headingAmountStyle : amountStyle;
 				openingDebit.CellStyle = amountCellStyle;
 				openingCredit.CellStyle = amountCellStyle;
 				movementDebit.CellStyle = amountCellStyle;
@@ -138,16 +131,15 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				{
 					continue;
 				}
-				ICell[] textCells = new ICell[5] { code, arabic, english, type, level };
+				ICell[] textCells = new ICell[] { code, arabic, english, type, level };
 				foreach (ICell cell in textCells)
 				{
 					cell.CellStyle = headingStyle;
 				}
 			}
-			int[] columnWidths = new int[11]
+			int[] columnWidths = new int[]
 			{
-				16, 34, 34, 14, 8, 18, 18, 18, 18, 18,
-				18
+				16, 34, 34, 14, 8, 18, 18, 18, 18, 18, 18
 			};
 			for (int c = 0; c < columnWidths.Length; c++)
 			{
@@ -182,7 +174,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		decimal closingNet = total.Debit - total.Credit;
 		if (showGross)
 		{
-			return new AccountAmounts(Math.Max(openingNet, 0m), Math.Max(0m - openingNet, 0m), movementDebit, movementCredit, Math.Max(closingNet, 0m), Math.Max(0m - closingNet, 0m));
+			return new AccountAmounts(Math.Max(openingNet, 0m), Math.Max(-openingNet, 0m), movementDebit, movementCredit, Math.Max(closingNet, 0m), Math.Max(-closingNet, 0m));
 		}
 		return new AccountAmounts(openingNet, 0m, movementDebit, movementCredit, closingNet, 0m);
 	}
@@ -204,8 +196,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			int level = 1;
 			TrialBalanceAccount current = account;
 			HashSet<Guid> visited = new HashSet<Guid> { account.Id };
-			TrialBalanceAccount parent;
-			while (current.ParentId.HasValue && accountsById.TryGetValue(current.ParentId.Value, out parent) && visited.Add(parent.Id))
+			while (current.ParentId.HasValue && accountsById.TryGetValue(current.ParentId.Value, out TrialBalanceAccount parent) && visited.Add(parent.Id))
 			{
 				level++;
 				current = parent;
@@ -275,7 +266,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 					// When both closing sides round to zero but the expected net does not, the
 					// expected net is split into its debit side and credit side.
 					closingDebit = Math.Max(expectedNet, 0m);
-					closingCredit = Math.Max(0m - expectedNet, 0m);
+					closingCredit = Math.Max(-expectedNet, 0m);
 				}
 			}
 		}
@@ -287,9 +278,9 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			decimal openingNet = Round(amount.OpeningDebit);
 			decimal closingNet = openingNet + movementDebit - movementCredit;
 			openingDebit = Math.Max(openingNet, 0m);
-			openingCredit = Math.Max(0m - openingNet, 0m);
+			openingCredit = Math.Max(-openingNet, 0m);
 			closingDebit = Math.Max(closingNet, 0m);
-			closingCredit = Math.Max(0m - closingNet, 0m);
+			closingCredit = Math.Max(-closingNet, 0m);
 		}
 		line.OpeningDebit = openingDebit;
 		line.OpeningCredit = openingCredit;
@@ -316,14 +307,14 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 	{
 		// The journal manager's filter is limited to entries up to the last tick of the input.AsOf
 		// day, and AsNoTracking is used because the rows are only summed.
-		IQueryable<JournalEntity> journalQuery = ((await this._journalManager.CreateFilteredQuery(new JournalCreateFilteredQueryArgs
+		IQueryable<JournalEntity> journalQuery = ((await _journalManager.CreateFilteredQuery(new JournalCreateFilteredQueryArgs
 		{
 			RequestDateTo = input.AsOf?.Date.AddDays(1).AddTicks(-1)
 		})).Value).AsNoTracking();
 		IQueryable<AccountEntity> accountQueryable = await _accountRepository.GetQueryableAsync();
 		// Only top-level accounts (those with no parent) become balance-sheet lines. Their
 		// descendants are reached through RootId.
-		List<AccountEntity> roots = await accountQueryable.Where((AccountEntity a) => a.ParentId == null).ToListAsync();
+		List<AccountEntity> roots = await accountQueryable.Where(a => a.ParentId == null).ToListAsync();
 		BalanceSheetDto sheet = new BalanceSheetDto
 		{
 			AsOf = input.AsOf
@@ -334,12 +325,12 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		{
 			// This subquery is built into the SQL of the sums below rather than run on its own, so
 			// each root costs two sum queries.
-			IQueryable<Guid> subtreeIds = accountQueryable.Where((AccountEntity a) => a.RootId == root.Id).Select((AccountEntity a) => a.Id);
-			IQueryable<JournalEntity> subtreeJournals = journalQuery.Where((JournalEntity j) => subtreeIds.Contains(j.AccountId));
+			IQueryable<Guid> subtreeIds = accountQueryable.Where(a => a.RootId == root.Id).Select(a => a.Id);
+			IQueryable<JournalEntity> subtreeJournals = journalQuery.Where(j => subtreeIds.Contains(j.AccountId));
 			// Casting to decimal? makes an empty subtree sum to null, which GetValueOrDefault
 			// turns into 0, instead of the query failing on an empty set.
-			decimal debit = (await subtreeJournals.SumAsync((JournalEntity j) => (decimal?)j.Debit)).GetValueOrDefault();
-			decimal credit = (await subtreeJournals.SumAsync((JournalEntity j) => (decimal?)j.Credit)).GetValueOrDefault();
+			decimal debit = (await subtreeJournals.SumAsync(j => (decimal?)j.Debit)).GetValueOrDefault();
+			decimal credit = (await subtreeJournals.SumAsync(j => (decimal?)j.Credit)).GetValueOrDefault();
 			decimal net = debit - credit;
 			// Assets keep debit minus credit. Liabilities and equity are negated so that credit
 			// balances show as positive. Revenue and expense roots produce no lines, and root
@@ -350,13 +341,13 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 				sheet.Assets.Add(BuildBalanceSheetLine(root, net));
 				break;
 			case AccountTypeEnum.Liability:
-				sheet.Liabilities.Add(BuildBalanceSheetLine(root, 0m - net));
+				sheet.Liabilities.Add(BuildBalanceSheetLine(root, -net));
 				break;
 			case AccountTypeEnum.Equity:
-				sheet.Equity.Add(BuildBalanceSheetLine(root, 0m - net));
+				sheet.Equity.Add(BuildBalanceSheetLine(root, -net));
 				break;
 			case AccountTypeEnum.Revenue:
-				revenueCreditNet += 0m - net;
+				revenueCreditNet += -net;
 				break;
 			case AccountTypeEnum.Expense:
 				expenseDebitNet += net;
@@ -378,16 +369,16 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		});
 		// The lists are sorted by code before totals are taken, so the net-income line is placed
 		// among the equity lines by its code.
-		sheet.Assets = sheet.Assets.OrderBy((BalanceSheetLineDto x) => x.Code).ToList();
-		sheet.Liabilities = sheet.Liabilities.OrderBy((BalanceSheetLineDto x) => x.Code).ToList();
-		sheet.Equity = sheet.Equity.OrderBy((BalanceSheetLineDto x) => x.Code).ToList();
-		sheet.TotalAssets = Math.Round(sheet.Assets.Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalLiabilities = Math.Round(sheet.Liabilities.Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalEquity = Math.Round(sheet.Equity.Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalNonCurrentAssets = Math.Round(sheet.Assets.Where((BalanceSheetLineDto x) => x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalCurrentAssets = Math.Round(sheet.Assets.Where((BalanceSheetLineDto x) => !x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalNonCurrentLiabilities = Math.Round(sheet.Liabilities.Where((BalanceSheetLineDto x) => x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
-		sheet.TotalCurrentLiabilities = Math.Round(sheet.Liabilities.Where((BalanceSheetLineDto x) => !x.IsNonCurrent).Sum((BalanceSheetLineDto x) => x.Amount), 5);
+		sheet.Assets = sheet.Assets.OrderBy(x => x.Code).ToList();
+		sheet.Liabilities = sheet.Liabilities.OrderBy(x => x.Code).ToList();
+		sheet.Equity = sheet.Equity.OrderBy(x => x.Code).ToList();
+		sheet.TotalAssets = Math.Round(sheet.Assets.Sum(x => x.Amount), 5);
+		sheet.TotalLiabilities = Math.Round(sheet.Liabilities.Sum(x => x.Amount), 5);
+		sheet.TotalEquity = Math.Round(sheet.Equity.Sum(x => x.Amount), 5);
+		sheet.TotalNonCurrentAssets = Math.Round(sheet.Assets.Where(x => x.IsNonCurrent).Sum(x => x.Amount), 5);
+		sheet.TotalCurrentAssets = Math.Round(sheet.Assets.Where(x => !x.IsNonCurrent).Sum(x => x.Amount), 5);
+		sheet.TotalNonCurrentLiabilities = Math.Round(sheet.Liabilities.Where(x => x.IsNonCurrent).Sum(x => x.Amount), 5);
+		sheet.TotalCurrentLiabilities = Math.Round(sheet.Liabilities.Where(x => !x.IsNonCurrent).Sum(x => x.Amount), 5);
 		sheet.TotalLiabilitiesAndEquity = Math.Round(sheet.TotalLiabilities + sheet.TotalEquity, 5);
 		// The sheet counts as balanced when the two sides differ by less than one cent after each
 		// total is rounded to five places.
@@ -435,12 +426,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 		ResultDto<AccountTreeDto> result = await GetAccountTreeAsync();
 		if (!result.IsSuccess || result.Value == null)
 		{
-			string message = result.Errors?.FirstOrDefault()?.Message;
-			if (message == null)
-			{
-				message = _localizer["Error"];
-			}
-			throw new UserFriendlyException(message);
+			throw new UserFriendlyException(result.Errors?.FirstOrDefault()?.Message ?? _localizer["Error"]);
 		}
 		// The tree is flattened into one list so that each node becomes one sheet row, in the
 		// order AccountTreeBuilder.Flatten produces.
@@ -463,7 +449,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			IFont rootFont = workbook.CreateFont();
 			rootFont.IsBold = true;
 			Dictionary<int, ICellStyle> indentStyles = new Dictionary<int, ICellStyle>();
-			string[] headers = new string[10]
+			string[] headers = new string[]
 			{
 				_localizer["AccountTreeLevel"].Value ?? string.Empty,
 				_localizer["AccountTreeCode"].Value ?? string.Empty,
@@ -506,7 +492,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 					row.CreateCell(9).SetCellValue((double)node.HiddenSubAccountsBalance);
 				}
 			}
-			int[] columnWidths = new int[10] { 8, 22, 46, 34, 14, 12, 22, 18, 16, 22 };
+			int[] columnWidths = new int[] { 8, 22, 46, 34, 14, 12, 22, 18, 16, 22 };
 			for (int c = 0; c < columnWidths.Length; c++)
 			{
 				sheet.SetColumnWidth(c, columnWidths[c] * 256);
@@ -519,7 +505,7 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			{
 				if (!indentStyles.TryGetValue(level, out var value))
 				{
-					value = (indentStyles[level] = workbook.CreateCellStyle());
+					value = indentStyles[level] = workbook.CreateCellStyle();
 					if (level == 0)
 					{
 						value.SetFont(rootFont);
@@ -542,13 +528,13 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 	/// Ages a payer's open balance first in, first out: each credit settles the oldest open debits,
 	/// and whatever remains is bucketed by its debit's date. Example: a debit of 100 on day 1, a
 	/// debit of 50 on day 40 and a credit of 120 on day 50 leave 30 open from day 40, which lands
-	/// in Days30 when asOf is day 100.
+	/// in Days31To60 when asOf is day 100.
 	/// </summary>
-	private static (decimal Current, decimal Days30, decimal Days60, decimal Days90Plus) AgePayerOpenItems(IEnumerable<(DateTime Date, decimal Debit, decimal Credit)> rows, DateTime asOf)
+	private static (decimal Current, decimal Days31To60, decimal Days61To90, decimal Over90) AgePayerOpenItems(IEnumerable<(DateTime Date, decimal Debit, decimal Credit)> rows, DateTime asOf)
 	{
 		// On the same date, rows without a credit are sorted ahead of rows with one, so a same-day
 		// credit can settle that day's debit.
-		List<(DateTime Date, decimal Debit, decimal Credit)> chronological = rows.OrderBy<(DateTime Date, decimal Debit, decimal Credit), DateTime>(((DateTime Date, decimal Debit, decimal Credit) r) => r.Date).ThenBy<(DateTime Date, decimal Debit, decimal Credit), int>(((DateTime Date, decimal Debit, decimal Credit) r) => (r.Credit > 0m) ? 1 : 0).ToList();
+		List<(DateTime Date, decimal Debit, decimal Credit)> chronological = rows.OrderBy(r => r.Date).ThenBy(r => r.Credit > 0m ? 1 : 0).ToList();
 		LinkedList<(DateTime Date, decimal Amount)> open = new LinkedList<(DateTime, decimal)>();
 		decimal unallocated = 0m;
 		foreach (var entry in chronological)
@@ -582,37 +568,36 @@ public partial class AccountingReportAppService : GeneralLedgerAppService, IAcco
 			}
 		}
 		decimal current = 0m;
-		decimal days30 = 0m;
-		decimal days60 = 0m;
-		decimal days90Plus = 0m;
-		foreach (var item in open)
+		decimal days31To60 = 0m;
+		decimal days61To90 = 0m;
+		decimal over90 = 0m;
+		foreach (var (date, amount) in open)
 		{
-			(DateTime, decimal) tuple = item;
 			// Age is counted in whole days between calendar dates. Dates after asOf give negative
 			// ages and fall in current.
-			int ageDays = (asOf.Date - tuple.Item1.Date).Days;
-			// Buckets: 0 to 30 days is current, 31 to 60 is Days30, 61 to 90 is Days60, and over
-			// 90 is Days90Plus.
+			int ageDays = (asOf.Date - date.Date).Days;
+			// Buckets: 0 to 30 days is current, 31 to 60 is Days31To60, 61 to 90 is Days61To90, and
+			// over 90 is Over90.
 			if (ageDays <= 30)
 			{
-				current += tuple.Item2;
+				current += amount;
 			}
 			else if (ageDays <= 60)
 			{
-				days30 += tuple.Item2;
+				days31To60 += amount;
 			}
 			else if (ageDays <= 90)
 			{
-				days60 += tuple.Item2;
+				days61To90 += amount;
 			}
 			else
 			{
-				days90Plus += tuple.Item2;
+				over90 += amount;
 			}
 		}
 		// Subtracting the unmatched credit can make current negative. With no open debits, a
 		// surplus credit of 40 returns current as -40.
 		current -= unallocated;
-		return (Current: current, Days30: days30, Days60: days60, Days90Plus: days90Plus);
+		return (Current: current, Days31To60: days31To60, Days61To90: days61To90, Over90: over90);
 	}
 }
