@@ -76,11 +76,11 @@ public abstract class DistributedEventHandlerBase<TClass, TEto> : IDistributedEv
             {
                 switch (e)
                 {
-                    case AbpValidationException renneVel:
+                    case AbpValidationException validationException:
                         Logger.LogCritical(e,
                             "This Error {error} was Detected In Service : {service}, Method : {method}",
                             string.Join(",",
-                                renneVel.ValidationErrors.Select(x => x.ErrorMessage)),
+                                validationException.ValidationErrors.Select(x => x.ErrorMessage)),
                             HandlerTypeName, nameof(HandleEventAsync));
                         throw;
                     default:

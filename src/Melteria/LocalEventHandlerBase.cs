@@ -75,11 +75,11 @@ public abstract class LocalEventHandlerBase<TClass, TEto> : ILocalEventHandler<T
             {
                 switch (e)
                 {
-                    case AbpValidationException renneVel:
+                    case AbpValidationException validationException:
                         Logger.LogCritical(e,
                             "This Error {error} was Detected In Service : {service}, Method : {method}",
                             string.Join(",",
-                                renneVel.ValidationErrors.Select(x => x.ErrorMessage)),
+                                validationException.ValidationErrors.Select(x => x.ErrorMessage)),
                             HandlerTypeName, nameof(HandleEventAsync));
                         throw;
                     default:
