@@ -52,15 +52,15 @@ public abstract class DistributedEventHandlerBase<TClass, TEto> : IDistributedEv
                 //Resolve tenant
                 if (eventData is IEventWithTenantName eventWithTenantName)
                 {
-                    tenant = await TenantStore?.FindAsync(eventWithTenantName.TenantName)!;
+                    tenant = await TenantStore.FindAsync(eventWithTenantName.TenantName);
                 }
                 else if (eventData is IEventWithTenantId eventWithTenantId)
                 {
-                    tenant = await TenantStore?.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty)!;
+                    tenant = await TenantStore.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty);
                 }
 
                 using (CurrentTenant.Change(tenant?.Id))
-                using (eventData is IEventWithMelteriaUser e
+                using (eventData is IEventWithMelteriaUser
                     ? CurrentPrincipalAccessor.Change(new Guid(MelteriaUserOptions.Id), MelteriaUserOptions.UserName)
                     : null)
                 {

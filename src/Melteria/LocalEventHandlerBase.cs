@@ -49,11 +49,11 @@ public abstract class LocalEventHandlerBase<TClass, TEto> : ILocalEventHandler<T
                     // Resolve Tenant
                     if (eventData is IEventWithTenantName eventWithTenantName)
                     {
-                        tenant = await TenantStore?.FindAsync(eventWithTenantName.TenantName)!;
+                        tenant = await TenantStore.FindAsync(eventWithTenantName.TenantName);
                     }
                     else if (eventData is IEventWithTenantId eventWithTenantId)
                     {
-                        tenant = await TenantStore?.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty)!;
+                        tenant = await TenantStore.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty);
                     }
 
                     using (CurrentTenant.Change(tenant?.Id))
