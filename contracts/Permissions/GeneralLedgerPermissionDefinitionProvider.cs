@@ -12,8 +12,8 @@ public class GeneralLedgerPermissionDefinitionProvider : PermissionDefinitionPro
         {
             var name = GeneralLedgerPermissions.GroupName + "." + parent;
             var parentName = name[..name.LastIndexOf('.')];
-            var definition = defined.TryGetValue(parentName, out var owner)
-                ? owner.AddChild(name)
+            var definition = defined.TryGetValue(parentName, out var parentDefinition)
+                ? parentDefinition.AddChild(name)
                 : group.AddPermission(name);
             defined[name] = definition;
             foreach (var child in children)

@@ -74,8 +74,8 @@ public class LocalUserPermissionValueProvider(IPermissionStore permissionStore, 
         var result = new MultiplePermissionGrantResult();
         foreach (var permission in context.Permissions)
         {
-            result.Result[permission.Name] = (await CheckAsync(
-                new PermissionValueCheckContext(permission, context.Principal)));
+            result.Result[permission.Name] = await CheckAsync(
+                new PermissionValueCheckContext(permission, context.Principal));
         }
         return result;
     }
