@@ -35,6 +35,6 @@ public class GeneralLedgerApplicationModule : AbpModule
         // default when the key is absent.
         LimitedResultRequestDto.MaxMaxResultCount = context.Services.GetConfiguration().GetValue("MaxMaxResultCount", 1000);
         context.Services.RemoveAll<ISupplierDirectory>();
-        context.Services.AddTransient<ISupplierDirectory, Suppliers.EmptySupplierDirectory>();
+        context.Services.AddTransient<ISupplierDirectory, EmptySupplierDirectory>();
     }
 }
