@@ -1,6 +1,6 @@
 namespace RenneVel.GeneralLedger.PagedResultToSelectTwo;
 
-/// <summary>An id and text pair for a drop-down list.</summary>
+/// <summary>An id and text pair for a drop-down list, in the shape of a Select2 data item.</summary>
 public class SelectTwoDto<TKey>(TKey id)
 {
     public TKey Id { get; set; } = id;
