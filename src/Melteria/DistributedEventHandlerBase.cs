@@ -52,15 +52,15 @@ public abstract class DistributedEventHandlerBase<TClass, TEto> : IDistributedEv
                 //Resolve tenant
                 if (eventData is IEventWithTenantName eventWithTenantName)
                 {
-                    tenant = await TenantStore?.FindAsync(eventWithTenantName.TenantName)!;
+                    tenant = await TenantStore.FindAsync(eventWithTenantName.TenantName);
                 }
                 else if (eventData is IEventWithTenantId eventWithTenantId)
                 {
-                    tenant = await TenantStore?.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty)!;
+                    tenant = await TenantStore.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty);
                 }
 
                 using (CurrentTenant.Change(tenant?.Id))
-                using (eventData is IEventWithMelteriaUser e
+                using (eventData is IEventWithMelteriaUser
                     ? CurrentPrincipalAccessor.Change(new Guid(MelteriaUserOptions.Id), MelteriaUserOptions.UserName)
                     : null)
                 {
@@ -76,11 +76,11 @@ public abstract class DistributedEventHandlerBase<TClass, TEto> : IDistributedEv
             {
                 switch (e)
                 {
-                    case AbpValidationException renneVel:
+                    case AbpValidationException validationException:
                         Logger.LogCritical(e,
                             "This Error {error} was Detected In Service : {service}, Method : {method}",
                             string.Join(",",
-                                renneVel.ValidationErrors.Select(x => x.ErrorMessage)),
+                                validationException.ValidationErrors.Select(x => x.ErrorMessage)),
                             HandlerTypeName, nameof(HandleEventAsync));
                         throw;
                     default:

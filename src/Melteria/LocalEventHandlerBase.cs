@@ -49,11 +49,11 @@ public abstract class LocalEventHandlerBase<TClass, TEto> : ILocalEventHandler<T
                     // Resolve Tenant
                     if (eventData is IEventWithTenantName eventWithTenantName)
                     {
-                        tenant = await TenantStore?.FindAsync(eventWithTenantName.TenantName)!;
+                        tenant = await TenantStore.FindAsync(eventWithTenantName.TenantName);
                     }
                     else if (eventData is IEventWithTenantId eventWithTenantId)
                     {
-                        tenant = await TenantStore?.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty)!;
+                        tenant = await TenantStore.FindAsync(eventWithTenantId.TenantId ?? Guid.Empty);
                     }
 
                     using (CurrentTenant.Change(tenant?.Id))
@@ -75,11 +75,11 @@ public abstract class LocalEventHandlerBase<TClass, TEto> : ILocalEventHandler<T
             {
                 switch (e)
                 {
-                    case AbpValidationException renneVel:
+                    case AbpValidationException validationException:
                         Logger.LogCritical(e,
                             "This Error {error} was Detected In Service : {service}, Method : {method}",
                             string.Join(",",
-                                renneVel.ValidationErrors.Select(x => x.ErrorMessage)),
+                                validationException.ValidationErrors.Select(x => x.ErrorMessage)),
                             HandlerTypeName, nameof(HandleEventAsync));
                         throw;
                     default:
