@@ -1,5 +1,4 @@
 using RenneVel.GeneralLedger.Args.FixedAssets;
-using RenneVel.GeneralLedger.Entities.FixedAssets;
 using RenneVel.GeneralLedger.Localization;
 using FluentResults;
 using Melteria.Masterdata.Extensions;

@@ -1,5 +1,4 @@
 using RenneVel.GeneralLedger.Args.FixedAssets;
-using RenneVel.GeneralLedger.Entities.FixedAssets;
 
 namespace RenneVel.GeneralLedger.FixedAssets;
 
