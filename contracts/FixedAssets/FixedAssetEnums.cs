@@ -10,10 +10,9 @@ public enum DepreciationMethodEnum
     StraightLine = 1, DecliningBalance
 }
 
-/// <summary>Cash is the name the create validator gives the cash-or-bank source.</summary>
 public enum FixedAssetFundingSourceEnum
 {
-    CashBank = 1, TradePayables, Cash = CashBank
+    CashBank = 1, TradePayables
 }
 
 public enum FixedAssetImportKindEnum

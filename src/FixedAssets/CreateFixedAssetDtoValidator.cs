@@ -28,7 +28,7 @@ public sealed class CreateFixedAssetDtoValidator : AbstractValidator<CreateFixed
         // account null.
         RuleFor(x => x.CashBankAccountId)
             .NotNull()
-            .When(x => x.FundingSource == FixedAssetFundingSourceEnum.Cash)
+            .When(x => x.FundingSource == FixedAssetFundingSourceEnum.CashBank)
             .WithMessage(localizer["FixedAssetCashBankAccountRequired"]);
 
         // Two rules share one message to form the range: 0 fails the first, 150 fails the second,

@@ -44,7 +44,7 @@ public sealed class CreateFixedAssetDtoValidator : AbstractValidator<CreateFixed
 
         RuleFor(x => x.CashBankAccountId)
             .NotNull()
-            .When(x => x.FundingSource == FixedAssetFundingSourceEnum.CashOrBank)
+            .When(x => x.FundingSource == FixedAssetFundingSourceEnum.CashBank)
             .WithMessage(localizer["FixedAssetCashBankAccountRequired"]);
     }
 }
