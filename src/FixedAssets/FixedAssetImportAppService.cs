@@ -359,9 +359,8 @@ public class FixedAssetImportAppService(
             c?.AccumulatedDepreciationAccountId ?? (accumRoot.IsSuccess ? accumRoot.Value?.Id : null);
 
         // The register as it stands, without disposed assets.
-        var assets = await FixedAssetRepository.GetListAsync(a => a.Status != FixedAssetStatusEnum.Disposed);
+        var register = await FixedAssetRepository.GetListAsync(a => a.Status != FixedAssetStatusEnum.Disposed);
         var categoryById = categories.ToDictionary(c => c.Id);
-        var register = assets.ToList();
 
         async Task CheckAsync(bool accumulated)
         {
@@ -389,20 +388,20 @@ public class FixedAssetImportAppService(
 
                 // The existing register's total for the same account, using the same
                 // category-to-account mapping as the imported rows.
-                var register_ = register
+                var registerTotal = register
                     .Where(a => accountOf(categoryById.TryGetValue(a.CategoryId, out var c) ? c : null) == accountId)
                     .Sum(a => accumulated ? a.AccumulatedDepreciation : a.Cost);
 
                 // Expected balance is register plus imported, rounded to five decimals. For
                 // example, 10,000 already in the register plus 2,500 imported expects 12,500; a
                 // ledger balance of 12,000 gives a difference of -500.
-                var expected = Math.Round(register_ + imported, 5);
+                var expected = Math.Round(registerTotal + imported, 5);
                 var check = new FixedAssetBalanceCheckDto
                 {
                     AccountCode = account.Code,
                     AccountName = account.EnglishName,
                     IsAccumulatedDepreciation = accumulated,
-                    RegisterTotal = Math.Round(register_, 5),
+                    RegisterTotal = Math.Round(registerTotal, 5),
                     ImportedTotal = Math.Round(imported, 5),
                     ExpectedTotal = expected,
                     AccountBalance = account.Balance,
