@@ -245,7 +245,7 @@ namespace RenneVel.GeneralLedger.FixedAssets
             {
                 // A numeric cell counts as an Excel serial date only when DateUtil accepts it as
                 // valid.
-                DateTime? date = DateUtil.IsValidExcelDate(cell.NumericCellValue) ? DateUtil.GetJavaDate(cell.NumericCellValue) : (DateTime?)null;
+                DateTime? date = DateUtil.IsValidExcelDate(cell.NumericCellValue) ? DateUtil.GetJavaDate(cell.NumericCellValue) : null;
                 if (date == null) { row.Errors.Add("InvalidDate:" + field); return null; }
                 // Time of day is dropped and the Kind set to Utc, so every returned date is
                 // midnight UTC.
