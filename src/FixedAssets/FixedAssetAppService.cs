@@ -78,26 +78,26 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
     internal async Task<ResultDto<FixedAssetDto>> CreateInternalAsync(CreateFixedAssetDto input)
     {
         if (input.Cost <= 0)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetCostMustBePositive"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetCostMustBePositive"]).ToResultDto();
         // Salvage must lie in [0, Cost). With Cost 1000, a salvage of 1000 or -1 is rejected and
         // 999 passes.
         if (input.SalvageValue < 0 || input.SalvageValue >= input.Cost)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetSalvageMustBeLessThanCost"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetSalvageMustBeLessThanCost"]).ToResultDto();
         // Anything not strictly above zero is rejected, including zero.
-        if (!(input.UsefulLifeMonths > 0))
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetUsefulLifeMustBePositive"]));
+        if (input.UsefulLifeMonths <= 0)
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetUsefulLifeMustBePositive"]).ToResultDto();
         // The accepted range is (0, 100]: 0 and 100.5 fail, 100 passes.
         if (input.AnnualRatePercent is <= 0 or > 100)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetAnnualRatePercentOutOfRange"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetAnnualRatePercentOutOfRange"]).ToResultDto();
 
         var category = await CategoryRepository.FindAsync(x => x.Id == input.CategoryId);
         if (category == null)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetCategoryNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetCategoryNotFound"]).ToResultDto();
 
         // 1. Resolve the fixed assets root (used when the category has no asset account).
         var fixedAssetsRoot = await AccountManager.GetParentAccountByIdentifierAsync("FixedAssets");
         if (fixedAssetsRoot.IsFailed || fixedAssetsRoot.Value == null)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetsRootNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetsRootNotFound"]).ToResultDto();
 
         // A category without its own asset account posts against the FixedAssets root instead.
         var assetAccountId = category.AssetAccountId ?? fixedAssetsRoot.Value.Id;
@@ -105,7 +105,7 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         // 2. Resolve funding leg (cash/bank child or Trade Payables).
         var fundingResult = await ResolveFundingAccountAsync(input.FundingSource, input.CashBankAccountId);
         if (fundingResult.IsFailed)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(fundingResult.Errors));
+            return Result.Fail<FixedAssetDto>(fundingResult.Errors).ToResultDto();
         var fundingAccountId = fundingResult.Value;
 
         // 3. Generate the asset id upfront so the journal pair can reference it.
@@ -135,14 +135,14 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         // per posted leg.
         var journalResult = await journalAppService.CreateAsync(journals);
         if (journalResult.IsFailed)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(journalResult.Errors));
+            return Result.Fail<FixedAssetDto>(journalResult.Errors).ToResultDto();
 
         // 6. Pick the asset-leg journal id (debit leg) for the acquisition trace.
         var acquisitionJournalId = PickDebitJournalId(journalResult.Value!, assetAccountId);
         // Guid.Empty means no posted leg had a positive debit, so there is nothing to link the
         // asset to and creation fails before the row is inserted.
         if (acquisitionJournalId == Guid.Empty)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetJournalLinkFailed"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetJournalLinkFailed"]).ToResultDto();
 
         // 7. Persist the FA row.
         var entity = FixedAssetEntity.Create(new CreateFixedAssetArgs
@@ -167,8 +167,8 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         // transaction can still be rolled back.
         await FixedAssetRepository.InsertAsync(entity, autoSave: true);
 
-        return ResultDtoExtensions.ToResultDto(Result.Ok(
-            (await EnrichAsync(new List<FixedAssetEntity> { entity })).First()));
+        return Result.Ok(
+            (await EnrichAsync(new List<FixedAssetEntity> { entity })).First()).ToResultDto();
     }
 
     [Authorize("GeneralLedger.FixedAssets.Dispose")]
@@ -195,19 +195,19 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
 
         // Blocks a second disposal, which would otherwise post the reversal legs again.
         if (asset.Status == FixedAssetStatusEnum.Disposed)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetAlreadyDisposed"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetAlreadyDisposed"]).ToResultDto();
 
         var fixedAssetsRoot = await AccountManager.GetParentAccountByIdentifierAsync("FixedAssets");
         if (fixedAssetsRoot.IsFailed || fixedAssetsRoot.Value == null)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetsRootNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetsRootNotFound"]).ToResultDto();
 
         var accumDepRoot = await AccountManager.GetParentAccountByIdentifierAsync("AccumulatedDepreciation");
         if (accumDepRoot.IsFailed || accumDepRoot.Value == null)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["AccumulatedDepreciationRootNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["AccumulatedDepreciationRootNotFound"]).ToResultDto();
 
         var gainLossRoot = await AccountManager.GetParentAccountByIdentifierAsync("AssetDisposalGainLoss");
         if (gainLossRoot.IsFailed || gainLossRoot.Value == null)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["AssetDisposalGainLossRootNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["AssetDisposalGainLossRootNotFound"]).ToResultDto();
 
         // The accounts come from the asset's current category, which UpdateAsync can change after
         // acquisition. If the category no longer exists, both accounts fall back to their roots.
@@ -225,7 +225,7 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         {
             var proceedsResult = await ResolveCashBankChildAsync(input.ProceedsCashBankAccountId);
             if (proceedsResult.IsFailed)
-                return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(proceedsResult.Errors));
+                return Result.Fail<FixedAssetDto>(proceedsResult.Errors).ToResultDto();
             proceedsAccountId = proceedsResult.Value;
         }
 
@@ -289,7 +289,7 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         var journalAppService = LazyServiceProvider.LazyGetRequiredService<JournalAppService>();
         var journalResult = await journalAppService.CreateAsync(journals);
         if (journalResult.IsFailed)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(journalResult.Errors));
+            return Result.Fail<FixedAssetDto>(journalResult.Errors).ToResultDto();
 
         // The link prefers the leg crediting the asset account. If account matching finds no such
         // leg, it falls back to the first posted leg.
@@ -301,8 +301,8 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         asset.MarkDisposed(disposalDate, disposalJournalId);
         await FixedAssetRepository.UpdateAsync(asset, autoSave: true);
 
-        return ResultDtoExtensions.ToResultDto(Result.Ok(
-            (await EnrichAsync(new List<FixedAssetEntity> { asset })).First()));
+        return Result.Ok(
+            (await EnrichAsync(new List<FixedAssetEntity> { asset })).First()).ToResultDto();
     }
 
     /// <summary>
@@ -370,7 +370,7 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
 
         // An asset whose category is missing gets a null category name instead of an error.
         return entities.Select(x =>
-            FixedAssetMapper.ToFixedAssetDto(x, nameById.TryGetValue(x.CategoryId, out var n) ? n : null))
+            x.ToFixedAssetDto(nameById.TryGetValue(x.CategoryId, out var n) ? n : null))
             .ToList();
     }
 
@@ -438,9 +438,9 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
 
         var entities = await AsyncExecuter.ToListAsync(query);
 
-        return ResultDtoExtensions.ToResultDto(Result.Ok(new PagedResultDto<FixedAssetDto>(
+        return Result.Ok(new PagedResultDto<FixedAssetDto>(
             totalCount,
-            await EnrichAsync(entities))));
+            await EnrichAsync(entities))).ToResultDto();
     }
 
     [Authorize("GeneralLedger.FixedAssets")]
@@ -449,10 +449,10 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         // Unlike disposal, a missing id gives a failed result rather than an exception.
         var entity = await FixedAssetRepository.FirstOrDefaultAsync(x => x.Id == id);
         if (entity == null)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetNotFound"]).ToResultDto();
 
-        return ResultDtoExtensions.ToResultDto(Result.Ok(
-            (await EnrichAsync(new List<FixedAssetEntity> { entity })).First()));
+        return Result.Ok(
+            (await EnrichAsync(new List<FixedAssetEntity> { entity })).First()).ToResultDto();
     }
 
     [Authorize("GeneralLedger.FixedAssets.Edit")]
@@ -460,21 +460,21 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
     {
         var entity = await FixedAssetRepository.FirstOrDefaultAsync(x => x.Id == id);
         if (entity == null)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetNotFound"]).ToResultDto();
 
         // Disposed assets are frozen, and both descriptive and depreciation edits are refused.
         if (entity.Status == FixedAssetStatusEnum.Disposed)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetDisposedNotEditable"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetDisposedNotEditable"]).ToResultDto();
 
         // Only existence is checked. The category's accounts matter later, at disposal.
         var categoryExists = await CategoryRepository.AnyAsync(x => x.Id == input.CategoryId);
         if (!categoryExists)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetCategoryNotFound"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetCategoryNotFound"]).ToResultDto();
 
         // Uses the same (0, 100] range as creation. Cost, salvage and useful life cannot be
         // changed here, so they are not revalidated.
         if (input.AnnualRatePercent is <= 0 or > 100)
-            return ResultDtoExtensions.ToResultDto(Result.Fail<FixedAssetDto>(Localizer["FixedAssetAnnualRatePercentOutOfRange"]));
+            return Result.Fail<FixedAssetDto>(Localizer["FixedAssetAnnualRatePercentOutOfRange"]).ToResultDto();
 
         // Editing posts no journal entries. The stored cost and acquisition link stay untouched.
         entity.UpdateDescriptive(new UpdateFixedAssetDescriptiveArgs
@@ -496,7 +496,7 @@ public class FixedAssetAppService : GeneralLedgerAppService, IFixedAssetAppServi
         // work rather than opening its own.
         await FixedAssetRepository.UpdateAsync(entity, autoSave: true);
 
-        return ResultDtoExtensions.ToResultDto(Result.Ok(
-            (await EnrichAsync(new List<FixedAssetEntity> { entity })).First()));
+        return Result.Ok(
+            (await EnrichAsync(new List<FixedAssetEntity> { entity })).First()).ToResultDto();
     }
 }
