@@ -63,8 +63,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
     [UnitOfWork(isTransactional: false)] // holds the reads; each period commits in its own unit of work
     public async Task<ResultDto<RunDepreciationResultDto>> RunDueDepreciationAsync(DateTime? asOf = null)
     {
-        var asOfDate = asOf ?? DateTime.UtcNow;
-        var asOfUtc = NotLaterThanNow(DateTime.SpecifyKind(asOfDate, DateTimeKind.Utc));
+        var asOfUtc = NotLaterThanNow(DateTime.SpecifyKind(asOf ?? DateTime.UtcNow, DateTimeKind.Utc));
 
         var rootsResult = await ResolveDepreciationRootsAsync();
         if (rootsResult.IsFailed) return Result.Fail<RunDepreciationResultDto>(rootsResult.Errors).ToResultDto();
@@ -182,8 +181,8 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
         Guid assetId,
         DateTime firstPeriod,
         DateTime asOf,
-        Guid expenseRootId,
-        Guid accumDepRootId)
+        Guid expenseAccountId,
+        Guid accumDepAccountId)
     {
         var periodsPosted = 0;
         var amountPosted = 0m;
@@ -236,8 +235,8 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
                             var notes = Localizer["FixedAssetDepreciationNotes", asset.Code, $"{year:D4}-{month:D2}"];
 
                             var journals = BuildDepreciationJournalPair(
-                                expenseRootId,
-                                accumDepRootId,
+                                expenseAccountId,
+                                accumDepAccountId,
                                 amount,
                                 period,
                                 referenceId,
@@ -257,7 +256,7 @@ public class FixedAssetDepreciationAppService : GeneralLedgerAppService, IFixedA
                             }
                             else
                             {
-                                var debitJournalId = PickDebitJournalId(journalResult.Value, expenseRootId);
+                                var debitJournalId = PickDebitJournalId(journalResult.Value, expenseAccountId);
 
                                 var depreciation = FixedAssetDepreciationEntity.Create(new CreateFixedAssetDepreciationArgs
                                 {
