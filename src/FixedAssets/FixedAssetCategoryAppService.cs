@@ -20,7 +20,7 @@ public class FixedAssetCategoryAppService(
     , IStringLocalizer<GeneralLedgerResource> localizer
     ) : GeneralLedgerAppService, IFixedAssetCategoryAppService
 {
-    #region Public Methods.......
+    #region Public Methods
     [Authorize("GeneralLedger.FixedAssetCategories")]
     public async Task<ResultDto<PagedResultDto<FixedAssetCategoryDto>>> GetListAsync(FixedAssetCategoryGetListDto input)
     {
@@ -113,5 +113,5 @@ public class FixedAssetCategoryAppService(
 
         return Result.Ok().ToResultDto();
     }
-    #endregion.
+    #endregion
 }
