@@ -79,7 +79,7 @@ public class FixedAssetImportAppService(
         var built = await BuildAsync(bytes);
         return built.IsFailed
             ? Result.Fail<FixedAssetImportReportDto>(built.Errors).ToResultDto()
-            : Result.Ok(built.Value.Item1).ToResultDto();
+            : Result.Ok(built.Value.Report).ToResultDto();
     }
 
     // ---- Import ----------------------------------------------------------
@@ -234,7 +234,7 @@ public class FixedAssetImportAppService(
         // read from the ledger.
         return Task.FromResult(WriteWorkbook("FixedAssetsImportTemplate.xlsx", workbook =>
         {
-            var sheet = workbook.CreateSheet("Assets");
+            var sheet = workbook.CreateSheet(FixedAssetWorkbookParser.SheetName);
             // Uses the parser's own header list, so the template's columns are the ones the parser
             // reads.
             WriteHeader(workbook, sheet, FixedAssetWorkbookParser.Headers);
@@ -455,7 +455,7 @@ public class FixedAssetImportAppService(
     /// Shared by validation and import: returns a report covering every row and the list of rows
     /// with no errors, or a failure only when the workbook itself cannot be read.
     /// </summary>
-    private async Task<Result<(FixedAssetImportReportDto, List<PlannedAsset>)>> BuildAsync(byte[] bytes)
+    private async Task<Result<(FixedAssetImportReportDto Report, List<PlannedAsset> Planned)>> BuildAsync(byte[] bytes)
     {
         using var stream = new MemoryStream(bytes);
         // The parser reports file-level problems as a key in parseError; row-level problems arrive
