@@ -210,7 +210,7 @@ namespace RenneVel.GeneralLedger.FixedAssets
                 // Blank and error cells give null.
                 default: raw = null; break;
             }
-            return string.IsNullOrWhiteSpace(raw) ? null : raw!.Trim();
+            return string.IsNullOrWhiteSpace(raw) ? null : raw.Trim();
         }
 
         private static decimal? Money(ICell? cell, string field, FixedAssetParsedRow row)
