@@ -1,5 +1,4 @@
 using RenneVel.GeneralLedger.Args.FixedAssets;
-using RenneVel.GeneralLedger.Entities.FixedAssets;
 using RenneVel.GeneralLedger.Localization;
 using FluentResults;
 using Melteria.Masterdata.Extensions;
@@ -21,7 +20,7 @@ public class FixedAssetCategoryAppService(
     , IStringLocalizer<GeneralLedgerResource> localizer
     ) : GeneralLedgerAppService, IFixedAssetCategoryAppService
 {
-    #region Public Methods.......
+    #region Public Methods
     [Authorize("GeneralLedger.FixedAssetCategories")]
     public async Task<ResultDto<PagedResultDto<FixedAssetCategoryDto>>> GetListAsync(FixedAssetCategoryGetListDto input)
     {
@@ -114,5 +113,5 @@ public class FixedAssetCategoryAppService(
 
         return Result.Ok().ToResultDto();
     }
-    #endregion.
+    #endregion
 }
