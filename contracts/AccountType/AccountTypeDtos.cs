@@ -1,5 +1,5 @@
 using Melteria.Shared.Common;
-using RenneVel.GeneralLedger.PagedResultToSelectTwo;
+using RenneVel.GeneralLedger.PagedResultToSelect2;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 
@@ -36,5 +36,5 @@ public interface IAccountTypeAppService : IApplicationService
 
     Task DeleteAsync(int id);
 
-    Task<ResultDto<List<SelectTwoDto<int>>>> GetAccountTypesSelectTwoListAsync();
+    Task<ResultDto<List<Select2Dto<int>>>> GetAccountTypesSelectTwoListAsync();
 }

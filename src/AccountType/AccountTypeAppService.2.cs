@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using RenneVel.GeneralLedger.PagedResultToSelectTwo;
+using RenneVel.GeneralLedger.PagedResultToSelect2;
 using FluentResults;
 using Melteria.Masterdata.Extensions;
 using Melteria.Shared.Common;
@@ -53,11 +53,11 @@ public class AccountTypeAppService : ApplicationService, IAccountTypeAppService
     /// <summary>
     /// Returns every account type unpaged, as id and name pairs for a drop-down.
     /// </summary>
-    public async Task<ResultDto<List<SelectTwoDto<int>>>> GetAccountTypesSelectTwoListAsync()
+    public async Task<ResultDto<List<Select2Dto<int>>>> GetAccountTypesSelectTwoListAsync()
     {
         var query = (await Manager.GetQueryableAsync()).Value;
         
-        var answer = await query.Select(x => new SelectTwoDto<int>(x.Id) { Text = x.Name }).ToListAsync();
+        var answer = await query.Select(x => new Select2Dto<int>(x.Id) { Text = x.Name }).ToListAsync();
         
         return Result.Ok(answer).ToResultDto();
     }

@@ -1,4 +1,4 @@
-using RenneVel.GeneralLedger.PagedResultToSelectTwo;
+using RenneVel.GeneralLedger.PagedResultToSelect2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,13 +65,13 @@ namespace RenneVel.GeneralLedger.AccountType
         public async Task DeleteAsync(int id)
             => await Manager.DeleteAsync(id);
 
-        public async Task<ResultDto<List<SelectTwoDto<int>>>> GetAccountTypesSelectTwoListAsync()
+        public async Task<ResultDto<List<Select2Dto<int>>>> GetAccountTypesSelectTwoListAsync()
         { 
             var queryResult = await Manager.GetQueryableAsync();
             var query = queryResult.Value;
 
             var list = await query
-                .Select(c => new SelectTwoDto<int>(c.Id)
+                .Select(c => new Select2Dto<int>(c.Id)
                 {
                     Text = c.Name
                 })
